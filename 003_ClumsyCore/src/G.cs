@@ -111,9 +111,8 @@ namespace ClumsyCore
         public string desc;
     }
 
-    public class LayoutDefinition
+    namespace LayoutDefinition
     {
-        public LayoutDefinition() { }
 
         public class ComponentType : CalvanexWeaverUtilities.Utilities.I18N.DocumentAttribute
         {
@@ -126,6 +125,7 @@ namespace ClumsyCore
             public Base chassis;
             public List<Component> components;
             public Component Get(string name) => components.FirstOrDefault(p => p.name == name);
+            public T FindByName<T>(string name) where T : Component => Get(name) as T;
             public Component Add(string typename)
             {
                 // Component types are looked up by class name, ignoring case, among this

@@ -6,7 +6,6 @@ using ClumsyCore.Interfaces;
 using ClumsyCore.Sensors;
 using ClumsyCore.Utilities;
 using FundamentalLib;
-using Topaz.Shared.DataStructures;
 using float2 = ClumsyCore.Sensors.float2;
 using float3 = ClumsyCore.Sensors.float3;
 using Timer = System.Timers.Timer;

@@ -4,10 +4,8 @@ using ClumsyCore;
 using ClumsyCore.DTools;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Interfaces.Drivers;
-using ClumsyCore.Slam;
-using ClumsyCore.Supports;
 using ClumsyCore.Utilities;
-using Configuration = ClumsyCore.Supports.Configuration;
+using Configuration = ClumsyCore.Configuration;
 
 using System.Drawing;
 

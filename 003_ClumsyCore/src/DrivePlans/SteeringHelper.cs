@@ -1,6 +1,5 @@
 using System;
 using ClumsyCore.DTools;
-using ClumsyCore.Supports;
 using ClumsyCore.Utilities;
 
 namespace ClumsyCore.DrivePlans {

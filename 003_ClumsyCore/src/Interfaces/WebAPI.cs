@@ -73,7 +73,7 @@ namespace ClumsyCore.Interfaces
                 ClumsyLib.RestartAction?.Invoke();
                 return JsonConvert.SerializeObject(new { ok = true });
             });
-            PicoHttpServer.AddGetHandler("/traffic", new { error = -1, latestLock = "", holdingLocks = "" }, Q =>
+            PicoHttpServer.AddGetHandler("/traffic", new { error = "", latestLock = -1, holdingLocks = "" }, Q =>
             {
                 PilotBase.lockError = Q.error;
                 PilotBase.latestLock = Q.latestLock;

@@ -1,7 +1,7 @@
 using DLogN = FundamentalLib.DLog;
-using LayoutDefinition;
+using ClumsyCore.LayoutDefinition;
 using CalvanexProtect;
-using Lidar;
+using ClumsyCore.Sensors.Lidar;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -1,6 +1,6 @@
-using LayoutDefinition;
+using ClumsyCore.LayoutDefinition;
 using CalvanexProtect;
-using Lidar;
+using ClumsyCore.Sensors.Lidar;
 using System;
 using System.Linq;
 using System.Threading;

@@ -5,20 +5,20 @@ using System.Diagnostics;
 using System.Reflection;
 
 namespace ClumsyCore.Utilities {
-    public class ExceptionFormatter {
-        public static string GetTopStack(StackTrace stk)
+    public static class ExceptionFormatter {
+        public static string GetTopStack(this StackTrace stk)
         {
             // Empty lines are dropped first, so a blank leading line is never returned; an empty
             // trace makes First throw.
             return BetterStackTrace(stk).Split(new[] { "\r\n" },StringSplitOptions.RemoveEmptyEntries).First();
         }
-        public static string BetterStackTrace(StackTrace st)
+        public static string BetterStackTrace(this StackTrace st)
         {
             EnhancedStackTrace est = new EnhancedStackTrace(st);
 
             return est.ToString();
         }
-        public static string FormatEx(Exception ex)
+        public static string FormatEx(this Exception ex)
         {
             // Null yields an empty string instead of throwing.
             if (ex == null)

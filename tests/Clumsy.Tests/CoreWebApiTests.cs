@@ -1,0 +1,15 @@
+using Xunit;
+
+namespace Clumsy.Tests
+{
+    public class CoreWebApiTests
+    {
+        [Fact]
+        public void GetVersionAnswersWithTheCoreCompileInfo()
+        {
+            var version = CoreServer.Get("/getVersion");
+            Assert.StartsWith("V", version);
+            Assert.Contains("/Core-builder@", version);
+        }
+    }
+}
