@@ -445,7 +445,7 @@ namespace ClumsyDance.Legacy
                         throw new Exception($"No lidar {lidarName}");
 
                     ls = ((Lidar2DStat)lidar.getStatus()).lastFrame;
-                    var lidarPos = Tuple.Create(lidar.x + 0, lidar.y + 0, lidar.th + 0);
+                    var lidarPos = Tuple.Create(lidar.x + 0.0, lidar.y + 0.0, lidar.th + 0.0);
                     painter = UI.GetPainter("tray-detector", false, lidarPos);
 
                     var thTRG = (float)(Math.Atan2(approxY, approxX) / Math.PI * 180.0);

@@ -2,7 +2,6 @@ using ClumsyCore;
 using ClumsyCore.DTools;
 using ClumsyCore.Pilot;
 using ClumsyCore.Sensors;
-using ClumsyCore.Sensors.Camera;
 using ClumsyCore.Sensors.Lidar;
 using ClumsyCore.Utilities;
 

@@ -74,13 +74,6 @@ namespace OnMethodBoundaryAspectCompile
                     typeof(ClumsyCore.Utilities.CoordinateSystem),
                     typeof(List<ClumsyDance.ClumsyWalk.Detectors.DetectFilter>)});
 
-            _methodInfo_51E4E9326E9BEB4DB53A497AAA28493452CCE5F63B8652D7E8F1B759E1606F01 = (MethodBase) typeof(ClumsyDance.ClumsyDance.Detectors.Lidar2dDetectVStruct).GetMethod("DetectWithGuess",
-                new Type[] {
-                    typeof(String),
-                    typeof(ClumsyCore.Utilities.LineSegment),
-                    typeof(ClumsyCore.Utilities.CoordinateSystem),
-                    typeof(ClumsyCore.Utilities.CoordinateSystem),
-                    typeof(List<ClumsyDance.ClumsyWalk.Detectors.DetectFilter>)});
 
         }
 

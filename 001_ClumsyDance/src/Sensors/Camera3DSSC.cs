@@ -5,9 +5,6 @@ using System.Numerics;
 using System.Drawing;
 using System.Threading;
 using ClumsyCore;
-using ClumsyCore.API;
-using ClumsyCore.API.Drawing;
-using ClumsyCore.Exceptions;
 using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors;
 using ClumsyCore.Utilities;
@@ -15,7 +12,7 @@ using ClumsyCore.Utilities;
 namespace ClumsyDance.Sensors
 {
     [ComponentType(Name = "3D相机触边")]
-    public class Camera3DSSC : Region
+    public class Camera3DSSC : ClumsyCore.Sensors.Region
     {
         /// <summary>
         /// Comma-separated camera names. Spaces are not trimmed.

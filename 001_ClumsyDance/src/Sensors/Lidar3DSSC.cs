@@ -1,3 +1,4 @@
+using ClumsyCore;
 using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors;
 using ClumsyCore.Utilities;
@@ -11,7 +12,7 @@ using System.Threading;
 namespace ClumsyDance.Sensors
 {
     [ComponentType(Name = "3D雷达触边")]
-    public class Lidar3DSSC : Region
+    public class Lidar3DSSC : ClumsyCore.Sensors.Region
     {
         public static string[] GetGroupLidar3DSSC(string[] filter = null)
         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ClumsyCore;
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors;
 using ClumsyCore.Sensors.Lidar;

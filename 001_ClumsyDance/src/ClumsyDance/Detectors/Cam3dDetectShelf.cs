@@ -17,6 +17,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [LicenseOrBlock]
         public LineSegment DetectWithGuess(string sensorName, LineSegment guess, CoordinateSystem guessCoordinateSystem = CoordinateSystem.Local, CoordinateSystem outCoordinateSystem = CoordinateSystem.Local, List<DetectFilter> filters = null)
         {
+            new LicenseOrBlockAttribute().OnEntry();
             // This overload never detects anything and always returns null.
             return null;
         }
@@ -24,6 +25,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [LicenseOrBlock]
         public List<LineSegment> DetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.Local, List<DetectFilter> filters = null)
         {
+            new LicenseOrBlockAttribute().OnEntry();
             var painter = ClumsyCore.UI.GetPainter("Cam3dDetectTray-DetectWithGuess-painter");
             painter.Clear();
             Camera3D cam = Configuration.conf.layout.FindByName<Camera3D>(sensorName);

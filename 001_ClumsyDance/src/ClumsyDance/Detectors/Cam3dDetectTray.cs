@@ -116,6 +116,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [LicenseDetail(trialMinutes = 60)]
         public LineSegment DetectWithGuess(string sensorName, LineSegment guess, CoordinateSystem guessCoordinateSystem = CoordinateSystem.World, CoordinateSystem outCoordinateSystem = CoordinateSystem.World, List<DetectFilter> filters = null)
         {
+            new LicenseDetailAttribute { trialMinutes = 60 }.OnEntry();
             // Throws when the named camera is absent from the layout. Returns null when it has not
             // captured yet.
             var painter = ClumsyCore.UI.GetPainter("Cam3dDetectTray-DetectWithGuess-painter");
@@ -137,6 +138,16 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
             var XYZs = lastCapture.XYZs;
             return ActualDetect(Tuple.Create(cam.x, cam.y, cam.th), XYZs, colorAry, filters, painter, guess);
+        }
+
+        /// <summary>
+        /// A tray is picked by its nearness to a guess, so there is nothing to detect without one.
+        /// </summary>
+        [LicenseOrBlock]
+        public List<LineSegment> DetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.World, List<DetectFilter> filters = null)
+        {
+            new LicenseOrBlockAttribute().OnEntry();
+            throw new NotSupportedException();
         }
 
         private static Color[] blobColors = new[]
@@ -162,6 +173,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         public static LineSegment ActualDetect(Tuple<float, float, float> sensorPosTup, Vector3[] xyzs, (int, int, int)[] colors,
             List<DetectFilter> filters, Painter painter, LineSegment guess)
         {
+            new LicenseDetailAttribute { trialMinutes = 60 }.OnEntry();
             var allVis = ClumsyCore.UI.GetPainter("3dDetectTray-ActualDetect-allVis");
             allVis.Clear();
             // The sensor pose is chained onto the current vehicle pose. posT maps camera-frame
@@ -567,7 +579,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
                 var lines = new List<LineSegment>();
                 
-                if (trayType == TrayType.ThreeLine ||
+                if (trayType == TrayType.ThreeLeg3D ||
                     trayType == TrayType.Any3D)
                 {
                     // Tries every ordered triple of blobs, with b as the middle leg. The IsAtLeft

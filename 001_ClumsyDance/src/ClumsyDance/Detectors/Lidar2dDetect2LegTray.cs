@@ -40,6 +40,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [LicenseDetail(trialMinutes = 60)]
         public LineSegment DetectWithGuess(string sensorNames, LineSegment guess, CoordinateSystem guessCoordinateSystem = CoordinateSystem.Global, CoordinateSystem outCoordinateSystem = CoordinateSystem.Global, List<DetectFilter> filters = null)
         {
+            new LicenseDetailAttribute { trialMinutes = 60 }.OnEntry();
             LidarBlobPairDetector lbpd = new LidarBlobPairDetector
             {
                 LidarNames = sensorNames,
@@ -68,7 +69,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 guess.Dst = LessMath.SolveTransform2D(translate, (float)currLoc.th, guess.Dst, 0);
             }
 
-            Painter p = UI.GetPainter(threadTag:nameof(Lidar2dDetect2LegTray)+"-"+nameof(DetectWithGuess));
+            Painter p = UI.GetPainter(name:nameof(Lidar2dDetect2LegTray)+"-"+nameof(DetectWithGuess));
             p.Clear();
             p.DrawLine(Color.Orange, guess, absolute: false,followRobot:true);
             var candidatesProbs = bps.Select(bp =>
@@ -138,6 +139,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [LicenseOrBlock]
         public List<LineSegment> DetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.Global, List<DetectFilter> filters = null)
         {
+            new LicenseOrBlockAttribute().OnEntry();
             // The pose is read once so every pair uses the same pose, even if a new location
             // arrives meanwhile.
             Location currLoc = DetourInterface.lastLocation;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using ClumsyCore.Interfaces;
 using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors.Lidar;
@@ -99,6 +99,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
         [LicenseOrBlock]
         public List<LineSegment> DetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.Global, List<DetectFilter> filters = null)
         {
+            new LicenseOrBlockAttribute().OnEntry();
             throw new NotSupportedException();
         }
     }

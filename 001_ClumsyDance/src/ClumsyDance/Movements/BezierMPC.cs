@@ -3,7 +3,6 @@ using ClumsyCore.DrivePlans;
 using ClumsyCore.DTools;
 using ClumsyCore.Interfaces;
 using ClumsyCore.LayoutDefinition;
-using ClumsyCore.OmniDriveRelated;
 using ClumsyCore.Sensors;
 using System;
 using System.Collections.Generic;

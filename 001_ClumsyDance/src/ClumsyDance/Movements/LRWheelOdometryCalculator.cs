@@ -1,5 +1,5 @@
 using ClumsyCore;
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using ClumsyCore.Pilot;
 using ClumsyCore.Utilities;
 using FundamentalLib;
@@ -31,7 +31,7 @@ namespace ClumsyDance.ClumsyDance.Movements {
             var painter = UI.GetPainter("painter");
 
             while (true) {
-                var wheels = conf.layout.components.OfType<LayoutDefinition.Wheel>().ToList();
+                var wheels = conf.layout.components.OfType<ClumsyCore.LayoutDefinition.Wheel>().ToList();
                 var details = new Vector2[wheels.Count];
                 // Splits each wheel's travel into interpN equal steps.
                 for (var i = 0; i < WheelDetal.Length; i++) {

@@ -1,4 +1,4 @@
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using ClumsyCore.DTools;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Pilot;

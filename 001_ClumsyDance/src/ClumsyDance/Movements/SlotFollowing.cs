@@ -1,5 +1,5 @@
 using ClumsyCore;
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using ClumsyCore.DTools;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Sensors;
@@ -270,8 +270,8 @@ namespace ClumsyDance.ClumsyDance.Movements
                                     foreach (var pt in ltPoint.ls)
                                     {
                                         var gmPt = LessMath.gaussmf(LessMath.dist(gmX, gmY, pt.x, pt.y), ri < round ? sigma_s1 : sigma_s2);
-                                        x += gmPt * pt.x;
-                                        y += gmPt * pt.y;
+                                        x += (float)(gmPt * pt.x);
+                                        y += (float)(gmPt * pt.y);
                                         pDist += gmPt;
                                     }
                                 }

@@ -11,7 +11,6 @@ using ClumsyCore.Sensors.Lidar;
 using ClumsyCore.Utilities;
 using CalvanexProtect;
 using OpenCvSharp;
-using PID = ClumsyCore.Utilities.PIDProperties;
 using ClumsyCore;
 using ClumsyCore.DTools;
 using ClumsyCore.LayoutDefinition;
@@ -64,6 +63,7 @@ namespace ClumsyDance.ClumsyDance.Movements
         [LicenseOrBlockAttribute]
         public override IEnumerable<bool> Get()
         {
+            new LicenseOrBlockAttribute().OnEntry();
             // The detector settings are static, so they are shared with every other user of
             // LineDetector. They are set once when the enumeration starts.
             global::ClumsyDance.ClumsyWalk.Detectors.LineDetector.DistanceBetween = distBetween;
@@ -82,7 +82,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 var info = ll.getStatus() as Lidar2DStat;
                 var pts = info!.lastFrame.ToList();
                 var loc = Interfaces.DetourInterface.lastLocation;
-                var lidarPos = Tuple.Create(ll.x + 0, ll.y + 0, ll.th + 0);
+                var lidarPos = Tuple.Create(ll.x + 0.0, ll.y + 0.0, ll.th + 0.0);
                 var pose = Tuple.Create(loc.x, loc.y, loc.th).Transform2D(lidarPos);
                 var lines = global::ClumsyDance.ClumsyWalk.Detectors.LineDetector.DetectAllLineSegments(
                     pts.Select(p =>

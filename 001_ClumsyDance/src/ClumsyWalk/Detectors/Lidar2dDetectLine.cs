@@ -24,6 +24,15 @@ namespace ClumsyDance.ClumsyWalk.Detectors
         public static double angleThreshold = 10;
         public static int angleInvalidCnt = 4;
 
+        /// <summary>
+        /// The detected segment whose middle lies nearest the guess's middle, in the guess's frame.
+        /// </summary>
+        public LineSegment DetectWithGuess(string sensorName, LineSegment guess, CoordinateSystem inCoordsSystem = CoordinateSystem.WorldSpace, CoordinateSystem outCoordinateSystem = CoordinateSystem.WorldSpace, List<DetectFilter> filters = null)
+        {
+            var mid = (guess.Src + guess.Dst) / 2;
+            return DetectAll(sensorName, inCoordsSystem, filters).OrderBy(l => Vector2.Distance((l.Src + l.Dst) / 2, mid)).FirstOrDefault();
+        }
+
         public List<LineSegment> DetectAll(string sensorName, CoordinateSystem outCoordinateSystem = CoordinateSystem.WorldSpace, List<DetectFilter> filters = null)
         {
             var lidar = Configuration.conf.layout.FindByName<Lidar2D>(sensorName);

@@ -182,7 +182,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             {
                 ct = Tuple.Create(centerChange.Item1 + 0.0, centerChange.Item2 + 0.0, centerChange.Item3 + 0.0);
             }
-            var painter = UI.GetPainter("pair-detector", false,focalCenter: ct);
+            var painter = UI.GetPainter("pair-detector", false,rtPos: ct);
             painter.Clear();
             painter.Clear(1000);
             for(int i=0;i<p2lst.Count;i++)

@@ -1,7 +1,6 @@
 using ClumsyCore;
 using ClumsyCore.DTools;
 using ClumsyCore.Utilities;
-using Lessokaji;
 using System;
 using System.Collections.Generic;
 using System.Linq;
