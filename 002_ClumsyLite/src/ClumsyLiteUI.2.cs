@@ -6,7 +6,7 @@ using ClumsyCore.Utilities;
 using CycleGUI;
 using CycleGUI.API;
 using CycleGUI.Terminals;
-using LessokajiWeaverUtilities.Utilities;
+using CalvanexWeaverUtilities.Utilities;
 using Newtonsoft.Json;
 
 namespace ClumsyLite;

@@ -126,7 +126,7 @@ public partial class ClumsyLiteUI
                 }
             } catch (Exception ex) {
                 _status = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
-                FundamentalLib.Hedingben.ToastText(FundamentalLib.Utilities.ExceptionExtension.FormatEx(ex), "checkbox_status");
+                FundamentalLib.Hedingben.ToastText(ClumsyCore.Utilities.ExceptionFormatter.FormatEx(ex), "checkbox_status");
             }
         }
 

@@ -13,7 +13,7 @@ using CycleGUI;
 using CycleGUI.API;
 using CycleGUI.Terminals;
 using FundamentalLib;
-using LessokajiWeaverUtilities;
+using CalvanexWeaverUtilities;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -26,6 +26,7 @@ using ClumsyCore.Interfaces;
 
 using MenuItem = CycleGUI.MenuItem;
 using Painter = ClumsyCore.DTools.Painter;
+using FieldMember = ClumsyCore.FieldMember;
 using Vector3 = System.Numerics.Vector3;
 using PropDisplayMode = CycleGUI.API.SetWorkspacePropDisplayMode.PropDisplayMode;
 using ClumsyCore.LayoutDefinition;
@@ -634,7 +635,7 @@ public class ClumsyUI
                 // An unreadable file falls back to an empty record and raises a toast instead of
                 // failing construction.
                 _status = new ConcurrentDictionary<string, bool>();
-                Zalsazo.ToastText(FundamentalLib.Utilities.ExceptionExtension.FormatEx(e), "checkbox_status");
+                Zalsazo.ToastText(ClumsyCore.Utilities.ExceptionFormatter.FormatEx(e), "checkbox_status");
             }
         }
 
@@ -793,7 +794,7 @@ public class ClumsyUI
             pb.Table("components-table", ["Type", "Name", "Action", "Visualize"], components.Count, (row, i) =>
             {
                 Component c = components[i];
-                string componentName = LessokajiWeaverUtilities.Utilities.I18N.GetDocument(c.GetType()).Name;
+                string componentName = CalvanexWeaverUtilities.Utilities.I18N.GetDocument(c.GetType()).Name;
                 row.Label(componentName);
                 row.Label(c.name);
                 int operate = row.ButtonGroup(["\uF040", "\uF047", "\uF1F8"], ["Edit", "Move", "Delete"]);

@@ -139,8 +139,8 @@ namespace ClumsyLite
 
             Console.WriteLine("ClumsyLib initialized, starting up...");
 
-            Interfaces.WebAPI.port = ClumsyLiteUI.ConsoleConfig.port + 10000;
-            Interfaces.WebAPI.listenHost = "127.0.0.1";
+            WebAPI.port = ClumsyLiteUI.ConsoleConfig.port + 10000;
+            WebAPI.listenHost = "127.0.0.1";
             ClumsyLib.StartAll();
 
             // Mouse action registration has no handler here, so any call throws.

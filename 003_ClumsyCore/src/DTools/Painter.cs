@@ -101,7 +101,7 @@ namespace ClumsyCore.DTools
 
         public void DrawDot(Color color, Vector2 p, float size = 1) => DrawDot(color, p.X, p.Y, size);
 
-        public void DrawDot3D(Color color, Vector3 p) => Add(new Dot { color = color, x = p.X, y = p.Y, z = p.Z });
+        public void DrawDot3D(Color color, Vector3 p, float size = 1) => Add(new Dot { color = color, x = p.X, y = p.Y, z = p.Z, size = size });
 
         public void DrawLine(Color color, double x1, double y1, double x2, double y2, bool startArrow = false, bool endArrow = false, float thickness = 1, bool dash = false) =>
             Add(new Line

@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+
+namespace Clumsy.Tests
+{
+    /// <summary>
+    /// The built ClumsyLite apphost, started in a folder of its own, typed to on standard input.
+    /// </summary>
+    sealed class Program : IDisposable
+    {
+        public static readonly string Dir = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ClumsyLiteDir").Value;
+        public readonly string Folder = Directory.CreateTempSubdirectory("clumsy-run-").FullName;
+        readonly Process process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public Program(Action<string> prepare = null)
+        {
+            prepare?.Invoke(Folder);
+            process = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "ClumsyLite"))
+            {
+                WorkingDirectory = Folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
+        }
+
+        public void Type(string line) => process.StandardInput.WriteLine(line);
+
+        /// <summary>
+        /// Waits until the output holds text, and returns the output.
+        /// </summary>
+        public string WaitFor(string text, int ms = 20000)
+        {
+            var until = DateTime.Now.AddMilliseconds(ms);
+            while (!Output.Contains(text))
+            {
+                if (DateTime.Now > until) throw new TimeoutException($"no \"{text}\" in:\n{Output}");
+                Thread.Sleep(50);
+            }
+            return Output;
+        }
+
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+}
