@@ -496,6 +496,9 @@ public partial class ClumsyLiteUI
                         // Saves before StartAll so clumsy.json already names the new script.
                         SaveClumsyJson();
                         ClumsyCore.ClumsyLib.StartAll();
+                        if (ClumsyCore.ClumsyLib.pilot != null) {
+                            PrepareBasicPanels();
+                        }
                     }
                 }
             }

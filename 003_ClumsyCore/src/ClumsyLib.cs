@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Pilot;
 using ClumsyCore.Utilities;
+using Newtonsoft.Json.Linq;
 
 namespace ClumsyCore
 {
@@ -77,15 +79,40 @@ namespace ClumsyCore
             return (true, exec);
         }
 
+        static bool started;
+
         /// <summary>
-        /// Loads clumsy.json from the working folder (when there is one) and starts the core web
-        /// API once.
+        /// Loads clumsy.json from the working folder (when there is one), then the pilot DLL it
+        /// names (when no pilot is loaded yet), and starts the core web API once. Called again
+        /// after a pilot DLL is chosen, it loads that pilot.
         /// </summary>
         public static void StartAll()
         {
-            if (File.Exists("clumsy.json"))
+            if (!started && File.Exists("clumsy.json"))
                 Configuration.FromFile("clumsy.json");
-            WebAPI.Start();
+            if (pilot == null && !string.IsNullOrEmpty(Configuration.conf.script))
+                LoadPilot(Configuration.conf.script);
+            if (!started) WebAPI.Start();
+            started = true;
+        }
+
+        /// <summary>
+        /// Loads the pilot DLL (relative to the working folder): its PilotDefinition type runs
+        /// with its conf read from conf.msConf, defaults where absent.
+        /// </summary>
+        static void LoadPilot(string script)
+        {
+            var asm = Assembly.LoadFrom(Path.GetFullPath(script));
+            var types = asm.GetTypes();
+            Type definition = null;
+            var defType = types.First(t => !t.IsAbstract && t.IsSubclassOfRawGeneric(typeof(PilotDefinition<>), out definition));
+            var conf = (Configuration.conf.msConf ?? new JObject()).ToObject(definition.GenericTypeArguments[0]);
+            PilotActivator.Init(defType, conf, soTag);
+            agvTypes = types.Where(t => typeof(SimpleAgvInterface).IsAssignableFrom(t) && !t.IsAbstract).ToArray();
+            scriptAsm = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location != "").ToArray();
+            scriptNS = new[] { "System", "System.Linq", "System.Threading", "System.Threading.Tasks", "ClumsyCore", "ClumsyCore.Interfaces", "ClumsyCore.Pilot", "ClumsyCore.DrivePlans" }
+                .Concat(types.Where(t => t.IsPublic && t.Namespace != null).Select(t => t.Namespace)).Distinct().ToArray();
+            dllScriptName = script;
         }
     }
 }

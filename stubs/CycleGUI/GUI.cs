@@ -63,9 +63,14 @@ namespace CycleGUI
         /// </summary>
         internal static Terminal DialogTerminal => (current ?? defaultTerminal).Root;
 
-        internal static string Norm(string s) =>
+        /// <summary>
+        /// Text as shown: without icon-font glyphs (the private use area).
+        /// </summary>
+        internal static string Text(string s) =>
             string.Join(" ", new string((s ?? "").Where(c => c < '\uE000' || c > '\uF8FF').ToArray())
-                .Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToLowerInvariant();
+                .Split(' ', StringSplitOptions.RemoveEmptyEntries));
+
+        internal static string Norm(string s) => Text(s).ToLowerInvariant();
     }
 
     /// <summary>
@@ -295,7 +300,7 @@ namespace CycleGUI
             try { Panel.handler?.Invoke(this); }
             catch (Exception e) { body.AppendLine("  ! " + e.GetType().Name + ": " + e.Message); }
             finally { GUI.current = previous; }
-            text.AppendLine($"== {Panel.title} ({Panel.Terminal.name}) ==");
+            text.AppendLine($"== {GUI.Text(Panel.title)} ({Panel.Terminal.name}) ==");
             text.Append(body);
         }
 
@@ -306,7 +311,7 @@ namespace CycleGUI
             return true;
         }
 
-        void Line(string s) => body.AppendLine("  " + s);
+        void Line(string s) => body.AppendLine("  " + GUI.Text(s));
 
         public void Label(string text) => Line(text);
         public void SameLine() { }
@@ -351,7 +356,7 @@ namespace CycleGUI
             {
                 var row = new Row(this, header, i);
                 content(row, i);
-                Line("  " + string.Join(" | ", row.cells));
+                body.AppendLine("    " + string.Join(" | ", row.cells.Select(GUI.Text)));
             }
         }
 

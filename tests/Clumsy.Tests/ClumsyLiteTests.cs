@@ -10,7 +10,7 @@ namespace Clumsy.Tests
         public void FirstStartWritesTheDefaultsAndShowsTheMainPanel()
         {
             using var program = new Program();
-            program.WaitFor("ClumsyLib initialized, starting up...");
+            program.WaitFor("WinUI: skipped");
             program.Type("show");
             var output = program.WaitFor("[Choose Pilot DLL]");
 

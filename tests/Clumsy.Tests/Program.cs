@@ -13,7 +13,18 @@ namespace Clumsy.Tests
     /// </summary>
     sealed class Program : IDisposable
     {
-        public static readonly string Dir = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ClumsyLiteDir").Value;
+        public static readonly string Dir = Metadata("ClumsyLiteDir");
+        public static readonly string DemoPilotDll = Path.Combine(Metadata("DemoPilotDir"), "bin", Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(Dir))), "net10.0", "DemoPilot.dll");
+        static string Metadata(string key) => typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
+
+        /// <summary>
+        /// Puts DemoPilot.dll and its clumsy.json into the working folder.
+        /// </summary>
+        public static void WithDemoPilot(string folder)
+        {
+            File.Copy(DemoPilotDll, Path.Combine(folder, "DemoPilot.dll"));
+            File.Copy(Path.Combine(Metadata("DemoPilotDir"), "clumsy.json"), Path.Combine(folder, "clumsy.json"));
+        }
         public readonly string Folder = Directory.CreateTempSubdirectory("clumsy-run-").FullName;
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();

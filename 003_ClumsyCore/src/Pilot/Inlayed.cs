@@ -57,7 +57,7 @@ namespace ClumsyCore.Pilot
                 {
                     Type ptype = type.GenericTypeArguments[0];
                     FieldInfo typeField = attribute.GetType().GetField("type");
-                    if (typeField != null)
+                    if (typeField?.GetValue(attribute) != null)
                     {
                         //override interface though attribute
                         ptype = (Type)typeField.GetValue(attribute);
