@@ -52,7 +52,10 @@ namespace FundamentalLib
         readonly int size;
         long seen;
 
-        public static string Folder = Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath();
+        /// <summary>
+        /// Where the memory files are: CLUMSY_SHM when set, else the system's shared-memory folder.
+        /// </summary>
+        public static string Folder = Environment.GetEnvironmentVariable("CLUMSY_SHM") ?? (Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath());
 
         public DObject(string name, int size)
         {

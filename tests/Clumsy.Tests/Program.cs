@@ -9,7 +9,8 @@ using System.Threading;
 namespace Clumsy.Tests
 {
     /// <summary>
-    /// The built ClumsyLite apphost, started in a folder of its own, typed to on standard input.
+    /// The built ClumsyLite apphost (or the stand-in robot), started in a folder of its own, typed to
+    /// on standard input. Both share the test run's memory folder (CLUMSY_SHM).
     /// </summary>
     sealed class Program : IDisposable
     {
@@ -25,20 +26,43 @@ namespace Clumsy.Tests
             File.Copy(DemoPilotDll, Path.Combine(folder, "DemoPilot.dll"));
             File.Copy(Path.Combine(Metadata("DemoPilotDir"), "clumsy.json"), Path.Combine(folder, "clumsy.json"));
         }
-        public readonly string Folder = Directory.CreateTempSubdirectory("clumsy-run-").FullName;
-        readonly Process process;
+        public readonly string Folder;
+        readonly ProcessStartInfo start;
+        Process process;
         readonly StringBuilder output = new StringBuilder();
 
-        public Program(Action<string> prepare = null)
+        public Program(Action<string> prepare = null) : this(Path.Combine(Dir, "ClumsyLite"), null)
         {
             prepare?.Invoke(Folder);
-            process = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "ClumsyLite"))
+            Start();
+        }
+
+        /// <summary>
+        /// The stand-in robot with examples/scene.json, in the program's working folder.
+        /// </summary>
+        public static Program Robot(string folder)
+        {
+            var robot = new Program(Path.Combine(Metadata("RobotDir"), "Robot"), folder, Path.Combine(Metadata("DemoPilotDir"), "..", "scene.json"));
+            robot.Start();
+            robot.WaitFor("Robot: Detour on");
+            return robot;
+        }
+
+        Program(string exe, string folder, params string[] args)
+        {
+            Folder = folder ?? Directory.CreateTempSubdirectory("clumsy-run-").FullName;
+            start = new ProcessStartInfo(exe, args)
             {
                 WorkingDirectory = Folder,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
-            });
+            };
+        }
+
+        void Start()
+        {
+            process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
