@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using ClumsyCore;
 using ClumsyCore.DrivePlans;
+using ClumsyCore.Interfaces;
 using ClumsyCore.Interfaces.Drivers;
 using ClumsyCore.Pilot;
 using FieldMember = ClumsyCore.FieldMember;
@@ -111,6 +112,16 @@ namespace DemoPilot
         }
 
         public void Stop() => task?.Stop();
+
+        /// <summary>
+        /// The point forward and left (mm) of the robot's pose.
+        /// </summary>
+        public static (double x, double y) Ahead(double forward, double left)
+        {
+            var l = DetourInterface.lastLocation;
+            var rad = l.th / 180 * Math.PI;
+            return (l.x + forward * Math.Cos(rad) - left * Math.Sin(rad), l.y + forward * Math.Sin(rad) + left * Math.Cos(rad));
+        }
     }
 
     [MovementTestAttribute(name = "Spin", desc = "Differential: spin on the spot")]
@@ -134,6 +145,62 @@ namespace DemoPilot
     {
         readonly PlanRunner runner = new PlanRunner();
         public override void Test() => runner.Run(DirectSpeed.GoOmni(0, DemoPilot.conf.testSpeed, 0, DemoPilot.conf.testTime));
+        public override void TestStop() => runner.Stop();
+    }
+
+    [MovementTestAttribute(name = "Track", desc = "Differential: 2 m ahead, then 1 m to the left")]
+    public class Track : MovementTest
+    {
+        readonly PlanRunner runner = new PlanRunner();
+
+        public override void Test()
+        {
+            var plan = new LeftRightWheelTracking { baseSpeed = DemoPilot.conf.testSpeed };
+            var (x, y) = PlanRunner.Ahead(0, 0);
+            plan.Init(x, y);
+            (x, y) = PlanRunner.Ahead(2000, 0);
+            plan.AddPoint(x, y);
+            (x, y) = PlanRunner.Ahead(2000, 1000);
+            plan.AddPoint(x, y);
+            runner.Run(plan.Track());
+        }
+
+        public override void TestStop() => runner.Stop();
+    }
+
+    [MovementTestAttribute(name = "Follow", desc = "Steering wheel: follow a line 2 m ahead, 0.5 m to the left")]
+    public class Follow : MovementTest
+    {
+        readonly PlanRunner runner = new PlanRunner();
+
+        public override void Test()
+        {
+            var (x0, y0) = PlanRunner.Ahead(0, 0);
+            var (x1, y1) = PlanRunner.Ahead(2000, 500);
+            runner.Run(new SteeringLineFollowing { srcX = x0, srcY = y0, dstX = x1, dstY = y1, basespeed = DemoPilot.conf.testSpeed }.Follow());
+        }
+
+        public override void TestStop() => runner.Stop();
+    }
+
+    [MovementTestAttribute(name = "Omni track", desc = "Omni: 1.5 m ahead, then 1.5 m to the left, facing left")]
+    public class OmniTrack : MovementTest
+    {
+        readonly PlanRunner runner = new PlanRunner();
+
+        public override void Test()
+        {
+            var plan = new OmniWheelTracking { baseSpeed = DemoPilot.conf.testSpeed };
+            var th = (float)DetourInterface.lastLocation.th;
+            var (x, y) = PlanRunner.Ahead(0, 0);
+            plan.Init(x, y, th);
+            (x, y) = PlanRunner.Ahead(1500, 0);
+            plan.AddPoint((float)x, (float)y, float.NaN);
+            (x, y) = PlanRunner.Ahead(1500, 1500);
+            plan.AddPoint((float)x, (float)y, th + 90);
+            runner.Run(plan.Track());
+        }
+
         public override void TestStop() => runner.Stop();
     }
 }

@@ -22,7 +22,7 @@ namespace Robot
     {
         static Scene scene;
         static readonly object sync = new();
-        static double x, y, th;
+        static double x, y, th, steering;
         static JObject command = new();
         static DateTime commandTime;
         static readonly Dictionary<int, int> locks = new();
@@ -94,7 +94,7 @@ namespace Robot
                 float F(string name) => (float?)c[name] ?? 0;
                 lock (sync) Move(m, F("left"), F("right"), F("steeringAngle"), F("steeringSpeed"), F("speedX"), F("speedY"), F("rotation"), dt);
 
-                Post(lower, JsonConvert.SerializeObject(new { angleFeedback = F("steeringAngle"), speedFeedback = m == "steering" ? F("steeringSpeed") : 0 }));
+                Post(lower, JsonConvert.SerializeObject(new { angleFeedback = steering, speedFeedback = m == "steering" ? F("steeringSpeed") : 0 }));
                 var ms = new MemoryStream();
                 var bw = new BinaryWriter(ms);
                 lock (sync) { bw.Write(x); bw.Write(y); bw.Write(th); }
@@ -107,7 +107,7 @@ namespace Robot
 
         /// <summary>
         /// Moves the robot for dt seconds: wheel speeds in mm/s, the steering wheel's angle in
-        /// degrees clockwise, omni turn in degrees per second to the left.
+        /// degrees clockwise, omni speeds in mm/s and turn in degrees per second to the left.
         /// </summary>
         static void Move(string mode, float left, float right, float angle, float wheelSpeed, float vx, float vy, float turn, double dt)
         {
@@ -119,9 +119,12 @@ namespace Robot
             }
             else if (mode == "steering")
             {
-                var delta = angle / 180 * Math.PI;
+                // The steering wheel stands wheelbase behind the fixed axle, as on a forklift: turned
+                // clockwise, it turns the robot left. It turns at 180 deg/s.
+                steering += Math.Clamp(angle - steering, -180 * dt, 180 * dt);
+                var delta = steering / 180 * Math.PI;
                 v = wheelSpeed * Math.Cos(delta);
-                w = -wheelSpeed * Math.Sin(delta) / ((double?)scene.robot["wheelbase"] ?? 800) / Math.PI * 180;
+                w = wheelSpeed * Math.Sin(delta) / ((double?)scene.robot["wheelbase"] ?? 800) / Math.PI * 180;
             }
             else if (mode == "omni")
             {

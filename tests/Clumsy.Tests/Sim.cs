@@ -27,16 +27,18 @@ namespace Clumsy.Tests
         static readonly DObject detourPos = new DObject("DetourPos", 1024);
 
         /// <summary>
-        /// Posts a pose and waits until DetourInterface has taken it.
+        /// Stands the simulated robot at a pose, once DetourInterface has taken it.
         /// </summary>
-        public static void Pose(double x, double y, double th)
+        public static void Pose(double x, double y, double th) => SimPilot.Place(x, y, th);
+
+        public static long Post(double x, double y, double th)
         {
             var tick = DateTime.Now.Ticks;
             var ms = new MemoryStream();
             var bw = new BinaryWriter(ms);
             bw.Write(x); bw.Write(y); bw.Write(th); bw.Write(tick); bw.Write(0); bw.Write(-1);
-            detourPos.Post(ms.ToArray(), false);
-            Until(() => DetourInterface.lastLocation.tick == tick);
+            lock (detourPos) detourPos.Post(ms.ToArray(), false);
+            return tick;
         }
 
         public static void Layout(string componentsJson)

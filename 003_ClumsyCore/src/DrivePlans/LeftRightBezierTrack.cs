@@ -321,8 +321,9 @@ namespace ClumsyCore.DrivePlans
 
                 double dx = dth * dthfac * slowdownRatio;
 
-                // Curvature feedforward
-                double curvFF = -speed * curvatureFeedforwardFactor * curvature;
+                // Curvature feedforward, by the speed's size: the feedback is not negated in
+                // reverse either.
+                double curvFF = -Math.Abs(speed) * curvatureFeedforwardFactor * curvature;
                 if (Math.Abs(curvFF) > maxCurvatureFeedforward)
                     curvFF = Math.Sign(curvFF) * maxCurvatureFeedforward;
                 dx += curvFF;

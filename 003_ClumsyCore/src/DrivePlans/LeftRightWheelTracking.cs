@@ -327,15 +327,15 @@ namespace ClumsyCore.DrivePlans
                                     Action endAction = null;
                                     // Defers the end action of a segment passed without stopping.
                                     // It runs once the cart moves 200 away from the closest
-                                    // approach to dst, while under a second has passed since
-                                    // setup, or when tracking ends.
+                                    // approach to dst, once a second has passed since setup, or
+                                    // when tracking ends.
                                     endAction = () =>
                                     {
                                         var curDst = LessMath.dist(dstX, dstY, pos.x, pos.y);
                                         if (curDst < minD)
                                             minD = (float) curDst;
 
-                                        if (curDst > minD + 200 || nt.AddMilliseconds(1000) > DateTime.Now || ending)
+                                        if (curDst > minD + 200 || nt.AddMilliseconds(1000) < DateTime.Now || ending)
                                         {
                                             Console.WriteLine($"Invoke end action for segment {srcX},{srcY} -> {dstX},{dstY}");
                                             actionEnd[seg1]?.Invoke();

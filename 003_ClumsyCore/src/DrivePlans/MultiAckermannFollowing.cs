@@ -148,7 +148,7 @@ namespace ClumsyCore.DrivePlans
                 // zero speed, and the tick ends without steering.
                 if (dodgeUpdate)
                 {
-                    G.Drive<MultiAckermann>().WriteAckermann(stat.Select(_ => (_.Item1, 0f)).ToArray());
+                    G.Drive<MultiAckermann>().WriteAckermann(stat.Select(_ => (0f, _.Item2)).ToArray());
 
                     yield return true;
                     continue;

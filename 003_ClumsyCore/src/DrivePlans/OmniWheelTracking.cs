@@ -128,9 +128,9 @@ namespace ClumsyCore.DrivePlans
                     minD = (float)d;
 
                 // Fires once the robot has moved 200 past its closest approach to dstX,dstY, or
-                // under the timing test on nt. After it fires, the trigger removes itself from the
-                // deferred list.
-                if (d > minD + 200 || nt.AddMilliseconds(1000) > DateTime.Now)
+                // once a second has passed since nt. After it fires, the trigger removes itself
+                // from the deferred list.
+                if (d > minD + 200 || nt.AddMilliseconds(1000) < DateTime.Now)
                 {
                     Console.WriteLine($"Invoke end action for segment {srcX},{srcY} -> {dstX},{dstY}");
                     cb.src.actionEnd[seg1]?.Invoke();

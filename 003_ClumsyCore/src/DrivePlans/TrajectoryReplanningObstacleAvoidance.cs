@@ -72,9 +72,9 @@ namespace ClumsyCore.DrivePlans {
                 x1 = srcX + cos * derailWidth; y1 = srcY - sin * derailWidth; x2 = dstX + cos * derailWidth; y2 = dstY - sin * derailWidth;
                 ndis = ((pos.x - x1) * (y2 - y1) - (pos.y - y1) * (x2 - x1)) / (x2 * sth - x1 * sth + y1 * cth - y2 * cth);
                 if (ndis < 0) ndis = 9999;
-                // The larger of the two side hits is kept, so a ray inside the corridor gets the
-                // distance to the boundary it actually leaves through.
-                dis = Math.Max(ndis, dis);
+                // The nearer of the two side hits is kept (a hit behind is 9999), so a ray inside
+                // the corridor gets the distance to the boundary it actually leaves through.
+                dis = Math.Min(ndis, dis);
 
                 disTogo[j] = (float)dis;
 
@@ -103,8 +103,9 @@ namespace ClumsyCore.DrivePlans {
                             // Half the angular width the cart body covers at this distance. With
                             // 800 by 400, l is about 894 and sin(phi) about 0.894, so at 1000 away
                             // dth is asin(0.4), about 23.6 degrees, and the point marks bins from
-                            // theta-23.6 to theta+23.6.
-                            double dth = Math.Asin(Math.Sin(phi) * l / 2 / dist) / Math.PI * 180.0;
+                            // theta-23.6 to theta+23.6. A point nearer than half the cart length
+                            // covers 90 degrees each side.
+                            double dth = Math.Asin(Math.Min(1, Math.Sin(phi) * l / 2 / dist)) / Math.PI * 180.0;
                             if (dist > ignoreDist && dist < Math.Min(obstacleSlowDist, disLimit)) {
                                 for (double th = theta - dth; th < theta + dth; th += 1) {
                                     // Distance of the point along the candidate heading th,
@@ -174,7 +175,7 @@ namespace ClumsyCore.DrivePlans {
                 Hedingben.ToastText("Dodge Enabled", $"{this.GetType().Name}-{System.Reflection.MethodInfo.GetCurrentMethod().Name}");
 
                 int dsgn = dodgeSgn;
-                if ((sgnAssignTime - DateTime.Now).TotalSeconds > 1) dsgn = 0;
+                if ((DateTime.Now - sgnAssignTime).TotalSeconds > 1) dsgn = 0;
                 string type = "go through";
                 // Search order: bins clear of near points on the side of the current dodge sign,
                 // nearest to offset first; then clear bins on either side; then bins whose
