@@ -10,7 +10,7 @@ namespace Clumsy.Tests
 {
     /// <summary>
     /// The built ClumsyLite apphost (or the stand-in robot), started in a folder of its own, typed to
-    /// on standard input. Both share the test run's memory folder (CLUMSY_SHM).
+    /// on standard input. Processes in one working folder share its memory folder (CLUMSY_SHM).
     /// </summary>
     sealed class Program : IDisposable
     {
@@ -40,9 +40,10 @@ namespace Clumsy.Tests
         /// <summary>
         /// The stand-in robot with examples/scene.json, in the program's working folder.
         /// </summary>
-        public static Program Robot(string folder)
+        public static Program Robot(string folder, string sharedMemory = null)
         {
             var robot = new Program(Path.Combine(Metadata("RobotDir"), "Robot"), folder, Path.Combine(Metadata("DemoPilotDir"), "..", "scene.json"));
+            if (sharedMemory != null) robot.start.Environment["CLUMSY_SHM"] = sharedMemory;
             robot.Start();
             robot.WaitFor("Robot: Detour on");
             return robot;
@@ -58,6 +59,8 @@ namespace Clumsy.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            // A memory folder of the working folder's own, apart from the test run's.
+            start.Environment["CLUMSY_SHM"] = Directory.CreateDirectory(Path.Combine(Folder, "shm")).FullName;
         }
 
         void Start()

@@ -36,7 +36,8 @@ namespace Clumsy.Tests
             var folder = Directory.CreateTempSubdirectory("clumsy-robot-").FullName;
             File.WriteAllText(Path.Combine(folder, "clumsy.json"), "{\"layout\":{\"components\":[" + lidarJson + "]}}");
             Sim.Layout(lidarJson);
-            using var robot = Program.Robot(folder);
+            SimPilot.posting = false;
+            using var robot = Program.Robot(folder, FundamentalLib.DObject.Folder);
             var lidar = (Lidar2DStat)ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>("robot-lidar").getStatus();
             Sim.Until(() => lidar.lastFrame.Length == 720);
             Sim.Until(() => Math.Abs(DetourInterface.lastLocation.tick - DateTime.Now.Ticks) < 2_000_000);
@@ -55,6 +56,7 @@ namespace Clumsy.Tests
             finally
             {
                 DetourInterface.biasX = 0;
+                SimPilot.posting = true;
             }
             robot.WaitFor("Robot: pose set to (1000, 0, 0)");
         }

@@ -21,7 +21,6 @@ namespace Clumsy.Tests
         internal static void OwnSharedMemory()
         {
             DObject.Folder = Directory.CreateTempSubdirectory("clumsy-test-").FullName;
-            Environment.SetEnvironmentVariable("CLUMSY_SHM", DObject.Folder);
         }
 
         static readonly DObject detourPos = new DObject("DetourPos", 1024);

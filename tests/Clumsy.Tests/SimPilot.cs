@@ -26,6 +26,7 @@ namespace Clumsy.Tests
     {
         public static double x, y, th, v, side, w;
         public static float angle, wheelSpeed, commandAngle;
+        public static volatile bool posting = true;
         static Thread thread;
 
         public static void Start()
@@ -53,7 +54,7 @@ namespace Clumsy.Tests
                             y += (v * Math.Sin(mid) + side * Math.Cos(mid)) * 0.02;
                             th += w * 0.02;
                         }
-                        Sim.Post(x, y, th);
+                        if (posting) Sim.Post(x, y, th);
                     }
                 }) { IsBackground = true };
                 thread.Start();
