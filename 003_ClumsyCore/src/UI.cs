@@ -486,6 +486,7 @@ namespace ClumsyCore
 		/// <param name="message"></param>
 		public static string ShowMessage(string message, bool enableCopy = false)
 		{
+			canceled = false;
 			ClumsyLib.MessageBoxAction?.Invoke(message, enableCopy);
 			WaitUI();
 			return "OK";

@@ -18,7 +18,7 @@ namespace ClumsyDance.Sensors
     [ComponentType(Name = "3D激光雷达")]
     public class Lidar3D : Component
     {
-        public const int MaxPoints = 65536;
+        public static int MaxPoints => 65536;
 
         public struct AZD
         {

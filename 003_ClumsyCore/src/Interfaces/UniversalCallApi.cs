@@ -60,7 +60,7 @@ namespace ClumsyCore.Interfaces
                 string call = cmd.Substring(dot + 1).Trim();
                 int open = call.IndexOf('(');
                 string methodName = open < 0 ? call : call.Substring(0, open).Trim();
-                string[] rawArgs = open < 0 ? new string[0] : SplitArgs(call.Substring(open + 1).TrimEnd(')'));
+                string[] rawArgs = open < 0 ? new string[0] : SplitArgs(call.Substring(open + 1, call.Length - open - (call.EndsWith(")") ? 2 : 1)));
 
                 object target = FindSubject(subject, out Type type);
                 if (type == null)

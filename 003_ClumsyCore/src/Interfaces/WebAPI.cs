@@ -215,7 +215,7 @@ namespace ClumsyCore.Interfaces
                         {
                             DLog.Log($"Script execution {execobj.token}(rid={lastRID}) completed, immediately allow next script");
                         }
-                        setStatus(nowait && waitdrivetask, "finished");
+                        setStatus(waitdrivetask, "finished");
                     }
                     catch(Exception ex)
                     {
@@ -262,7 +262,7 @@ namespace ClumsyCore.Interfaces
                     last_command_st = Drivers.SteeringDriver.thisSteering,
                     last_command_sp = Drivers.SteeringDriver.thisSpeed,
                     last_feedback_st = stat.angle,
-                    last_feedback_sp = G.swDriver.GetStat().angle,
+                    last_feedback_sp = G.swDriver.GetStat().velocity,
 
                     last_bezier_trace = DrivePlans.SteeringBezierFollowing.LatestTelemetry,
                     last_speed = stat.velocity,
@@ -328,7 +328,7 @@ namespace ClumsyCore.Interfaces
             {
                 using(var md5H = System.Security.Cryptography.MD5.Create())
                 {
-                    var hash = md5H.ComputeHash(File.ReadAllBytes("DiffWheel_c.dll"));
+                    var hash = md5H.ComputeHash(File.ReadAllBytes(ClumsyLib.dllScriptName));
                     return JsonConvert.SerializeObject(new { filename = ClumsyLib.dllScriptName, hash = Convert.ToBase64String(hash) });
                 }
             });

@@ -39,7 +39,7 @@ namespace ClumsyCore.Sensors.Lidar
     [ComponentType(Name = "2D激光雷达")]
     public class Lidar2D : Component
     {
-        public const int ChannelSize = 8 + 8 * 8192;
+        public static int ChannelSize => 8 + 8 * 8192;
 
         [FieldMember(desc = "忽略距离(mm)")]
         public float ignoreDist = 50;
