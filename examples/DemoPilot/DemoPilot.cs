@@ -203,4 +203,16 @@ namespace DemoPilot
 
         public override void TestStop() => runner.Stop();
     }
+
+    /// <summary>
+    /// The robot as an AGV for /exec scripts: its site locks come from the traffic scheduler that
+    /// the script's sender names.
+    /// </summary>
+    public class DemoAgv : SimpleAgvInterface
+    {
+        public DemoAgv(int carId)
+        {
+            id = carId;
+        }
+    }
 }

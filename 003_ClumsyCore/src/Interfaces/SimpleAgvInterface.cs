@@ -14,7 +14,7 @@ namespace ClumsyCore.Interfaces
 {
     public abstract class SimpleAgvInterface
     {
-        internal static ScriptMetaData tmpMeta;
+        internal static ScriptMetaData tmpMeta = new ScriptMetaData();
 
         public String host = tmpMeta.host;
         public int port = tmpMeta.port;
