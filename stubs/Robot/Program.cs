@@ -1,6 +1,7 @@
 // Stand-in for the robot's outside processes, which are not here; plain kinematics, nothing more:
 // - the Detour localisation: the pose in shared memory "DetourPos" (Location's bytes) every 50 ms,
-//   and HTTP on 127.0.0.1:4321 (/setLocation, /getMapParameters, /getMapPng);
+//   and HTTP on 127.0.0.1:4321 (/setLocation, /getMapParameters, /getMapPng, and TelvoDor's routes,
+//   see Telvodor.cs);
 // - the lower controller: reads the pilot's commands from "MedullaCartUpperIO"+soTag, moves the
 //   robot by them (differential, steering or omni), writes the steering feedback to
 //   "MedullaCartLowerIO"+soTag, and prints the commands sent to UDP 127.0.0.1:3680;
@@ -93,6 +94,7 @@ namespace Robot
                 if (m != mode) Console.WriteLine("Robot: drive mode " + (mode = m));
                 float F(string name) => (float?)c[name] ?? 0;
                 lock (sync) Move(m, F("left"), F("right"), F("steeringAngle"), F("steeringSpeed"), F("speedX"), F("speedY"), F("rotation"), dt);
+                Telvodor.Moved(x, y, th);
 
                 Post(lower, JsonConvert.SerializeObject(new { angleFeedback = steering, speedFeedback = m == "steering" ? F("steeringSpeed") : 0 }));
                 var ms = new MemoryStream();
@@ -192,9 +194,10 @@ namespace Robot
                     (8222, "/trylock") => TryLock(JObject.Parse(body)),
                     (8222, "/leave") => Leave(int.Parse(q["carid"]), int.Parse(q["siteid"])),
                     (9697, _) => body,
+                    (4321, var path) => Telvodor.Answer(path, q, Pose()),
                     _ => null
                 };
-                if (answer is byte[]) type = "image/png";
+                if (answer is byte[] b) type = b.Length == 320 * 320 ? "application/octet-stream" : "image/png";
                 if (answer == null) ctx.Response.StatusCode = 404;
             }
             catch (Exception e)
@@ -206,6 +209,11 @@ namespace Robot
             ctx.Response.ContentType = type;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
+        }
+
+        static (double, double, double) Pose()
+        {
+            lock (sync) return (x, y, th);
         }
 
         static string SetLocation(double nx, double ny, double nth)

@@ -33,7 +33,8 @@ namespace Clumsy.Tests
             while (true)
             {
                 var result = JObject.Parse(Get("/exec_result?token=" + token));
-                if ((string)result["status"] != "pending" || DateTime.Now > until) return result;
+                // Until the script has started, its token is not known yet.
+                if (result["status"] != null && (string)result["status"] != "pending" || DateTime.Now > until) return result;
                 Thread.Sleep(100);
             }
         }

@@ -45,7 +45,15 @@ namespace Clumsy.Tests
             var robot = new Program(Path.Combine(Metadata("RobotDir"), "Robot"), folder, Path.Combine(Metadata("DemoPilotDir"), "..", "scene.json"));
             if (sharedMemory != null) robot.start.Environment["CLUMSY_SHM"] = sharedMemory;
             robot.Start();
-            robot.WaitFor("Robot: Detour on");
+            try
+            {
+                robot.WaitFor("Robot: Detour on");
+            }
+            catch
+            {
+                robot.Dispose();
+                throw;
+            }
             return robot;
         }
 

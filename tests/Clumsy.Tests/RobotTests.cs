@@ -37,28 +37,27 @@ namespace Clumsy.Tests
             File.WriteAllText(Path.Combine(folder, "clumsy.json"), "{\"layout\":{\"components\":[" + lidarJson + "]}}");
             Sim.Layout(lidarJson);
             SimPilot.posting = false;
-            using var robot = Program.Robot(folder, FundamentalLib.DObject.Folder);
-            var lidar = (Lidar2DStat)ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>("robot-lidar").getStatus();
-            Sim.Until(() => lidar.lastFrame.Length == 720);
-            Sim.Until(() => Math.Abs(DetourInterface.lastLocation.tick - DateTime.Now.Ticks) < 2_000_000);
-
-            // From (350, 0) the wall at x = 8000 is 7650 ahead and the wall at y = 4000 is 4000 left.
-            Assert.InRange(lidar.lastFrame.First(p => Math.Abs(p.th) < 0.1).d, 7640, 7660);
-            Assert.InRange(lidar.lastFrame.First(p => Math.Abs(p.th - 90) < 0.1).d, 3990, 4010);
-            Assert.InRange(DetourInterface.lastLocation.x, -1, 1);
-
-            DetourInterface.biasX = 1000;
             try
             {
+                using var robot = Program.Robot(folder, FundamentalLib.DObject.Folder);
+                var lidar = (Lidar2DStat)ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>("robot-lidar").getStatus();
+                Sim.Until(() => lidar.lastFrame.Length == 720);
+                Sim.Until(() => Math.Abs(DetourInterface.lastLocation.x) < 1 && Math.Abs(DetourInterface.lastLocation.y) < 1);
+
+                // From (350, 0) the wall at x = 8000 is 7650 ahead and the wall at y = 4000 is 4000 left.
+                Assert.InRange(lidar.lastFrame.First(p => Math.Abs(p.th) < 0.1).d, 7640, 7660);
+                Assert.InRange(lidar.lastFrame.First(p => Math.Abs(p.th - 90) < 0.1).d, 3990, 4010);
+
+                DetourInterface.biasX = 1000;
                 DetourInterface.CalibPosition();
                 Sim.Until(() => DetourInterface.lastOriginalLocation.x > 999);
+                robot.WaitFor("Robot: pose set to (1000, 0, 0)");
             }
             finally
             {
                 DetourInterface.biasX = 0;
                 SimPilot.posting = true;
             }
-            robot.WaitFor("Robot: pose set to (1000, 0, 0)");
         }
     }
 }
