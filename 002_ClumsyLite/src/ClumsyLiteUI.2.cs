@@ -269,7 +269,8 @@ public partial class ClumsyLiteUI
 
                 // The selected component is drawn red.
                 var color = _selectedComponents.Contains(i) ? Color.Red : Color.LightCyan;
-                painter.Clear();
+                // A 3D lidar's painter is cleared only when its frame is redrawn.
+                if (!(i is ClumsyDance.Sensors.Lidar3D)) painter.Clear();
                 // 如果有点云的话，绘制点云
                 if (i is ClumsyDance.Sensors.Lidar3D) {
                     // Points are colour-banded by Z: below -50 sandy brown, within ±50 dark cyan,
@@ -278,6 +279,7 @@ public partial class ClumsyLiteUI
                     // 如果 GUI 在上一帧数据的线程和更新数据的线程之间就会重复更新绘图了。
                     if (!_componentTick.TryGetValue(i, out var c) || c != stat.lidar_tick) {
                         _componentTick[i] = stat.lidar_tick;
+                        painter.Clear();
 
                         // A computed frame is preferred over the raw capture.
                         var frame = stat.lastComputed ?? stat.lastCapture;
@@ -382,7 +384,7 @@ public partial class ClumsyLiteUI
                         // this gives atan2(1, 0) = 90.
                         float yaw = (float)(Math.Atan2(
                             2 * (rot.W * rot.Z + rot.Y * rot.X),
-                            1 - 2 * (rot.Z * rot.Z + rot.X * rot.X)
+                            1 - 2 * (rot.Y * rot.Y + rot.Z * rot.Z)
                         ) / Math.PI * 180);
                         comp.th = yaw;
                     }

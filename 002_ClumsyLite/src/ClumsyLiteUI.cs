@@ -160,6 +160,17 @@ public partial class ClumsyLiteUI
         // Writes ./assets/kiva.glb from the resource "ClumsyLite.Assets.kiva.glb", replacing any
         // existing file.
         CopyFileFromEmbeddedResources("ClumsyLite.Assets", "kiva.glb", "assets");
+        // The robot model, placed as "CarInWorld" by the update thread and as "layout_car" in the
+        // layout editor.
+        Workspace.AddProp(new LoadModel
+        {
+            detail = new Workspace.ModelDetail(File.ReadAllBytes("assets/kiva.glb"))
+            {
+                Rotate = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)Math.PI / 2) * Quaternion.CreateFromAxisAngle(Vector3.UnitX, (float)Math.PI / 2),
+                Scale = 1f
+            },
+            name = "basic_car"
+        });
 
         // Graph coordinates arrive in mm and are drawn in m. CustomTransform wins over everything.
         // A non-global painter without one is mapped through the robot pose. A global painter
@@ -285,7 +296,8 @@ public partial class ClumsyLiteUI
                     // Holds the robot position in m, e.g. x = 3200 mm becomes 3.2.
                     var velocityVec = new Vector3((float)l.x / 1000, (float)l.y / 1000, 0);
                     // th is in degrees. At th = 90 the arrow points along (0, 1, 0).
-                    cp.DrawVector(velocityVec, new Vector3((float)Math.Cos(l.th / 180 * Math.PI), (float)Math.Sin(l.th / 180 * Math.PI), 0),
+                    if (ShowRobotArrow)
+                        cp.DrawVector(velocityVec, new Vector3((float)Math.Cos(l.th / 180 * Math.PI), (float)Math.Sin(l.th / 180 * Math.PI), 0),
                         Color.Red, 3, 30);
 
                     contourPainter.Clear();
@@ -301,14 +313,21 @@ public partial class ClumsyLiteUI
                         pos = velocityVec,
                         quat = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(l.th / 180 * Math.PI))
                     });
+                    Workspace.AddProp(new PutModelObject
+                    {
+                        clsName = "basic_car",
+                        name = "CarInWorld",
+                        newPosition = velocityVec,
+                        newQuaternion = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(l.th / 180 * Math.PI))
+                    });
                     new SetObjectApperance{ namePattern = "CarInWorld", transparency = 0.2f }.IssueToDefault();
                     // Hides every prop whose name starts with "layout_" from this view. The layout
                     // viewport uses the same regex with NoneButSpecified, so those props appear
-                    // only there.
+                    // only there. The robot model is hidden too unless it is to be shown.
                     new SetWorkspacePropDisplayMode
                     {
                         mode = SetWorkspacePropDisplayMode.PropDisplayMode.AllButSpecified,
-                        nameRegex = @"^(layout_).*"
+                        nameRegex = ShowRobot3dModel ? @"^(layout_).*" : @"^(layout_|CarInWorld).*"
                     }.IssueToDefault();
                 }
             })
@@ -535,8 +554,8 @@ public partial class ClumsyLiteUI
             {
                 ClearDetourBackdrop();
             }
-            pb.CheckBox("Show Detour Backplate", ref _showDetourBackdrop);
-            if (_showDetourBackdrop)
+            // Hiding marks it dirty too, so the update thread clears the dots.
+            if (pb.CheckBox("Show Detour Backplate", ref _showDetourBackdrop) || _showDetourBackdrop)
             {
                 _detourBackdropDirty = true;
             }
@@ -650,6 +669,12 @@ public partial class ClumsyLiteUI
             nameRegex = @"^(layout_).*"
         }.IssueToTerminal(_layoutViewport);
         
+        Workspace.AddProp(new PutModelObject
+        {
+            clsName = "basic_car",
+            name = "layout_car",
+            newPosition = Vector3.Zero
+        });
         new SetObjectApperance
         {
             namePattern = "layout_car", 
@@ -672,11 +697,14 @@ public partial class ClumsyLiteUI
 
     /// <summary>
     /// Contour redraw is stopped first because its operation runs on the viewport closed below.
-    /// Clearing _layoutRendering ends the visualisation loop on its next check. Callers must have
-    /// the editor open, since the viewport and panel are dereferenced.
+    /// Clearing _layoutRendering ends the visualisation loop on its next check. Does nothing if the
+    /// editor is not open.
     /// </summary>
     internal static void CloseLayoutEditor()
     {
+        if (_layoutViewport == null) {
+            return;
+        }
         try {
             StopContourRedraw();
         } catch {

@@ -240,10 +240,13 @@ namespace CycleGUI.API
         public GuizmoType type;
         public bool realtimeResult { get => realtimeFeedback; set => realtimeFeedback = value; }
 
-        public override string Prompt => "type a pose x,y,z in m" + (type == GuizmoType.RotateXYZ ? ";yaw (deg)" : "") + " (end stops)";
+        public override string Prompt => "type a pose x,y,z in m" + (type == GuizmoType.RotateXYZ ? ";yaw[,pitch,roll] (deg)" : "") + " (end stops)";
 
-        internal override (string, Vector3, Quaternion)[] Parse(Vector3[] p) =>
-            new[] { ("selected", p[0], Quaternion.CreateFromAxisAngle(Vector3.UnitZ, p.Length > 1 ? p[1].X / 180 * MathF.PI : 0)) };
+        internal override (string, Vector3, Quaternion)[] Parse(Vector3[] p)
+        {
+            var r = p.Length > 1 ? p[1] / 180 * MathF.PI : Vector3.Zero;
+            return new[] { ("selected", p[0], Quaternion.CreateFromAxisAngle(Vector3.UnitZ, r.X) * Quaternion.CreateFromAxisAngle(Vector3.UnitY, r.Y) * Quaternion.CreateFromAxisAngle(Vector3.UnitX, r.Z)) };
+        }
 
     }
 }

@@ -319,7 +319,7 @@ namespace CycleGUI
 
         public bool Button(string label)
         {
-            Line("[" + label + "]");
+            Line("[" + GUI.Text(label) + "]");
             return Hit(label);
         }
 

@@ -70,7 +70,7 @@ namespace Clumsy.Tests
             program.Type("click Choose Pilot DLL");
             program.WaitFor("[FileBrowser] Choose Pilot DLL");
             program.Type(Program.DemoPilotDll);
-            program.WaitFor("WinUI: skipped");
+            program.WaitFor("DemoPilot ready");
             program.Type("show");
             var output = program.WaitFor("== Actions (local) ==");
 

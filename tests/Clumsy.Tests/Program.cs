@@ -31,7 +31,7 @@ namespace Clumsy.Tests
         Process process;
         readonly StringBuilder output = new StringBuilder();
 
-        public Program(Action<string> prepare = null) : this(Path.Combine(Dir, "ClumsyLite"), null)
+        public Program(Action<string> prepare = null, string folder = null) : this(Path.Combine(Dir, "ClumsyLite"), folder)
         {
             prepare?.Invoke(Folder);
             Start();
@@ -85,15 +85,21 @@ namespace Clumsy.Tests
             get { lock (output) return output.ToString(); }
         }
 
-        public void Type(string line) => process.StandardInput.WriteLine(line);
+        int mark;
+
+        public void Type(string line)
+        {
+            mark = Output.Length;
+            process.StandardInput.WriteLine(line);
+        }
 
         /// <summary>
-        /// Waits until the output holds text, and returns the output.
+        /// Waits until the output since the last line typed holds text, and returns the output.
         /// </summary>
         public string WaitFor(string text, int ms = 20000)
         {
             var until = DateTime.Now.AddMilliseconds(ms);
-            while (!Output.Contains(text))
+            while (Output.IndexOf(text, mark, StringComparison.Ordinal) < 0)
             {
                 if (DateTime.Now > until) throw new TimeoutException($"no \"{text}\" in:\n{Output}");
                 Thread.Sleep(50);
