@@ -7,7 +7,9 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Threading;
+using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace FundamentalLib
 {
@@ -111,8 +113,21 @@ namespace FundamentalLib
 
     public static class Extensions
     {
+        /// <summary>
+        /// The object's settings as JSON; callbacks (delegates) are left out.
+        /// </summary>
         public static string DepackObject(this object obj) =>
-            JsonConvert.SerializeObject(obj, Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Error = (_, e) => e.ErrorContext.Handled = true });
+            JsonConvert.SerializeObject(obj, Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, Error = (_, e) => e.ErrorContext.Handled = true, ContractResolver = new SettingsOnly() });
+
+        class SettingsOnly : DefaultContractResolver
+        {
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var property = base.CreateProperty(member, memberSerialization);
+                property.Ignored |= typeof(Delegate).IsAssignableFrom(property.PropertyType);
+                return property;
+            }
+        }
 
         /// <summary>
         /// Every ordered choice of k distinct elements.

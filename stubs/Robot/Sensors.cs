@@ -29,11 +29,12 @@ namespace Robot
 
         /// <summary>
         /// 720 rays, one each half degree: Int32 tick, Int32 count, count x (float d, float th);
-        /// d is 0 where nothing is hit.
+        /// d is 0 where nothing is hit, and has a range noise of +-3 mm as a lidar's has.
         /// </summary>
         public static Action<long, (double, double, double)> Lidar2D(JObject o, Scene scene)
         {
             var so = new DObject((string)o["name"], 8 + 8 * 8192);
+            var noise = new Random(1);
             return (tick, pose) =>
             {
                 var (at, turn) = Mount(o, pose);
@@ -47,7 +48,7 @@ namespace Robot
                     var d3 = Vector3.Transform(new Vector3(MathF.Cos(a / 180 * MathF.PI), MathF.Sin(a / 180 * MathF.PI), 0), turn);
                     var dir = Vector2.Normalize(new Vector2(d3.X, d3.Y));
                     var d = scene.Cast(new Vector2(at.X, at.Y), dir, MaxRange);
-                    bw.Write(d < MaxRange ? d : 0);
+                    bw.Write(d < MaxRange ? d + (float)(noise.NextDouble() * 6 - 3) : 0);
                     bw.Write(a);
                 }
                 so.Post(ms.ToArray(), false);

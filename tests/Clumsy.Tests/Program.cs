@@ -107,6 +107,19 @@ namespace Clumsy.Tests
             return Output;
         }
 
+        /// <summary>
+        /// Types show until what it prints holds text, for what comes with a sensor's next frame.
+        /// </summary>
+        public string ShowUntil(string text, int tries = 20)
+        {
+            for (var i = 1; ; i++)
+            {
+                Type("show");
+                try { return WaitFor(text, 1000); }
+                catch (TimeoutException) when (i < tries) { }
+            }
+        }
+
         public void Dispose()
         {
             process.Kill(true);

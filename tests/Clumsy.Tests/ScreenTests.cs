@@ -37,7 +37,7 @@ namespace Clumsy.Tests
             program.Type("show");
             program.WaitFor("painter layout_frontlidar: 720 dots");
             program.WaitFor("painter layout_toplidar: 5760 dots");
-            program.WaitFor("painter layout_toplidar-slice: ");
+            program.ShowUntil("painter layout_toplidar-slice: ");
 
             var lidar = JObject.Parse(File.ReadAllText(Path.Combine(program.Folder, "clumsy.json")))["layout"]["components"][0]["options"];
             Assert.Equal(500, (float)lidar["x"]);

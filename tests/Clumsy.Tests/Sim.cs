@@ -8,6 +8,7 @@ using ClumsyCore.Interfaces;
 using ClumsyCore.Sensors.Lidar;
 using FundamentalLib;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Clumsy.Tests
 {
@@ -57,18 +58,55 @@ namespace Clumsy.Tests
             var bw = new BinaryWriter(ms);
             bw.Write(tick);
             bw.Write(points.Length);
-            foreach (var (x, y) in points)
+            // In scan order, as a lidar reads them, with a range noise of +-3 mm.
+            var noise = new Random(1);
+            foreach (var (x, y) in points.OrderBy(p => MathF.Atan2(p.y, p.x)))
             {
-                bw.Write(MathF.Sqrt(x * x + y * y));
+                bw.Write(MathF.Sqrt(x * x + y * y) + (float)(noise.NextDouble() * 6 - 3));
                 bw.Write(MathF.Atan2(y, x) / MathF.PI * 180);
             }
-            new DObject(lidar, Lidar2D.ChannelSize).Post(ms.ToArray(), false);
+            var so = new DObject(lidar, Lidar2D.ChannelSize);
             var l = Configuration.conf.layout.FindByName<Lidar2D>(lidar);
-            Until(() => ((Lidar2DStat)l.getStatus()).lidar_tick == tick);
+            // Posted again until read, as a lidar that has just been loaded waits for the next scan.
+            Until(() =>
+            {
+                so.Post(ms.ToArray(), false);
+                return ((Lidar2DStat)l.getStatus()).lidar_tick == tick;
+            });
+        }
+
+        /// <summary>
+        /// Casts the lidar's scans from a scene of the stand-in robot (walls and pillars, as in
+        /// examples/scene.json) at the pose, every 40 ms until disposed.
+        /// </summary>
+        public static Timer Feed(string lidar, string sceneJson)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, sceneJson);
+            var l = Configuration.conf.layout.FindByName<Lidar2D>(lidar);
+            var cast = Robot.Sensors.Lidar2D(new JObject { ["name"] = lidar, ["x"] = l.x, ["y"] = l.y, ["th"] = l.th }, new Robot.Scene(file));
+            var tick = 0;
+            var timer = new Timer(_ =>
+            {
+                var p = DetourInterface.lastLocation;
+                lock (cast) cast(++tick, (p.x, p.y, p.th));
+            }, null, 0, 40);
+            Until(() => ((Lidar2DStat)l.getStatus()).lidar_tick > 0);
+            return timer;
         }
 
         public static (float, float)[] Wall(float x0, float y0, float x1, float y1, int n) =>
             Enumerable.Range(0, n).Select(i => (x0 + (x1 - x0) * i / (n - 1), y0 + (y1 - y0) * i / (n - 1))).ToArray();
+
+        /// <summary>
+        /// n points on the side of a round post (radius r at x, y) that faces the lidar.
+        /// </summary>
+        public static (float, float)[] Post(float x, float y, float r, int n)
+        {
+            var facing = MathF.Atan2(-y, -x);
+            return Enumerable.Range(0, n).Select(i => facing + (i - (n - 1) / 2f) * 1.2f / n)
+                .Select(a => (x + r * MathF.Cos(a), y + r * MathF.Sin(a))).ToArray();
+        }
 
         public static void Until(Func<bool> condition, int ms = 5000)
         {

@@ -67,7 +67,7 @@ namespace Clumsy.Tests
         public static void Place(double px, double py, double pth)
         {
             Start();
-            lock (typeof(SimPilot)) (x, y, th, v, side, w) = (px, py, pth, 0, 0, 0);
+            lock (typeof(SimPilot)) (x, y, th, v, side, w, angle, commandAngle, wheelSpeed) = (px, py, pth, 0, 0, 0, 0, 0, 0);
             Sim.Until(() => Math.Abs(ClumsyCore.Interfaces.DetourInterface.lastLocation.x - px) < 1 && Math.Abs(ClumsyCore.Interfaces.DetourInterface.lastLocation.y - py) < 1);
         }
 

@@ -472,7 +472,8 @@ namespace ClumsyDance.Legacy
                                     // A point survives only if every filter accepts it. The first
                                     // filter that rejects it, or one with a null testFunction,
                                     // marks it discarded.
-                                    if (f.testFunction?.Invoke(new System.Numerics.Vector2(pt.x, pt.y)) == true)
+                                    if (f.testFunction?.Invoke(new System.Numerics.Vector2((float)localOther.Item1,
+                                            (float)localOther.Item2)) == true)
                                     {
                                         continue;
                                     }
@@ -493,8 +494,7 @@ namespace ClumsyDance.Legacy
                                 }
                                 else if (f.coordinateSystem == CoordinateSystem.LocalFromRobot)
                                 {
-                                    if (f.testFunction?.Invoke(new System.Numerics.Vector2((float)localOther.Item1,
-                                            (float)localOther.Item2)) == true)
+                                    if (f.testFunction?.Invoke(new System.Numerics.Vector2(pt.x, pt.y)) == true)
                                     {
                                         continue;
                                     }

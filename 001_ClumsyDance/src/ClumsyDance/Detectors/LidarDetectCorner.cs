@@ -73,7 +73,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     var ffs = new List<LidarPoint2D>();
                     ffs.AddRange(frontSeg.Take(10));
                     float last = frontSeg[10].d;
-                    for (int j = 11; j < frontSeg.Count(); ++j)
+                    for (int j = 10; j < frontSeg.Count(); ++j)
                     {
                         // A point breaks the arm if its range jumps by more than 300 from the last
                         // accepted point, or if it lies more than thresDist from the candidate.
@@ -90,6 +90,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                         ffs.Add(frontSeg[j]);
                     }
                     var ffc = new List<LidarPoint2D>();
+                    cnt = 0;
                     ffc.AddRange(rearSeg.Take(10));
                     last = rearSeg[10].d;
                     for (int j = 10; j < rearSeg.Count(); ++j)
@@ -158,7 +159,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
             // Chooses the corner closest to the scanner among those with an arm within 60° of
             // approxTh, because cos 60° = 0.5.
             double step = double.MaxValue;
-            int idx = 0;
+            int idx = -1;
             var M11 = Math.Cos(approxTh / 180f * Math.PI);
             var M12 = Math.Sin(approxTh / 180f * Math.PI);
             for (int i = 0; i < plsCor.Count; ++i)
@@ -174,6 +175,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 }
             }
             Console.WriteLine("{0}",idx);
+            if (idx < 0)
+                return null;
             var sel = plsCor[idx];
             float spx, spy,cpx,cpy;
             // The arm more aligned with (dirX, dirY) is left out, and the other arm is used. cp is

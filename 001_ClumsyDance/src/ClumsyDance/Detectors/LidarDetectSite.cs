@@ -235,7 +235,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
                     // Fits grow from 7 points by one each step; a longer fit replaces the best one
                     // while its mean error stays within 3 of the best.
-                    for (var i = 0; i < one.ls.Length - 10; i++)
+                    for (var i = 0; i <= one.ls.Length - 10; i++)
                     {
                         var samples = sortByAngle
                             .Skip(Math.Min(headIndex, curIndex))

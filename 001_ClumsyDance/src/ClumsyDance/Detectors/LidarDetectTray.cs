@@ -23,7 +23,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
     /// <summary>
     /// Converts a global guess segment into the lidar frame and passes its start point and
-    /// direction to the base FrontTry; this always returns null.
+    /// direction to the base FrontTry; what it finds comes back in the global frame, or null.
     /// </summary>
     public class LidarDetectTrayExtension: global::ClumsyDance.Legacy.LidarDetectTray
     {
@@ -44,8 +44,12 @@ namespace ClumsyDance.ClumsyDance.Detectors
             var g1x = LessMath.SolveTransform2D(lpos, Tuple.Create(guess.Src.X + 0.0, guess.Src.Y + 0.0, 0.0));
             var g2x = LessMath.SolveTransform2D(lpos, Tuple.Create(guess.Dst.X + 0.0, guess.Dst.Y + 0.0, 0.0));
             this.lidarName = lidarName;
-            base.FrontTry(g1x.Item1, g1x.Item2, g2x.Item1 - g1x.Item1, g2x.Item2 - g1x.Item2);
-            return null;
+            var res = base.FrontTry(g1x.Item1, g1x.Item2, g2x.Item1 - g1x.Item1, g2x.Item2 - g1x.Item2);
+            if (res == null)
+                return null;
+            var src = LessMath.Transform2D(lpos, Tuple.Create(res.srcX, res.srcY, 0.0));
+            var dst = LessMath.Transform2D(lpos, Tuple.Create(res.dstX, res.dstY, 0.0));
+            return new LineSegment(src.Item1, src.Item2, dst.Item1, dst.Item2);
         }
     }
 }

@@ -53,7 +53,7 @@ namespace ClumsyDance.ClumsyDance.Movements
         public double weightCrossTrack = 10.0;
         /// <summary>Heading error weight</summary>
         public double weightHeading = 5.0;
-        /// <summary>Control input magnitude penalty</summary>
+        /// <summary>Control input penalty, away from the warm start</summary>
         public double weightControl = 0.1;
         /// <summary>Control input rate-of-change penalty</summary>
         public double weightControlRate = 0.5;
@@ -186,18 +186,18 @@ namespace ClumsyDance.ClumsyDance.Movements
             // integrating.
             double dx = vx * Math.Cos(thRad) - vy * Math.Sin(thRad);
             double dy = vx * Math.Sin(thRad) + vy * Math.Cos(thRad);
-            // Omega is taken in rad/s, but th advances in degrees.
+            // Omega is in degrees per second, as it is bounded and sent to the omni driver.
             return new State
             {
                 x = s.x + dx * dt,
                 y = s.y + dy * dt,
-                th = s.th + omega * dt * 180.0 / Math.PI,
+                th = s.th + omega * dt,
             };
         }
 
         // --- Cost function ---
 
-        private double EvaluateCost(State[] predicted, double[] controls, double[] prevControls)
+        private double EvaluateCost(State[] predicted, double[] controls, double[] prevControls, double[] reference)
         {
             double cost = 0;
 
@@ -231,9 +231,9 @@ namespace ClumsyDance.ClumsyDance.Movements
                 cost += weightHeading * thErr * thErr;
             }
 
-            // Control magnitude penalty
+            // Control penalty, measured from the warm start, so the cruising speed is not driven to zero
             for (int i = 0; i < controls.Length; i++)
-                cost += weightControl * controls[i] * controls[i];
+                cost += weightControl * (controls[i] - reference[i]) * (controls[i] - reference[i]);
 
             // Rate-of-change penalty (smoothness)
             if (prevControls != null)
@@ -311,11 +311,12 @@ namespace ClumsyDance.ClumsyDance.Movements
             // Initialize controls
             var controls = new double[totalControls];
             InitializeControls(controls, state, targetSpeed);
+            var reference = (double[])controls.Clone();
 
             // Iterative gradient descent
             const int maxIter = 30;
             // The cost of the warm start is the baseline that every trial step must beat.
-            double currentCost = EvaluateCost(Rollout(state, controls), controls, prevControls);
+            double currentCost = EvaluateCost(Rollout(state, controls), controls, prevControls, reference);
             var bestControls = new double[totalControls];
             // The step size and the probe size h are scaled to the drive type. Steering controls
             // mix speed with angles in degrees, while the other types use speeds only.
@@ -335,11 +336,11 @@ namespace ClumsyDance.ClumsyDance.Movements
                     // the final controls. At a bound, the two probes can coincide, which gives a
                     // zero gradient there.
                     ClampControls(perturbed, targetSpeed);
-                    var cHigh = EvaluateCost(Rollout(state, perturbed), perturbed, prevControls);
+                    var cHigh = EvaluateCost(Rollout(state, perturbed), perturbed, prevControls, reference);
 
                     perturbed[i] -= 2 * h;
                     ClampControls(perturbed, targetSpeed);
-                    var cLow = EvaluateCost(Rollout(state, perturbed), perturbed, prevControls);
+                    var cLow = EvaluateCost(Rollout(state, perturbed), perturbed, prevControls, reference);
 
                     // This is a central difference. Each iteration runs 2 * dim * horizon
                     // rollouts, for example 40 with the defaults (Steering, horizon 10), plus one
@@ -352,7 +353,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                     bestControls[i] = controls[i] - stepSize * gradient[i];
 
                 ClampControls(bestControls, targetSpeed);
-                double newCost = EvaluateCost(Rollout(state, bestControls), bestControls, prevControls);
+                double newCost = EvaluateCost(Rollout(state, bestControls), bestControls, prevControls, reference);
 
                 // The trial step is kept only if the cost drops. Otherwise the step shrinks by
                 // 0.7, so after 30 failures it is about 0.7^30 of its start.
@@ -402,11 +403,11 @@ namespace ClumsyDance.ClumsyDance.Movements
                             Math.Min(maxSteeringAngle, -thErr * 0.5 - signedDist * 0.01));
                         break;
                     case DriveType.Differential:
-                        // This is a wheel-speed split. Adding to the left wheel and removing the
-                        // same amount from the right keeps the centre speed at targetSpeed.
+                        // This is a wheel-speed split. Adding to the right wheel and removing the
+                        // same amount from the left keeps the centre speed at targetSpeed.
                         double omegaInit = -thErr * 2.0 - signedDist * 0.05;
-                        controls[baseIdx] = targetSpeed + omegaInit;
-                        controls[baseIdx + 1] = targetSpeed - omegaInit;
+                        controls[baseIdx] = targetSpeed - omegaInit;
+                        controls[baseIdx + 1] = targetSpeed + omegaInit;
                         break;
                     case DriveType.Omni:
                         // Omni: independent vx, vy translation and ω rotation

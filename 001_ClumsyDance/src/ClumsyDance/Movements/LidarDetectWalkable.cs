@@ -285,7 +285,7 @@ namespace ClumsyDance.ClumsyDance.Movements {
 
 
 
-            return new LineSegment();
+            return new LineSegment(Vector2.Zero, dst);
         }
     }
 }

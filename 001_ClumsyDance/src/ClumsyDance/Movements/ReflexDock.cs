@@ -173,6 +173,7 @@ namespace ClumsyDance.ClumsyDance.Movements
 
                     var ph2 = ls2r.First();
                     var diff = Math.Atan2(-(dockSign * ph2.y + dist + ph2Bias), -ph2.x);
+                    diff = diff / Math.PI * 180;
                     var kappa = Math.Sign(diff) * Math.Min(Math.Abs(diff * factor2), maxTurn);
 
                     Console.WriteLine($"P2:{kappa}, reflex:{ph2.x}");

@@ -211,7 +211,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                             if (p.d < 10) { continue; }
                             // Each point is moved from the lidar mount frame into the vehicle
                             // frame, then rotated by thBias.
-                            var pX = LessMath.Transform2D(LessMath.Transform2D(Tuple.Create(lds.x, lds.y, lds.th), Tuple.Create(p.x, p.y, 0f)), Tuple.Create(0f, 0f, thBias));
+                            var pX = LessMath.Transform2D(Tuple.Create(0f, 0f, thBias), LessMath.Transform2D(Tuple.Create(lds.x, lds.y, lds.th), Tuple.Create(p.x, p.y, 0f)));
                             var modA = Math.Sqrt(pX.Item1 * pX.Item1 + pX.Item2 * pX.Item2);
                             t1.Add(new LidarPoint2D()
                             {

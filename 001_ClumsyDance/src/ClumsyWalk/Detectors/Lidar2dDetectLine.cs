@@ -41,11 +41,12 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             LineDetector.DistanceBetween = DistBetween;
             LineDetector.AngleThreshold = angleThreshold;
             LineDetector.AngleInvalidCnt = angleInvalidCnt;
+            LineDetector.SeedNumThreshold = NumSeed;
             // Segments come out in the lidar's own frame, which is also the result when
             // outCoordinateSystem is not WorldSpace.
             var lines = LineDetector.DetectAllLineSegments(
                 points.Select(p => new Vector2(p.x, p.y)).ToList(),
-                NumSeed);
+                (int)seedLength);
 
             if (outCoordinateSystem == CoordinateSystem.WorldSpace)
             {

@@ -124,7 +124,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                                 }else if (f.coordinateSystem == CoordinateSystem.GlobalCoordinate)
                                 {
 
-                                    if (f.testFunction?.Invoke(new Vector2(convertedLidar.Item1, convertedLidar.Item2)) ?? false)
+                                    if (f.testFunction?.Invoke(new Vector2(convertedRobot.Item1, convertedRobot.Item2)) ?? false)
                                     {
                                         continue;
                                     }
@@ -135,7 +135,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                                     }
                                 }else if (f.coordinateSystem == CoordinateSystem.RobotCoordinate)
                                 {
-                                    if (f.testFunction?.Invoke(new Vector2(convertedRobot.Item1, convertedRobot.Item2)) ?? false)
+                                    if (f.testFunction?.Invoke(new Vector2(convertedLidar.Item1, convertedLidar.Item2)) ?? false)
                                     {
 
                                     }

@@ -183,8 +183,9 @@ namespace ClumsyDance.ClumsyWalk.Detectors
 
                         int k = 0;
                         // Drops leading points up to the first place where the points cross the
-                        // fit within 9 of it. The run then starts where points straddle the line.
-                        for (; k < idxs.Count; k++)
+                        // fit within 9 of it. The run then starts where points straddle the line;
+                        // without such a place, no point is dropped.
+                        for (; k < idxs.Count - 1; k++)
                         {
                             Vector2 cur = pts[idxs[k]];
                             int sign1 = Math.Sign(LessMath.Point2LineBias(cur, candidate.Fit));
@@ -194,6 +195,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                                 break;
                             }
                         }
+                        if (k == idxs.Count - 1) k = 0;
                         idxs = idxs.Skip(k).ToList();
                         candidate = new LineCandidate(idxs);
                         // On rejection, if nothing was accepted yet from this start, the start is
