@@ -159,13 +159,13 @@ public class DriveTask
     {
         // Each DoUntil call gets the next id, starting at 1, and that id becomes stopped_reason
         // when its condition yields true, telling apart which condition ended the task.
-        stop_condition_id++;
+        var id = ++stop_condition_id;
         Task.Factory.StartNew(() =>
         {
             using (var step = condition.GetEnumerator())
                 while (!stopToken && step.MoveNext())
                 {
-                    if (step.Current) stopped_reason = stop_condition_id;
+                    if (step.Current) stopped_reason = id;
                     lock (wait)
                     {
                         stopToken |= step.Current;
@@ -189,9 +189,9 @@ public class DriveTask
         var t = DateTime.Now;
         while (true)
         {
-            // stopToken is checked before locking so a task that already ended returns without
-            // waiting; a Monitor.Wait timeout after 10 s only logs the caller's stack and loops.
-            if (stopToken) return;
+            // stopToken is checked before locking so a task that already ended is not waited
+            // for; a Monitor.Wait timeout after 10 s only logs the caller's stack and loops.
+            if (stopToken) break;
             lock (wait)
             {
                 if (Monitor.Wait(wait, 10000)) break;

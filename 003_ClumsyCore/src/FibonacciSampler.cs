@@ -23,9 +23,9 @@ public class FibonacciSampler
     public int minZNumber = 7;
     public static int Floor(float val)
     {
-        // Casting truncates toward zero, so negatives are shifted down by one first; e.g. -2.5
-        // gives -3. An exact negative integer such as -2.0 also drops to -3.
-        return (int)(val - (val >= 0 ? 0 : 1));
+        // Casting truncates toward zero, so negatives with a fraction are shifted down by one;
+        // e.g. -2.5 gives -3, and -2.0 stays -2.
+        return (int)(val - (val >= 0 || val == (int)val ? 0 : 1));
     }
     public static int Round(float what)
     {

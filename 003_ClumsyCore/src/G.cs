@@ -234,7 +234,7 @@ namespace ClumsyCore
                 // These coefficients come from requiring the same fixed point to map to one world
                 // position from both poses, giving two linear equations in the unknown offset (tx,
                 // ty).
-                double C1 = s0 * yy + c1 * xx1 - s1 * yy1 - c1 * xx;
+                double C1 = s0 * yy + c1 * xx1 - s1 * yy1 - c0 * xx;
                 double A2 = s0 - s1, B2 = c0 - c1;
                 double C2 = s1 * xx1 + c1 * yy1 - xx * s0 - c0 * yy;
 

@@ -57,6 +57,10 @@ namespace Clumsy.Tests
             program.WaitFor("DriveTask ClumsyCore.DrivePlans.DirectSpeed.<GoLeftRight>");
             program.Type("show");
             program.WaitFor("mode | differential |");
+            program.Type("click 显示DriveTask:Execute");
+            program.WaitFor(": ClumsyCore.DrivePlans.DirectSpeed+<GoLeftRight>");
+            program.WaitFor("[Alert] Clumsy Message:");
+            program.Type("");
             program.Type("click Stop:Execute");
             program.WaitFor("[Alert] Stop Button: Movement Terminated.");
             program.WaitFor("finished, reason=-2");

@@ -55,6 +55,41 @@ namespace Clumsy.Tests
         }
 
         [Fact]
+        public void SensorIsCalibratedThroughPromptsWhileTheRobotMoves()
+        {
+            using var program = Start();
+            using var robot = Program.Robot(program.Folder);
+            program.Type("click Open Layout Editor");
+            program.Type("click frontlidar:Edit");
+            // A fixed mark seen by a lidar turned 1 degree, 350 mm ahead of the robot's centre: first
+            // while the robot drives 2 m straight ahead, then while it turns on the spot.
+            foreach (var (action, pose, before, after) in new[]
+            {
+                ("标定传感器角度", "x=2000&y=0&th=0", "1000,0", "-1000,34.9"),
+                ("标定传感器位移", "x=2000&y=0&th=90", "658.63,488.58", "132.53,-1002.47")
+            })
+            {
+                program.Type($"click {action}:Execute");
+                program.WaitFor("(press Enter)");
+                program.Type("");
+                program.WaitFor("X,Y=?");
+                program.Type(before);
+                program.WaitFor("X,Y=?");
+                new HttpClient().GetStringAsync("http://127.0.0.1:4321/setLocation?" + pose).Wait();
+                System.Threading.Thread.Sleep(300);
+                program.Type(after);
+                program.WaitFor("(press Enter)");
+                program.Type("");
+            }
+            program.Type("show");
+            var fields = program.WaitFor("table Status").Split("table Fields")[^1];
+            float Field(string name) => float.Parse(System.Text.RegularExpressions.Regex.Match(fields, $@"\n\s+{name} \| (\S+)").Groups[1].Value);
+            Assert.Equal(1, Field("yaw"), 0.01);
+            Assert.Equal(350, Field("x"), 0.5);
+            Assert.Equal(0, Field("y"), 0.5);
+        }
+
+        [Fact]
         public void BackplateLoadsAMapShowsAndHidesIt()
         {
             using var program = Start();

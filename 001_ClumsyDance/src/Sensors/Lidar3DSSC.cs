@@ -48,6 +48,10 @@ namespace ClumsyDance.Sensors
                 Console.WriteLine("Already detecting...");
                 return;
             }
+            // Every listed name must be a 3D lidar before the region joins the tester thread.
+            foreach (var us in usingLidars.Split(','))
+                if (ClumsyCore.Configuration.conf.layout.FindByName<Lidar3D>(us) == null)
+                    throw new Exception("No lidar3d " + us);
             stat.AddSCC(this);
             stat.status = "正在检测";
         }
@@ -90,8 +94,8 @@ namespace ClumsyDance.Sensors
                     foreach(string i in dlist)
                     {
                         Lidar3D lidar = ClumsyCore.Configuration.conf.layout.FindByName<Lidar3D>(i);
-                        if (lidar == null) throw new Exception("No lidar3d " + i);
-                        Lidar3D.Lidar3DFrame frame = ((Lidar3D.Lidar3DStat)lidar.getStatus()).lastCapture;
+                        // A lidar gone from a reloaded layout gives no points, as one without a frame.
+                        Lidar3D.Lidar3DFrame frame = ((Lidar3D.Lidar3DStat)lidar?.getStatus())?.lastCapture;
                         if(frame == null)
                         {
                             // An empty list keeps an entry for every name, so the lookup below

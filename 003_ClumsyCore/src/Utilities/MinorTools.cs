@@ -111,13 +111,13 @@ namespace ClumsyCore.Utilities
                         try
                         {
                             trigger.Invoke();
+                            pressedDT[id] = (val.time, 2);
                         }
                         catch (Exception ex)
                         {
                             FundamentalLib.DLog.Log($@"Ex={ExceptionFormatter.FormatEx(ex)}, from timed_trigger-{id.Name}");
                             pressedDT.Remove(id);
                         }
-                        pressedDT[id] = (val.time, 2);
                     });
                 }
             }
