@@ -103,14 +103,8 @@ namespace ClumsyDance.Sensors
                             thres++;
                             if (thres > thresDot) {
                                 bb = true;
-                                // Strength as LidarSSC's, from the point that passed thresDot:
-                                // 1 within stopDist of the region's near side along the
-                                // direction, falling to 0 at its far side.
-                                var dd = Math.Sqrt(directionX * directionX + directionY * directionY);
-                                var a = contour.Min(q => (q.X * directionX + q.Y * directionY) / dd);
-                                var maxD = contour.Max(q => (q.X * directionX + q.Y * directionY) / dd) - a - stopDist;
-                                var curD2 = (rp2.Item1 * directionX + rp2.Item2 * directionY) / dd - a - stopDist;
-                                stat.triggeredVal = Math.Max(stat.triggeredVal, maxD <= 0.1 || curD2 <= 0.1 ? 1 : 1 - (float)(curD2 / maxD));
+                                // Strength as LidarSSC's, from the point that passed thresDot.
+                                stat.triggeredVal = Math.Max(stat.triggeredVal, Strength(contour, rp2.Item1, rp2.Item2, directionX, directionY, stopDist));
                                 break;
                             }
                         }

@@ -70,12 +70,6 @@ namespace ClumsyCore.Sensors
 					if (lstat.lastFrame == null)
 						return;
 					var contourPts = getContour();
-					var dd = Math.Sqrt(directionX * directionX + directionY * directionY);
-					// a and e are the region's nearest and farthest extent along the direction.
-					// Dividing by dd makes the result independent of the direction vector's
-					// length.
-					var a = contourPts.Min(p => ((p.X * directionX + p.Y * directionY) / dd));
-					var e = contourPts.Max(p => ((p.X * directionX + p.Y * directionY) / dd));
 					var rrp = lstat.lastFrame.Where(p =>
 					{
 						var pt = LessMath.Transform2D(Tuple.Create(lidar.x, lidar.y, lidar.th), Tuple.Create(p.x, p.y, 0f));
@@ -92,20 +86,7 @@ namespace ClumsyCore.Sensors
 						// always exists.
 						var zz = rrp.Skip(thresDot - 1).First();
 						var pts = LessMath.Transform2D(Tuple.Create(lidar.x, lidar.y, lidar.th), Tuple.Create(zz.x, zz.y, 0f));
-						var curD = (pts.Item1 * directionX + pts.Item2 * directionY) / dd;
-						// Example: with a=0, e=500 and stopDist=100, maxD is 400. A point at
-						// curD=300 gives curD2=200 and a strength of 0.5. Within stopDist,
-						// strength is 1.
-						var maxD = e - a - stopDist;
-						var curD2 = curD - a - stopDist;
-						if (maxD <= 0.1 || curD2 <= 0.1)
-						{
-							resVal = 1;
-						}
-						else
-						{
-							resVal = 1 - (float)(curD2 / maxD);
-						}
+						resVal = Strength(contourPts, pts.Item1, pts.Item2, directionX, directionY, stopDist);
 					}
 
 					// Across lidars, dots are summed, any trigger triggers, and the largest

@@ -53,6 +53,31 @@ namespace ClumsyCore.Sensors
 		}
 
 		/// <summary>
+		/// Trigger strength of a point (x, y) of the contour's frame: 1 within stopDist of the
+		/// contour's nearest extent along the direction, falling to 0 at its farthest.
+		/// </summary>
+		protected static float Strength(System.Drawing.PointF[] contourPts, double x, double y, float directionX, float directionY, float stopDist)
+		{
+			var dd = Math.Sqrt(directionX * directionX + directionY * directionY);
+			// a and e are the region's nearest and farthest extent along the direction.
+			// Dividing by dd makes the result independent of the direction vector's
+			// length.
+			var a = contourPts.Min(p => ((p.X * directionX + p.Y * directionY) / dd));
+			var e = contourPts.Max(p => ((p.X * directionX + p.Y * directionY) / dd));
+			var curD = (x * directionX + y * directionY) / dd;
+			// Example: with a=0, e=500 and stopDist=100, maxD is 400. A point at
+			// curD=300 gives curD2=200 and a strength of 0.5. Within stopDist,
+			// strength is 1.
+			var maxD = e - a - stopDist;
+			var curD2 = curD - a - stopDist;
+			if (maxD <= 0.1 || curD2 <= 0.1)
+			{
+				return 1;
+			}
+			return 1 - (float)(curD2 / maxD);
+		}
+
+		/// <summary>
 		/// The host assigns these hooks. While they are null, EditContour and define do nothing.
 		/// </summary>
 		public static Action<Region> DrawRegion { get; set; } = null;
