@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using ClumsyCore;
@@ -13,26 +12,15 @@ using Xunit;
 namespace Clumsy.Tests
 {
     /// <summary>
-    /// The safety regions, the 3D sensor types and the cart trail, with sensors at the robot's origin.
+    /// The safety regions, the 3D sensor types and the cart trail, with the robot at the origin.
     /// </summary>
     public class SensorTests
     {
         /// <summary>A pillar (r 150) 1 m ahead and a wall 2 m ahead.</summary>
         const string Scene = "{\"segments\":[[2000,-3000,2000,3000]],\"circles\":[[1000,0,150]]}";
 
-        /// <summary>
-        /// Casts a sensor's frames from Scene with the robot at the origin: once now, as the stand-in
-        /// robot started first does, then every 100 ms until disposed.
-        /// </summary>
-        static Timer Cast(Func<JObject, Robot.Scene, Action<long, (double, double, double)>> sensor, string options)
-        {
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, Scene);
-            var cast = sensor(JObject.Parse(options), new Robot.Scene(file));
-            var tick = 1;
-            cast(tick, (0, 0, 0));
-            return new Timer(_ => { lock (cast) cast(++tick, (0, 0, 0)); }, null, 100, 100);
-        }
+        static Timer Cast(Func<JObject, Robot.Scene, Action<long, (double, double, double)>> sensor, string options) =>
+            Sim.Cast(sensor, JObject.Parse(options), Scene);
 
         [Fact]
         public void LidarRegionTriggersWithStrengthAndNamesItsGroup()
@@ -63,6 +51,7 @@ namespace Clumsy.Tests
         [Fact]
         public void RegionsOfA3DLidarAndACameraTriggerOnThePillar()
         {
+            Sim.Pose(0, 0, 0);
             using var lidar = Cast(Robot.Sensors.Lidar3D, "{\"name\":\"ssc-top\",\"z\":500}");
             using var camera = Cast(Robot.Sensors.Camera3D, "{\"name\":\"ssc-cam\",\"z\":500}");
             Sim.Layout("{\"type\":\"lidar3d\",\"options\":{\"name\":\"ssc-top\",\"z\":500}}," +
@@ -87,6 +76,7 @@ namespace Clumsy.Tests
         [Fact]
         public void SliceOfA3DLidarAndObstaclesOfACameraAreScans()
         {
+            Sim.Pose(0, 0, 0);
             using var lidar = Cast(Robot.Sensors.Lidar3D, "{\"name\":\"slice-top\",\"z\":1000}");
             using var camera = Cast(Robot.Sensors.Camera3D, "{\"name\":\"dodger\",\"z\":500}");
             Sim.Layout("{\"type\":\"lidar3d\",\"options\":{\"name\":\"slice-top\",\"z\":1000}}," +

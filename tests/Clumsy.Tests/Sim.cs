@@ -76,21 +76,32 @@ namespace Clumsy.Tests
         }
 
         /// <summary>
-        /// Casts the lidar's scans from a scene of the stand-in robot (walls and pillars, as in
-        /// examples/scene.json) at the pose, every 40 ms until disposed.
+        /// Casts a sensor's frames (the stand-in robot's own sensor code) from a scene of walls and
+        /// pillars, as in examples/scene.json, at the pose: once now, as the robot started first does,
+        /// then every 40 ms until disposed.
         /// </summary>
-        public static Timer Feed(string lidar, string sceneJson)
+        public static Timer Cast(Func<JObject, Robot.Scene, Action<long, (double, double, double)>> sensor, JObject options, string sceneJson)
         {
             var file = Path.GetTempFileName();
             File.WriteAllText(file, sceneJson);
-            var l = Configuration.conf.layout.FindByName<Lidar2D>(lidar);
-            var cast = Robot.Sensors.Lidar2D(new JObject { ["name"] = lidar, ["x"] = l.x, ["y"] = l.y, ["th"] = l.th }, new Robot.Scene(file));
+            var cast = sensor(options, new Robot.Scene(file));
             var tick = 0;
-            var timer = new Timer(_ =>
+            void Post()
             {
                 var p = DetourInterface.lastLocation;
                 lock (cast) cast(++tick, (p.x, p.y, p.th));
-            }, null, 0, 40);
+            }
+            Post();
+            return new Timer(_ => Post(), null, 40, 40);
+        }
+
+        /// <summary>
+        /// Casts the lidar's scans from a scene at the pose until disposed, once it has read one.
+        /// </summary>
+        public static Timer Feed(string lidar, string sceneJson)
+        {
+            var l = Configuration.conf.layout.FindByName<Lidar2D>(lidar);
+            var timer = Cast(Robot.Sensors.Lidar2D, new JObject { ["name"] = lidar, ["x"] = l.x, ["y"] = l.y, ["th"] = l.th }, sceneJson);
             Until(() => ((Lidar2DStat)l.getStatus()).lidar_tick > 0);
             return timer;
         }
