@@ -83,15 +83,24 @@ namespace ClumsyCore
 
         /// <summary>
         /// Loads clumsy.json from the working folder (when there is one), then the pilot DLL it
-        /// names (when no pilot is loaded yet), and starts the core web API once. Called again
-        /// after a pilot DLL is chosen, it loads that pilot.
+        /// names (when no pilot is loaded yet; one that cannot be loaded is logged and skipped), and
+        /// starts the core web API once. Called again after a pilot DLL is chosen, it loads that pilot.
         /// </summary>
         public static void StartAll()
         {
             if (!started && File.Exists("clumsy.json"))
                 Configuration.FromFile("clumsy.json");
             if (pilot == null && !string.IsNullOrEmpty(Configuration.conf.script))
-                LoadPilot(Configuration.conf.script);
+            {
+                try
+                {
+                    LoadPilot(Configuration.conf.script);
+                }
+                catch (Exception e)
+                {
+                    FundamentalLib.DLog.Log($"Pilot {Configuration.conf.script} not loaded: {e.Message}");
+                }
+            }
             if (!started) WebAPI.Start();
             started = true;
         }

@@ -82,5 +82,15 @@ namespace Clumsy.Tests
             Assert.Contains("== Fields (local) ==", output);
             Assert.Equal("DemoPilot.dll", (string)JObject.Parse(File.ReadAllText(Path.Combine(program.Folder, "clumsy.json")))["script"]);
         }
+
+        [Fact]
+        public void MissingPilotDllIsLoggedAndTheProgramKeepsRunning()
+        {
+            using var program = new Program(f => File.WriteAllText(Path.Combine(f, "clumsy.json"), "{\"script\": \"Missing.dll\"}"));
+            program.WaitFor("Pilot Missing.dll not loaded");
+            program.WaitFor("WinUI: skipped");
+            program.Type("show");
+            program.WaitFor("[Choose Pilot DLL]");
+        }
     }
 }
