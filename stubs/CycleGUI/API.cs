@@ -147,6 +147,11 @@ namespace CycleGUI.API
         public abstract string Prompt { get; }
         internal abstract T Parse(Vector3[] points);
 
+        /// <summary>
+        /// The i-th typed point: x and y are needed, z is 0 when left out.
+        /// </summary>
+        internal virtual Vector3 Point(float[] v, int i) => new Vector3(v[0], v[1], v.Length > 2 ? v[2] : 0);
+
         public void StartOnTerminal(Terminal t)
         {
             terminal = t ?? GUI.defaultTerminal;
@@ -176,11 +181,8 @@ namespace CycleGUI.API
             }
             try
             {
-                var points = line.Split(';').Select(p =>
-                {
-                    var v = p.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                    return new Vector3(v[0], v[1], v.Length > 2 ? v[2] : 0);
-                }).ToArray();
+                var points = line.Split(';').Select((p, i) =>
+                    Point(p.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray(), i)).ToArray();
                 feedback?.Invoke(Parse(points), (TSelf)this);
             }
             catch (FormatException)
@@ -247,6 +249,10 @@ namespace CycleGUI.API
             var r = p.Length > 1 ? p[1] / 180 * MathF.PI : Vector3.Zero;
             return new[] { ("selected", p[0], Quaternion.CreateFromAxisAngle(Vector3.UnitZ, r.X) * Quaternion.CreateFromAxisAngle(Vector3.UnitY, r.Y) * Quaternion.CreateFromAxisAngle(Vector3.UnitX, r.Z)) };
         }
+
+        // The rotation's pitch and roll are 0 when left out: a yaw alone is taken.
+        internal override Vector3 Point(float[] v, int i) =>
+            i > 0 ? new Vector3(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0) : base.Point(v, i);
 
     }
 }

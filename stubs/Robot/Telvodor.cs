@@ -75,15 +75,17 @@ namespace Robot
                     var map = Map(name);
                     lock (map) near = map.OrderBy(k => Dist(k, pose)).Take(int.Parse(q["local"] ?? "24")).ToArray();
                     var usingKf = near.FirstOrDefault(k => Dist(k, pose) < 100);
-                    return new
+                    var state = JObject.FromObject(new
                     {
                         cart = new { pose.x, pose.y, pose.th },
                         map = new { name, viewField = ViewField },
                         mapping = mapping == name,
                         odometry = "odometry",
-                        localKfs = near,
-                        usingKeyframe = usingKf
-                    };
+                        localKfs = near
+                    });
+                    // Left out, as the other keyframe entries are, when no keyframe is near.
+                    if (usingKf != null) state["usingKeyframe"] = JObject.FromObject(usingKf);
+                    return state;
                 case "/api/agent/telvodor/kf.raw":
                     var kf = Map(name).FirstOrDefault(k => k.id == int.Parse(q["id"]));
                     return kf == null ? null : Image(kf);

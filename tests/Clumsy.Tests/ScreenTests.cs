@@ -29,7 +29,7 @@ namespace Clumsy.Tests
             program.Type("click toplidar-slice:To Visualize");
             program.Type("click frontlidar:Rotate");
             program.WaitFor("[GuizmoAction] type a pose");
-            program.Type("0.5,0.1,0;30,0,40");
+            program.Type("0.5,0.1,0;30");
             program.Type("end");
             program.Type("click Save");
             program.WaitFor("[Alert] Fields Panel: Fields saved to clumsy.json");

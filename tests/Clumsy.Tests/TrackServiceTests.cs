@@ -36,6 +36,7 @@ namespace Clumsy.Tests
             try
             {
                 MoveTo(0, 0);
+                Assert.Null((string)Track("status")["lastError"]);
                 Assert.True((bool)Track("start?name=t&map=ground&reset=1")["mapping"]);
                 foreach (var x in new[] { 0, 200, 400, 600 }) MoveTo(x, 0);
                 return robot;
