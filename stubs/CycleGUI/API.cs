@@ -252,7 +252,7 @@ namespace CycleGUI.API
 
         // The rotation's pitch and roll are 0 when left out: a yaw alone is taken.
         internal override Vector3 Point(float[] v, int i) =>
-            i > 0 ? new Vector3(v[0], v.Length > 1 ? v[1] : 0, v.Length > 2 ? v[2] : 0) : base.Point(v, i);
+            i > 0 && v.Length == 1 ? new Vector3(v[0], 0, 0) : base.Point(v, i);
 
     }
 }
