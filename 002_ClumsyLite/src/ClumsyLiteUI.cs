@@ -954,7 +954,7 @@ public partial class ClumsyLiteUI
                     var fm = (ClumsyCore.FieldMember)fi.GetCustomAttribute(typeof(ClumsyCore.FieldMember));
                     // Edits are parsed with Convert.ChangeType in the current culture, so only
                     // IConvertible field types can be set from text, e.g. "12.5" for a double.
-                    fieldsList.Add((fi.Name, () => fi.GetValue(ClumsyCore.Configuration.conf).ToString(), fm.desc,
+                    fieldsList.Add((fi.Name, () => fi.GetValue(ClumsyCore.Configuration.conf)?.ToString(), fm.desc,
                         (str) => fi.SetValue(ClumsyCore.Configuration.conf, Convert.ChangeType(str, fi.FieldType))));
                 }
             }
@@ -972,7 +972,7 @@ public partial class ClumsyLiteUI
                 if (fi.IsDefined(typeof(ClumsyCore.FieldMember)))
                 {
                     var fm = (ClumsyCore.FieldMember)fi.GetCustomAttribute(typeof(ClumsyCore.FieldMember));
-                    fieldsList.Add((fi.Name, () => fi.GetValue(conf_obj).ToString(), fm.desc,
+                    fieldsList.Add((fi.Name, () => fi.GetValue(conf_obj)?.ToString(), fm.desc,
                         (str) => fi.SetValue(conf_obj, Convert.ChangeType(str, fi.FieldType))));
                 }
             }

@@ -69,7 +69,7 @@ public class ClumsyUI
             var locked = fm.locked;
             // A foreach variable is fresh on each iteration, so every getter and setter closure
             // keeps its own field.
-            fieldsList.Add((field.Name, () => field.GetValue(ClumsyCore.Configuration.conf).ToString(), fm.desc,
+            fieldsList.Add((field.Name, () => field.GetValue(ClumsyCore.Configuration.conf)?.ToString(), fm.desc,
                 str =>
                 {
                     // The typed string must convert to the field's type through
@@ -96,7 +96,7 @@ public class ClumsyUI
                 continue;
             FieldMember fm = (FieldMember)Attribute.GetCustomAttribute(field, typeof(FieldMember));
             var locked = fm.locked;
-            fieldsList.Add((field.Name, () => field.GetValue(pilotConf).ToString(), fm.desc,str =>
+            fieldsList.Add((field.Name, () => field.GetValue(pilotConf)?.ToString(), fm.desc,str =>
             {
                 field.SetValue(pilotConf, Convert.ChangeType(str, field.FieldType));
             }));

@@ -149,6 +149,11 @@ public class DriveTask
         catch (Exception e)
         {
             DLog.Log("Exception on creating drivetask, " + e.FormatEx());
+            // The task ends here as a failed one, so Wait rethrows and Stop returns.
+            stopped_reason = -1;
+            my_exception = e;
+            stopToken = true;
+            lock (statSync) tasks.Remove(thisID);
         }
     }
     /// <summary>
@@ -263,13 +268,16 @@ public class DriveTask
         int c;
         if (testFunc == null)
         {
-            // This reads the shared task table without taking statSync.
-            c = tasks.Count;
-            pairs = tasks.Select(kvp => (id: kvp.Key, name: kvp.Value.dt.name, dt: kvp.Value.dt)).ToList();
+            lock (statSync)
+            {
+                c = tasks.Count;
+                pairs = tasks.Select(kvp => (id: kvp.Key, name: kvp.Value.dt.name, dt: kvp.Value.dt)).ToList();
+            }
         }
         else // filter
         {
-            var l = tasks.Where(kvp => testFunc(kvp.Value.dt.name)).ToList();
+            List<KeyValuePair<int, DriveTaskStat>> l;
+            lock (statSync) l = tasks.Where(kvp => testFunc(kvp.Value.dt.name)).ToList();
             c = l.Count;
             pairs = l.Select(kvp => (id: kvp.Key, name: kvp.Value.dt.name, dt: kvp.Value.dt)).ToList();
         }

@@ -265,6 +265,7 @@ namespace ClumsyCore
 						}
 						var types = System.Reflection.Assembly.GetAssembly(ClumsyLib.pilot.GetType()).GetTypes().Where(t => typeof(MovementTest).IsAssignableFrom(t));
 						var move = types.Where(t => t.Name == query.name).FirstOrDefault();
+						if (move == null) return "Invalid method";
 						var construct = move.GetConstructor(new Type[] { });
 						var obj = (MovementTest)construct.Invoke(new object[] { });
 						testMovement = obj;
@@ -317,7 +318,7 @@ namespace ClumsyCore
 						if (Attribute.IsDefined(p, typeof(FieldMember)))
 						{
 							FieldMember fm = (FieldMember)Attribute.GetCustomAttribute(p, typeof(FieldMember));
-							msfields[p.Name] = new { desc = fm.desc, value = p.GetValue(obj).ToString() };
+							msfields[p.Name] = new { desc = fm.desc, value = p.GetValue(obj)?.ToString() };
 						}
 					}
 					var piField = pilotType.GetFields();

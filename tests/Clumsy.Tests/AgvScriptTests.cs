@@ -66,6 +66,12 @@ namespace Clumsy.Tests
             program.WaitFor("btw: true");
             Exec("nolock=true&script_type=js", "log('nolock: ' + new DemoAgv(1).TryLock(5) + ' site -1: ' + new DemoAgv(1).TryLock(-1));");
             program.WaitFor("nolock: true site -1: true");
+            Exec("nolock=true&script_type=cs", @"SimpleAgvInterface.leaveActions = s => SimpleAgvInterface.LockReturn.Accepted;
+                new DemoPilot.DemoAgv(1).Leave(6);
+                for (var i = 0; i < 100 && PilotBase.leaves.Contains(6); i++) Thread.Sleep(10);
+                SimpleAgvInterface.leaveActions = null;
+                Console.WriteLine(""external leave pending: "" + PilotBase.leaves.Contains(6));");
+            program.WaitFor("external leave pending: False");
 
             Http.GetStringAsync("http://127.0.0.1:18008/traffic?error=&latestLock=7&holdingLocks=").Wait();
             Exec("script_type=js", "var agv = new DemoAgv(1); agv.useSimpleCallTraffic = true; log('simple 7: ' + agv.TryLock(7) + ' 8: ' + agv.TryLock(8));");

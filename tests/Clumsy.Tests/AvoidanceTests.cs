@@ -60,11 +60,19 @@ namespace Clumsy.Tests
             var stoppedAt = DetourInterface.lastLocation.x;
             Thread.Sleep(500);
             task.Stop();
-            seeing.Cancel();
-            lidar.Wait();
-
             Assert.InRange(stoppedAt, 1100, 1310);
             Assert.InRange(DetourInterface.lastLocation.x - stoppedAt, -5, 5);
+
+            // Where the path ends past the wall, the omni plan slows for the wall too.
+            Sim.Pose(0, 0, 0);
+            task = new DriveTask(new OmniBezierTracking { path = BezierPath.BuildPath(new double[] { 0, 0, 800, 0, 1700, 0 }), baseSpeed = 500, debugPrint = false }.Track(new TrajectoryReplanningObstacleAvoidance()));
+            var fastest = 0.0;
+            for (var t = 0; t < 300; t++, Thread.Sleep(20))
+                if (SimPilot.x > 1100) fastest = Math.Max(fastest, Math.Abs(SimPilot.v));
+            task.Stop();
+            seeing.Cancel();
+            lidar.Wait();
+            Assert.InRange(fastest, 1, 260);
         }
     }
 }

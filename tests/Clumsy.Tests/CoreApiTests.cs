@@ -121,7 +121,10 @@ namespace Clumsy.Tests
             using var program = Start();
             Get("/call?cmd=pilot.Hello()");
             program.WaitFor("DemoPilot says hello (1)");
-            Assert.Equal("(a)(b)", (string)JObject.Parse(Get("/api/agent/call?cmd=String.Concat((a),(b))"))["result"]);
+            Assert.Contains("\"Hello\"", (string)JObject.Parse(Get("/api/agent/call?cmd=UniversalCallApi.Call(pilot.Hello())"))["result"]);
+            program.WaitFor("DemoPilot says hello (2)");
+            // Only the program's own types are subjects.
+            Assert.Contains("not found", Get("/call?cmd=File.Exists(clumsy.json)"));
             Assert.Contains("no public method", Get("/call?cmd=pilot.Nothing()"));
             Assert.Equal(650, (float)JObject.Parse(Get("/api/agent/set?path=conf.basicSpeed&val=650"))["value"]);
             Assert.Contains("/api/agent/set", Get("/api/agent/routes"));

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using ClumsyCore;
+using ClumsyCore.Interfaces;
+using ClumsyCore.Pilot;
 using ClumsyCore.Utilities;
 using Xunit;
 
@@ -31,10 +33,10 @@ namespace Clumsy.Tests
             }
         }
 
-        static IEnumerable<bool> Failing()
+        static IEnumerable<bool> Failing(Exception e = null)
         {
             yield return true;
-            throw new InvalidOperationException("broken wheel");
+            throw e ?? new InvalidOperationException("broken wheel");
         }
 
         [Fact]
@@ -55,6 +57,10 @@ namespace Clumsy.Tests
             var failed = new DriveTask(Failing());
             Sim.Until(() => failed.IsEnd);
             Assert.Equal("broken wheel", Assert.Throws<Exception>(failed.Wait).InnerException.Message);
+            // A type-loading failure, whose loader exceptions may be null, is reported too.
+            failed = new DriveTask(Failing(new System.Reflection.ReflectionTypeLoadException(new Type[] { null }, new Exception[] { null })));
+            Sim.Until(() => failed.IsEnd);
+            Assert.IsType<System.Reflection.ReflectionTypeLoadException>(Assert.Throws<Exception>(failed.Wait).InnerException);
 
             var kept = new DriveTask(Forever(), "kept");
             var killed = new DriveTask(Forever(), "killed");
@@ -79,6 +85,28 @@ namespace Clumsy.Tests
             var watch = Stopwatch.StartNew();
             TimeSynchronizer.Wait(DateTime.Now.AddMilliseconds(200 + TimeSynchronizer.offset_ms).Ticks);
             Assert.InRange(watch.ElapsedMilliseconds, 190, 400);
+        }
+
+        [Fact]
+        public void OdometerAddsOnlyTheDistanceDriven()
+        {
+            Sim.Pose(0, 0, 0);
+            SimPilot.posting = false;
+            DetourInterface.biasX = 1000;
+            try
+            {
+                // A pose after a gap of over 10 s starts the odometer's reference anew.
+                Thread.Sleep(10500);
+                var before = PilotBase.Odometer;
+                var tick = Sim.Post(0, 0, 0);
+                Sim.Until(() => DetourInterface.lastLocation.tick == tick);
+                Assert.InRange(PilotBase.Odometer - before, 0, 1);
+            }
+            finally
+            {
+                DetourInterface.biasX = 0;
+                SimPilot.posting = true;
+            }
         }
 
         [Fact]
@@ -128,6 +156,21 @@ namespace Clumsy.Tests
             value = 2;
             LessLogic.TriggerIfChanged(Read, seen.Add);
             Assert.Equal(new[] { 0, 1 }, seen);
+            string text = "set";
+            var texts = new List<string>();
+            string ReadText() => text;
+            LessLogic.TriggerIfChanged(ReadText, texts.Add);
+            text = null;
+            LessLogic.TriggerIfChanged(ReadText, texts.Add);
+            Assert.Equal(new string[] { null, "set" }, texts);
+
+            // Fields holding null are not the trigger value.
+            Assert.Equal("stop", LessLogic.GenTriggeredString(new Flags { stop = "on" }, "on"));
+        }
+
+        class Flags
+        {
+            public string stop, slow;
         }
 
         [Fact]

@@ -11,5 +11,12 @@ namespace Clumsy.Tests
             Assert.StartsWith("V", version);
             Assert.Contains("/Core-builder@", version);
         }
+
+        [Fact]
+        public void ViewPilotListsAnUnsetField()
+        {
+            Sim.Pose(0, 0, 0);
+            Assert.Contains("\"note\"", CoreServer.Get("/viewPilot"));
+        }
     }
 }

@@ -56,6 +56,7 @@ namespace Clumsy.Tests
             DateTime endAction = default, nextStarted = default;
             lrw.Init(0, 0);
             lrw.AddPoint(2000, 0, end: () => endAction = DateTime.Now);
+            Assert.ThrowsAny<Exception>(() => lrw.AddPoint(2000, 0));
             lrw.AddPoint(2000, 1500, start: () => nextStarted = DateTime.Now);
             var end = Run(lrw.Track());
 
@@ -79,6 +80,7 @@ namespace Clumsy.Tests
             DateTime endAction = default, nextStarted = default;
             ow.Init(0, 0, 0);
             ow.AddPoint(1500, 0, float.NaN, end: () => endAction = DateTime.Now);
+            Assert.ThrowsAny<Exception>(() => ow.AddPoint(1500, 0, 90));
             ow.AddPoint(1500, 1500, 90, start: () => nextStarted = DateTime.Now);
             var end = Run(ow.Track());
 

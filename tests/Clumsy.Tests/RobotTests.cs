@@ -36,10 +36,15 @@ namespace Clumsy.Tests
             var folder = Directory.CreateTempSubdirectory("clumsy-robot-").FullName;
             File.WriteAllText(Path.Combine(folder, "clumsy.json"), "{\"layout\":{\"components\":[" + lidarJson + "]}}");
             Sim.Layout(lidarJson);
+            Sim.Pose(0, 0, 0);
+            // Asked before Detour is up, CalibPosition goes on asking until it answers.
+            var early = System.Threading.Tasks.Task.Run(DetourInterface.CalibPosition);
+            System.Threading.Thread.Sleep(1500);
             SimPilot.posting = false;
             try
             {
                 using var robot = Program.Robot(folder, FundamentalLib.DObject.Folder);
+                Assert.True(early.Wait(5000));
                 var lidar = (Lidar2DStat)ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>("robot-lidar").getStatus();
                 Sim.Until(() => lidar.lastFrame.Length == 720);
                 Sim.Until(() => Math.Abs(DetourInterface.lastLocation.x) < 1 && Math.Abs(DetourInterface.lastLocation.y) < 1);

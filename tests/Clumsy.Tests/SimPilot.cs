@@ -10,6 +10,8 @@ namespace Clumsy.Tests
 {
     public class SimConf : PilotConfig
     {
+        [ClumsyCore.FieldMember(desc = "Left unset")]
+        public string note;
     }
 
     /// <summary>

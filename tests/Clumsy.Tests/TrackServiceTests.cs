@@ -104,8 +104,12 @@ namespace Clumsy.Tests
         {
             using var robot = MapMainTrack();
             var folder = Directory.CreateTempSubdirectory("clumsy-track-save-").FullName;
-            var trackFn = Path.Combine(folder, "t.json");
-            var saved = Track($"save?trackFn={Uri.EscapeDataString(trackFn)}&telvodorFn={Uri.EscapeDataString(Path.Combine(folder, "t.telvodor"))}");
+            // A track file outside the working folder is refused.
+            var outside = Path.Combine(folder, "t.json");
+            Assert.Contains("outside of working directory", (string)Track("save?trackFn=" + Uri.EscapeDataString(outside))["error"]);
+            Assert.False(File.Exists(outside));
+            var trackFn = "clumsy-track-test.json";
+            var saved = Track($"save?trackFn={trackFn}&telvodorFn={Uri.EscapeDataString(Path.Combine(folder, "t.telvodor"))}");
             Assert.True((bool)saved["ok"]);
             Track("start?name=other&map=ground&reset=1");
             Assert.Equal("other", (string)Track("stop")["document"]["name"]);
@@ -115,6 +119,7 @@ namespace Clumsy.Tests
             Assert.Equal("t", (string)loaded["status"]["document"]["name"]);
             Assert.Equal(4, Points((JObject)loaded["status"], 0).Count);
             Assert.Contains("trackFn is required", (string)Track("load?trackFn=")["error"]);
+            File.Delete(trackFn);
         }
     }
 }

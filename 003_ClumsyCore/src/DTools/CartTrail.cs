@@ -40,8 +40,8 @@ namespace ClumsyCore.DTools
                     lock (sync)
                     {
                         trail.Clear();
+                        UI.GetPainter(PainterName, true).Clear();
                     }
-                    UI.GetPainter(PainterName, true).Clear();
                 }
             }
         }
@@ -69,6 +69,9 @@ namespace ClumsyCore.DTools
                     bool changed = false;
                     lock (sync)
                     {
+                        // Checked again under the lock that Enabled's clear takes.
+                        if (!enabled)
+                            continue;
                         if (trail.Count == 0)
                         {
                             trail.Add(new Sample { x = loc.x, y = loc.y, th = loc.th, dist = 0 });
@@ -96,7 +99,9 @@ namespace ClumsyCore.DTools
                         }
                     }
                     if (changed)
-                        Redraw();
+                        lock (sync)
+                            if (enabled)
+                                Redraw();
                 }
                 catch { }
             }

@@ -76,8 +76,8 @@ namespace ClumsyCore.DrivePlans
         }
 
         /// <summary>
-        /// Returns false once tracking has ended. A zero-length segment throws, but only after the
-        /// point is appended, which leaves pointsXY one longer than the action lists.
+        /// Returns false once tracking has ended. A zero-length segment throws before the point is
+        /// appended.
         /// </summary>
         public bool AddPoint(double x, double y, Action start = null, Action end = null, int type = 0)
         {
@@ -91,9 +91,9 @@ namespace ClumsyCore.DrivePlans
                 }
 
                 var last = pointsXY.Last();
-                pointsXY.Add(new XY(){x = x, y = y});
                 if (LessMath.dist(x, y, last.x, last.y) <= 0)
                     throw new Exception($"LR segment from ({last.x:0.0},{last.y:0.0}), distance=0?");
+                pointsXY.Add(new XY(){x = x, y = y});
                 actionStart.Add(start);
                 actionEnd.Add(end);
                 trackType.Add(type);

@@ -170,7 +170,7 @@ namespace ClumsyCore.DrivePlans
                 if (Math.Abs(th_dx) >= Math.Abs(th_inv))
                 {
                     to_dth = th_inv;
-                    to_yaw = th_inv;
+                    to_yaw = th_inv_href;
                     _speed *= -1;
                 }
 

@@ -115,6 +115,8 @@ namespace ClumsyCore.DrivePlans
                 if (dodgeUpdate)
                 {
                     G.oDriver.MoveCart(0, 0, 0);
+                    // Stopped: the rate limiter starts again from rest.
+                    enterX = enterY = enterRot = 0;
                     yield return true;
                     continue;
                 }
@@ -132,11 +134,11 @@ namespace ClumsyCore.DrivePlans
 
                 var dth = LessMath.thDiff((float)loc.th, (float)laTh);
                 // Inside wayPointFin, speed goes from baseSpeed down to finSpeed by
-                // (remainD/wayPointFin)^stoppingPow. The run ends only when both the distance and
-                // the heading are within tolerance.
+                // (remainD/wayPointFin)^stoppingPow, or lower where the avoidance slowed it. The run
+                // ends only when both the distance and the heading are within tolerance.
                 if (remainD < wayPointFin)
                 {
-                    speed = Math.Pow(Math.Max(0, remainD) / wayPointFin, stoppingPow) * (baseSpeed - finSpeed) + finSpeed;
+                    speed = Math.Min(speed, Math.Pow(Math.Max(0, remainD) / wayPointFin, stoppingPow) * (baseSpeed - finSpeed) + finSpeed);
                     if (remainD < trackFinDist && Math.Abs(dth) < finThAccuracy)
                     {
                         G.oDriver.MoveCart(0, 0, 0);

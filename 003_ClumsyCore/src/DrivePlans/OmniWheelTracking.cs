@@ -175,13 +175,12 @@ namespace ClumsyCore.DrivePlans
 
                 XYTh last = pointsXYTh.Last();
 
-                pointsXYTh.Add(new XYTh { x = x, y = y, th=th});
-
-                // This check runs after the point is already in pointsXYTh. A throw here leaves
-                // one more point than segments.
+                // A zero-length segment throws before the point is added.
                 if ((float)LessMath.dist(x, y, last.x, last.y) <= 0)
                     throw new Exception($"Omni segment from ({last.x:0.0},{last.y:0.0}), " +
                         $"target th=" + (float.IsNaN(th)?$"Dont't care":$"{th}") + " distance=0?");
+
+                pointsXYTh.Add(new XYTh { x = x, y = y, th=th});
 
                 actionStart.Add(start);
                 actionEnd.Add(end);

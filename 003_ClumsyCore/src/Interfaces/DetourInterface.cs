@@ -146,11 +146,11 @@ namespace ClumsyCore.Interfaces
                 {
                     if (new DateTime(biased_loc.tick).AddMilliseconds(500) > DateTime.Now)
                     {
-                        // After a gap of more than 10 s the reference is reset to the current
+                        // After a gap of more than 10 s the reference is reset to the current raw
                         // pose, so the gap itself adds no distance.
                         if ((new DateTime(biased_loc.tick) - new DateTime(opos.tick)).TotalMilliseconds > 10000)
                         {
-                            opos = biased_loc;
+                            opos = loc;
                         }
                         // Odometer is lastOdom plus distance from the reference; e.g. reference
                         // (0,0), pose (60,80) gives 100.
@@ -198,7 +198,7 @@ namespace ClumsyCore.Interfaces
         public static HttpClient hc = new HttpClient();
         /// <summary>
         /// Pushes the current pose to the local localization service, retrying until it answers
-        /// with success; the caller stays blocked meanwhile.
+        /// with success, also while it cannot be reached; the caller stays blocked meanwhile.
         /// </summary>
         public static void CalibPosition()
         {
@@ -211,15 +211,23 @@ namespace ClumsyCore.Interfaces
             {
                 while (true)
                 {
-                    var response = await hc.GetAsync($@"http://127.0.0.1:4321/setLocation?x={tpos.x}&y={tpos.y}&th={tpos.th}");
-                    if (response.IsSuccessStatusCode)
+                    try
                     {
-                        tcs.SetResult(1);
-                        return;
+                        var response = await hc.GetAsync($@"http://127.0.0.1:4321/setLocation?x={tpos.x}&y={tpos.y}&th={tpos.th}");
+                        if (response.IsSuccessStatusCode)
+                        {
+                            tcs.SetResult(1);
+                            return;
+                        }
+                        else
+                        {
+                            Console.WriteLine("WebException:" + await response.Content.ReadAsStringAsync());
+                        }
                     }
-                    else
+                    catch (HttpRequestException e)
                     {
-                        Console.WriteLine("WebException:" + await response.Content.ReadAsStringAsync());
+                        Console.WriteLine("WebException:" + e.Message);
+                        await Task.Delay(1000);
                     }
                 }
             });

@@ -212,7 +212,7 @@ namespace ClumsyCore.Interfaces
                                     throw new Exception($"External leave {siteID} failed");
 
                                 case LockReturn.Accepted:
-                                    return;
+                                    break;
 
                                 case LockReturn.Retry:
                                     DLog.Log($"External leave {siteID} declined... retry after 1s");

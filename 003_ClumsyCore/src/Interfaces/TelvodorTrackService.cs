@@ -171,9 +171,10 @@ namespace ClumsyCore.Interfaces
             try {
                 TrackDocument doc;
                 lock (Sync) { if(string.IsNullOrWhiteSpace(trackFilename)) trackFilename=SafeFilename(document.name)+".telvodor-track-map.json"; if(!string.IsNullOrWhiteSpace(telvodorFilename)) document.detourMapFile=telvodorFilename; if(string.IsNullOrWhiteSpace(document.detourMapFile)) document.detourMapFile=SafeFilename(document.detourMapName)+".telvodor"; document.updatedUtc=DateTime.UtcNow.ToString("o"); doc=document; }
+                var path=WorkingPath(trackFilename);
                 var save=DetourGet("/saveMap?name="+E(doc.detourMapName)+"&fn="+E(doc.detourMapFile)+"&saveconf=true");
                 if(!DetourSucceeded(save,out var saveError)) { return Fail("Detour TelvoDor save failed; track file not written: "+saveError); }
-                var path=Path.GetFullPath(trackFilename); var dir=Path.GetDirectoryName(path); if(!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                var dir=Path.GetDirectoryName(path); if(!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 lock (Sync) File.WriteAllText(path, JsonConvert.SerializeObject(document, Formatting.Indented), new UTF8Encoding(false));
                 lock (Sync) { lastEvent="saved TelvoDor + track map"; lastError=null; }
                 return Json(new { ok=true, version=Version, trackFile=path, telvodorFile=doc.detourMapFile, detour=ParseJson(save) });
@@ -184,7 +185,7 @@ namespace ClumsyCore.Interfaces
         {
             try {
                 if(string.IsNullOrWhiteSpace(trackFilename)) return Json(new{error="trackFn is required"});
-                var path=Path.GetFullPath(trackFilename); var doc=JsonConvert.DeserializeObject<TrackDocument>(File.ReadAllText(path));
+                var path=WorkingPath(trackFilename); var doc=JsonConvert.DeserializeObject<TrackDocument>(File.ReadAllText(path));
                 string err=Validate(doc); if(err!=null) return Json(new{error=err});
                 var load=DetourGet("/loadMap?name="+E(doc.detourMapName)+"&fn="+E(doc.detourMapFile));
                 if(!DetourSucceeded(load,out var loadError)) { return Fail("track not activated because Detour TelvoDor load failed: "+loadError); }
@@ -485,6 +486,16 @@ namespace ClumsyCore.Interfaces
         {
             lock(Sync) lastError=error;
             return Json(new{error,version=Version});
+        }
+        /// <summary>
+        /// The full path of a track file, which must lie inside the working directory.
+        /// </summary>
+        private static string WorkingPath(string filename)
+        {
+            var baseDir=Path.GetFullPath(Directory.GetCurrentDirectory()).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
+            var path=Path.GetFullPath(Path.Combine(baseDir, filename));
+            if(!path.StartsWith(baseDir, StringComparison.Ordinal)) throw new UnauthorizedAccessException("path outside of working directory: "+filename);
+            return path;
         }
         private static string SafeFilename(string value)
         {

@@ -96,9 +96,17 @@ namespace ClumsyCore.Interfaces
                         }
 
                         var result = method.Invoke(instance, args);
-                        return JsonConvert.SerializeObject(
-                            new { success = true, subject, method = method.Name, result = result ?? "void" },
-                            Formatting.Indented);
+                        try
+                        {
+                            return JsonConvert.SerializeObject(
+                                new { success = true, subject, method = method.Name, result = result ?? "void" },
+                                Formatting.Indented);
+                        }
+                        catch (Exception ex)
+                        {
+                            // The call ran; a result that cannot be serialized is no reason to try another overload.
+                            return Error(ex.Message);
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -182,7 +190,9 @@ namespace ClumsyCore.Interfaces
                 return result;
             }
 
-            type = ReflectionUtils.GetTypes().Where(t => t != null).FirstOrDefault(t =>
+            // Only the program's own types: ClumsyCore's and those of assemblies built on it.
+            var own = typeof(ClumsyLib).Assembly.GetName().Name;
+            type = ReflectionUtils.GetTypes().Where(t => t != null && (t.Assembly.GetName().Name == own || t.Assembly.GetReferencedAssemblies().Any(a => a.Name == own))).FirstOrDefault(t =>
                 string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(t.FullName, name, StringComparison.OrdinalIgnoreCase));
             return null;

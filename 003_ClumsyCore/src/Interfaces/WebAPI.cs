@@ -22,7 +22,7 @@ namespace ClumsyCore.Interfaces
         private static HttpClient hc = new HttpClient();
         public static int lastRID = -1;
         public static int port = 8008;
-        public static string listenHost = "*";
+        public static string listenHost = "127.0.0.1";
         public static ExecObject lastExec;
 
         public class ExecObject
@@ -354,7 +354,7 @@ namespace ClumsyCore.Interfaces
                     else
                     {
                         if(f.Name == query.name)
-                            return f.GetValue(o).ToString();
+                            return f.GetValue(o)?.ToString();
                     }
                 }
                 return "not found";

@@ -169,13 +169,13 @@ namespace ClumsyCore.Pilot
                     byte[] toMedulla = BitConverter.GetBytes(jbytes.Length).Concat(jbytes).Concat(BitConverter.GetBytes(Calcg(data))).ToArray();
                     upperSo.Post(toMedulla, false);
                     PilotBase.medullaUp = $"{t0:hh:mm:ss.fff}:发送变量{jbytes.Length}B";
-                    // Counts cycles per wall-clock second. The cycle that starts a new second is
-                    // not counted, so IPS comes out one below the real number of posts.
+                    // Counts cycles per wall-clock second; the cycle that starts a new second is
+                    // the first one of it.
                     if (DateTime.Now.Second != ips)
                     {
                         ips = DateTime.Now.Second;
                         pilot.IPS = ipsTmp;
-                        ipsTmp = 0;
+                        ipsTmp = 1;
                     }
                     else
                         ipsTmp++;

@@ -176,7 +176,7 @@ namespace ClumsyCore.Sensors
 					}
 				}
 			})
-			{ Name = "LCCStat Tester" }.Start();
+			{ Name = "LCCStat Tester", IsBackground = true }.Start();
 		}
 	}
 }

@@ -145,7 +145,7 @@ namespace ClumsyCore.Sensors
 					Thread.Sleep(50);
 				}
 			})
-			{ Name = "SSC Processor" }.Start();
+			{ Name = "SSC Processor", IsBackground = true }.Start();
 		}
 
 		public void AddSSC(object ssc, SSCInfo info)

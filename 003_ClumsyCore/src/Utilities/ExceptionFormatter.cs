@@ -49,7 +49,7 @@ namespace ClumsyCore.Utilities {
                 var val_ex = pro.GetValue(ex) as Exception[];
                 if (val_ex != null)
                 {
-                    foreach (var vex in val_ex)
+                    foreach (var vex in val_ex.Where(vex => vex != null))
                     {
                         val += "  *" + vex.GetType().Name + " " + FormatEx(vex);
                     }

@@ -90,40 +90,43 @@ namespace ClumsyCore.Utilities
         /// State per delegate method: 0 armed, 1 running, 2 done. Fires once when active is still
         /// reported more than millis after first seen; an inactive call clears it unless running.
         /// </summary>
-        public static void TriggerOnce(bool active, int millis,  Action trigger) //therad-unsafe
+        public static void TriggerOnce(bool active, int millis,  Action trigger)
         {
             var id = trigger.GetMethodInfo();
-            if(!active)
+            lock (pressedDT)
             {
-                if(pressedDT.TryGetValue(id,out var tem) && tem.state != 1)
+                if(!active)
                 {
-                    pressedDT.Remove(id);
+                    if(pressedDT.TryGetValue(id,out var tem) && tem.state != 1)
+                    {
+                        pressedDT.Remove(id);
+                    }
                 }
-            }
-            else if(pressedDT.TryGetValue(id, out var val))
-            {
-                if (val.state != 0)
-                    return;
-                if((DateTime.Now - val.time).TotalMilliseconds > millis)
+                else if(pressedDT.TryGetValue(id, out var val))
                 {
-                    pressedDT[id] = (val.time, 1);
-                    Task.Run(() => {
-                        try
-                        {
-                            trigger.Invoke();
-                            pressedDT[id] = (val.time, 2);
-                        }
-                        catch (Exception ex)
-                        {
-                            FundamentalLib.DLog.Log($@"Ex={ExceptionFormatter.FormatEx(ex)}, from timed_trigger-{id.Name}");
-                            pressedDT.Remove(id);
-                        }
-                    });
+                    if (val.state != 0)
+                        return;
+                    if((DateTime.Now - val.time).TotalMilliseconds > millis)
+                    {
+                        pressedDT[id] = (val.time, 1);
+                        Task.Run(() => {
+                            try
+                            {
+                                trigger.Invoke();
+                                lock (pressedDT) pressedDT[id] = (val.time, 2);
+                            }
+                            catch (Exception ex)
+                            {
+                                FundamentalLib.DLog.Log($@"Ex={ExceptionFormatter.FormatEx(ex)}, from timed_trigger-{id.Name}");
+                                lock (pressedDT) pressedDT.Remove(id);
+                            }
+                        });
+                    }
                 }
-            }
-            else
-            {
-                pressedDT[id] = (DateTime.Now, 0);
+                else
+                {
+                    pressedDT[id] = (DateTime.Now, 0);
+                }
             }
         }
         static Dictionary<MethodInfo, bool> isochronous = new Dictionary<MethodInfo, bool>();
@@ -180,7 +183,7 @@ namespace ClumsyCore.Utilities
             var val = getter();
             if(keepTrack.TryGetValue(key,out var tem) && tem is T1 real) 
             {
-                if (val.Equals(real))
+                if (Equals(val, real))
                     return;
                 action(real);
             }
@@ -253,7 +256,7 @@ namespace ClumsyCore.Utilities
         {
             // Only fields of exactly type T whose name contains the filter; the default empty
             // filter matches every name.
-            return string.Join(",", obj.GetType().GetFields().Where(p=>p.Name.Contains(fieldFilter)).Where(p => p.FieldType == typeof(T) && ((T)p.GetValue(obj)).Equals(triggerVal)).Select(p => p.Name));
+            return string.Join(",", obj.GetType().GetFields().Where(p=>p.Name.Contains(fieldFilter)).Where(p => p.FieldType == typeof(T) && Equals(p.GetValue(obj), triggerVal)).Select(p => p.Name));
         }
     }
 }

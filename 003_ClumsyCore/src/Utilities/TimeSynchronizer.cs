@@ -16,7 +16,7 @@ namespace ClumsyCore.Utilities
 
         public static void sync(string requestUserHostAddress)
         {
-            var client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using var client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // The host must answer on UDP port 9533 with 8 bytes holding its DateTime ticks.
             IPEndPoint ep = new IPEndPoint(IPAddress.Parse(requestUserHostAddress), 9533);
             Stopwatch sw = new Stopwatch();
@@ -26,9 +26,9 @@ namespace ClumsyCore.Utilities
             // If no reply comes within 100 ms, Receive throws.
             client.ReceiveTimeout = 100;   // 局域网超时设置
             client.Receive(data);
-            // Host time minus local time, less half the round trip: a reply 500 ms ahead after a
-            // 20 ms round trip gives 490.
-            offset_ms = (long)(-sw.ElapsedMilliseconds / 2 +
+            // Host time minus local time, plus half the round trip, as the host stamped its time
+            // half a round trip ago: a reply 500 ms ahead after a 20 ms round trip gives 510.
+            offset_ms = (long)(sw.ElapsedMilliseconds / 2 +
                         new TimeSpan(BitConverter.ToInt64(data, 0) - DateTime.Now.Ticks).TotalMilliseconds);
             Console.WriteLine(string.Format("time offset: {0}", offset_ms));
         }
