@@ -167,7 +167,14 @@ public partial class ClumsyLiteUI
                         if (row.Label(v) && canEdit) {
                             if (UITools.Input("Enter value for " + fields[i].Name, v, out string r))
                             {
-                                fields[i].SetValue(selected, JsonConvert.DeserializeObject(r, fields[i].FieldType));
+                                try
+                                {
+                                    fields[i].SetValue(selected, JsonConvert.DeserializeObject(r, fields[i].FieldType));
+                                }
+                                catch (Exception e)
+                                {
+                                    UITools.RichText("Edit " + fields[i].Name + " Error", ClumsyCore.Utilities.ExceptionFormatter.FormatEx(e));
+                                }
                             }
                         }
                     },

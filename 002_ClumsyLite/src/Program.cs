@@ -211,7 +211,8 @@ namespace ClumsyLite
                 return promise.Task.Result;
             };
             // Blocks the caller until the first line feedback arrives. Both ends are scaled by
-            // 1000, as for single points.
+            // 1000, as for single points. If the operation terminates first the task is cancelled
+            // and .Result throws.
             ClumsyLib.DefineGetLine = (windowType, color) =>
             {
                 var promise = new TaskCompletionSource<(Vector, Vector)>();
@@ -221,6 +222,10 @@ namespace ClumsyLite
                     {
                         Console.WriteLine($"mouse feedback: {feedback.mouse_end_XYZ}");
                         promise.SetResult(((Vector)(feedback.mouse_start_XYZ * 1000), (Vector)(feedback.mouse_end_XYZ * 1000)));
+                    },
+                    terminated = () =>
+                    {
+                        promise.SetCanceled();
                     }
                 }.StartOnTerminal(windowType == ClumsyWindowType.Layout ? ClumsyLiteUI.GetLayoutViewport() : ClumsyLiteUI.MainPanel.Terminal);
                 return promise.Task.Result;

@@ -80,6 +80,10 @@ namespace Clumsy.Tests
             program.WaitFor("[Input] Clumsy Input cancel me");
             program.Type("end");
             Assert.Contains("UI operation canceled by user", (string)Finished((int)cancelled["token"])["detail"]);
+            var line = JObject.Parse(Post("/exec?script_type=js", "ui.GetLine('line');"));
+            program.WaitFor("[FollowMouse] type a line");
+            program.Type("end");
+            Assert.Equal("error", (string)Finished((int)line["token"])["status"]);
 
             var message = JObject.Parse(Post("/exec?script_type=cs", "ClumsyCore.UI.ShowMessage(\"cs runs in \" + ClumsyLib.pilot.GetType().Name);"));
             program.WaitFor("[Alert] Clumsy Message: cs runs in DemoPilot");

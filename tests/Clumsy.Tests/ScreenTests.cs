@@ -44,6 +44,12 @@ namespace Clumsy.Tests
             Assert.Equal(100, (float)lidar["y"]);
             Assert.Equal(30, (float)lidar["yaw"], 1);
 
+            program.Type("click frontlidar:Edit");
+            program.Type("click maxDist:Value");
+            program.WaitFor("[Input] Enter value for maxDist");
+            program.Type("far");
+            program.WaitFor("[RichText] Edit maxDist Error");
+            program.Type("");
             program.Type("click frontlidar:Delete");
             program.WaitFor("[Confirmation]  Delete 2D激光雷达-frontlidar?");
             program.Type("y");
