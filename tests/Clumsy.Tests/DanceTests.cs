@@ -90,8 +90,9 @@ namespace Clumsy.Tests
         {
             Lidar("stackerlidar");
             Sim.Scan("stackerlidar", Sim.Wall(1300, -1500, 1300, 200, 120));
-            var seg = new LidarDetectSite().DetectDoubleEdge(1300, 100, 1, 0);
-            Near(seg.Dst, 1200, -1500);
+            // Given and found in global coordinates, 200 mm ahead of the lidar's.
+            var seg = new LidarDetectSite().DetectDoubleEdge(1500, 100, 1, 0);
+            Near(seg.Dst, 1400, -1500);
             Assert.InRange(seg.Length(), 990, 1010);
         }
 

@@ -67,6 +67,15 @@ namespace Clumsy.Tests
             var end = Run(new KivaFollowShelfOfManyLegs { inshelfMillis = 4000, dfac = 150 }.Get());
             Assert.InRange(end.x, 1000, 1500);
             Assert.InRange(end.y, -30, 30);
+
+            // Where one row of legs ends, the robot goes straight on.
+            Sim.Pose(0, 0, 0);
+            legs = Enumerable.Range(0, 8).Select(i => $"[{600 + 250 * i},-575,30]").Concat(new[] { "[600,575,30]", "[850,575,30]", "[1100,575,30]" });
+            scene.Dispose();
+            using var fewer = Sim.Feed("frontlidar", "{\"circles\":[" + string.Join(",", legs) + "]}");
+            end = Run(new KivaFollowShelfOfManyLegs { inshelfMillis = 4000, dfac = 150 }.Get());
+            Assert.InRange(end.x, 1000, 1500);
+            Assert.InRange(end.y, -30, 30);
         }
 
         [Fact]
@@ -113,6 +122,14 @@ namespace Clumsy.Tests
             var steps = new LRWheelOdometryCalculator { WheelDetal = new[] { new System.Numerics.Vector2(10, 0), new System.Numerics.Vector2(20, 0) } }.Get().GetEnumerator();
             for (var i = 0; i < 20; i++) steps.MoveNext();
             var last = (Painter.Dot)painter.graphs.Last();
+            Assert.InRange(last.x, 250, 285);
+            Assert.InRange(last.y, 20, 60);
+
+            // Split into sub-steps, the same travel takes the robot as far.
+            painter.Clear();
+            steps = new LRWheelOdometryCalculator { WheelDetal = new[] { new System.Numerics.Vector2(10, 0), new System.Numerics.Vector2(20, 0) }, interpN = 4 }.Get().GetEnumerator();
+            for (var i = 0; i < 20; i++) steps.MoveNext();
+            last = (Painter.Dot)painter.graphs.Last();
             Assert.InRange(last.x, 250, 285);
             Assert.InRange(last.y, 20, 60);
         }

@@ -68,6 +68,9 @@ namespace Clumsy.Tests
             Sim.Until(() => stat.triggered);
             // The pillar's face, 850 to 1000 mm ahead: 1 - (x - 100) / (1500 - 100).
             Assert.InRange(stat.triggeredVal, 0.34, 0.48);
+            // While the pillar stays, the region stays triggered, also during a pass.
+            for (var until = DateTime.Now.AddSeconds(1); DateTime.Now < until;)
+                Assert.True(stat.triggered);
 
             var empty = new Lidar3DSSC { name = "ssc3d-none" };
             Assert.Equal("No lidar3d ", Assert.Throws<Exception>(empty.capture).Message);

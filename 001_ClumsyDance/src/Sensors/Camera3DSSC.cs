@@ -41,6 +41,9 @@ namespace ClumsyDance.Sensors
 
 
             List<Action> als = new List<Action>();
+            // A pass works on its own result, and the status takes it at the end of the pass.
+            bool passTriggered = false;
+            float passVal = 0;
             foreach (var camName in usingTofCams.Split(','))
             {
                 Camera3D cam = Configuration.conf.layout.FindByName<Camera3D>(camName);
@@ -104,7 +107,7 @@ namespace ClumsyDance.Sensors
                             if (thres > thresDot) {
                                 bb = true;
                                 // Strength as LidarSSC's, from the point that passed thresDot.
-                                stat.triggeredVal = Math.Max(stat.triggeredVal, Strength(contour, rp2.Item1, rp2.Item2, directionX, directionY, stopDist));
+                                passVal = Math.Max(passVal, Strength(contour, rp2.Item1, rp2.Item2, directionX, directionY, stopDist));
                                 break;
                             }
                         }
@@ -112,7 +115,7 @@ namespace ClumsyDance.Sensors
 
                     // OR-ed so that any camera triggering sets the flag. It is cleared at the
                     // start of each pass.
-                    stat.triggered |= bb;
+                    passTriggered |= bb;
                 }
                 );
             }
@@ -120,9 +123,11 @@ namespace ClumsyDance.Sensors
             // Keyed by this instance, so a second registration replaces the first.
             stat.AddSSC(this,() =>
             { 
-                stat.triggered = false;
-                stat.triggeredVal = 0;
+                passTriggered = false;
+                passVal = 0;
                 foreach (var al in als) al();
+                stat.triggered = passTriggered;
+                stat.triggeredVal = passVal;
             });
             stat.status = "正在检测";
         }

@@ -133,6 +133,8 @@ namespace ClumsyCore.DrivePlans
                             yield return false;
                         }
                     }
+                    else
+                        streak = 0;
 
                     // Subtracts a fraction of the smoothed recent error as damping against
                     // overshoot.

@@ -74,7 +74,9 @@ namespace ClumsyDance.ClumsyDance.Detectors
                  return (new Vector3(list.Average(pp => pp.Item1.X), list.Average(pp => pp.Item1.Y), list.Average(pp => pp.Item1.Z)), 0);
              }).GetClusters();
             Console.WriteLine("clustering:\n" + string.Join("\n", clusters.Select(kvp => string.Format("{0}: {1}", kvp.Key, kvp.Value.Count))));
-            // Max throws if no anchors were found, so an empty cloud ends here with an exception.
+            // No anchors, as in a frame with nothing in range, give no result.
+            if (clusters.Count == 0)
+                return new List<LineSegment>();
             var maxCount = clusters.Max(kvp => kvp.Value.Count);
             // This keeps every cluster larger than 80% of the biggest one. For example, if the
             // biggest has 50 points, a cluster needs at least 41.
@@ -87,8 +89,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 //   search in Y with depth from nearest depth
                 var highYw = (from vv in kvp.Value where Math.Abs(Math.Atan2(vv.Item1.Y, vv.Item1.X) / Math.PI * 180) < 5 select vv)
                     .ToList();
-                // Only anchors within 5 degrees of straight ahead are grown. If none qualify,
-                // anchorPts stays empty and Min below throws.
+                // Only anchors within 5 degrees of straight ahead are grown. A cluster where none
+                // qualify gives no segment.
                 var highYwid = (from vv in highYw select vv.Item2).ToList();
                 var anchorPts = (from vv in highYw select vv.Item1).ToList();
                 foreach (var pt in highYwid)
@@ -122,6 +124,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
                         }
                     }
                 }
+                if (anchorPts.Count == 0)
+                    continue;
                 var minZ = anchorPts.Min(vv => vv.Z);
                 var maxZ = anchorPts.Max(vv => vv.Z);
                 var avgD = kvp.Value.Average(vv => depths[vv.Item2]);
@@ -146,9 +150,10 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 painter.DrawLine3D(System.Drawing.Color.DeepPink, f2, f3);
                 painter.DrawLine3D(System.Drawing.Color.DeepPink, f3, f4);
                 painter.DrawLine3D(System.Drawing.Color.DeepPink, f4, f1);
-                // Only the upper edge f1–f2 is returned; the other three edges are drawn for
-                // debugging.
-                results.Add(new LineSegment(f1, f2));
+                // Only the upper edge f1–f2 is returned, in the frame asked for; the other three
+                // edges are drawn for debugging.
+                var outT = outCoordinateSystem == CoordinateSystem.World ? posT : Tuple.Create(cam.x, cam.y, cam.th);
+                results.Add(new LineSegment(Transform2D(outT, new Vector3(minX, minY, maxZ_)), Transform2D(outT, new Vector3(maxX, maxY, maxZ_))));
             }
 
             return results;
@@ -162,8 +167,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
         /// <returns>Point robot local</returns>
         private Vector3 Transform2D(Tuple<float, float, float> pos, Vector3 vec)
         {
-            var wp = LessMath.Transform2D(pos, Tuple.Create(vec.X, vec.Y, vec.Z));
-            return new Vector3(wp.Item1, wp.Item2, wp.Item3);
+            var wp = LessMath.Transform2D(pos, Tuple.Create(vec.X, vec.Y, 0f));
+            return new Vector3(wp.Item1, wp.Item2, vec.Z);
         }
     }
 }

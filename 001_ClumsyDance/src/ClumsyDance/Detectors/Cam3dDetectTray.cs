@@ -783,15 +783,13 @@ namespace ClumsyDance.ClumsyDance.Detectors
 
                                 foreach (var ll in lss)
                                 {
-                                    var locObs = lidarPos.Transform2D(Tuple.Create(ll.x, ll.y, 0f));
+                                    var locObs = posT.Transform2D(Tuple.Create(ll.x, ll.y, 0f));
                                     painter.DrawDot(Color.Red, locObs.Item1, locObs.Item2,
                                         1);
                                 }
 
-                                var poseLoc = DetourInterface.lastLocation;
-                                var posTuple = Tuple.Create(poseLoc.x, poseLoc.y, poseLoc.th);
-                                // Pairs are moved into world coordinates with the vehicle pose,
-                                // then filtered against the guess. The angle to the guess must
+                                // Pairs are moved into world coordinates with the camera's pose
+                                // in the world, then filtered against the guess. The angle to the guess must
                                 // exceed 90 - SearchAngle. Both ends must be within SearchWidth of
                                 // the guess line. The guess start must be within SearchDepth of
                                 // the pair line.
@@ -811,8 +809,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
                                         null)
                                     .Select(bp =>
                                     {
-                                        var pairSrc = LessMath.Transform2D(posTuple, Tuple.Create(bp.x1, bp.y1, 0d));
-                                        var pairDst = LessMath.Transform2D(posTuple, Tuple.Create(bp.x2, bp.y2, 0d));
+                                        var pairSrc = posT.Transform2D(Tuple.Create((float)bp.x1, (float)bp.y1, 0f));
+                                        var pairDst = posT.Transform2D(Tuple.Create((float)bp.x2, (float)bp.y2, 0f));
                                         return new LineSegment(pairSrc.Item1, pairSrc.Item2, pairDst.Item1, pairDst.Item2);
                                     })
                                     .Where(seg =>
@@ -827,12 +825,12 @@ namespace ClumsyDance.ClumsyDance.Detectors
                                     .OrderBy(seg => LessMath.Point2LineDist(guess.Src.X, guess.Src.Y,
                                         seg.Src.X, seg.Src.Y, seg.Dst.X, seg.Dst.Y))
                                     .FirstOrDefault();
-                                // A found pair sets refined, which selects the orange colour. ls3
-                                // is rebuilt from its own endpoints, not from the found pair.
+                                // A found pair sets refined, which selects the orange colour, and
+                                // ls3 becomes the found pair, brought back into the camera frame.
                                 if (found != null)
                                 {
-                                    var solvedSrc = LessMath.SolveTransform2D(posT, Tuple.Create(ls3.Src.X, ls3.Src.Y, 0f));
-                                    var solvedDst = LessMath.SolveTransform2D(posT, Tuple.Create(ls3.Dst.X, ls3.Dst.Y, 0f));
+                                    var solvedSrc = LessMath.SolveTransform2D(posT, Tuple.Create(found.Src.X, found.Src.Y, 0f));
+                                    var solvedDst = LessMath.SolveTransform2D(posT, Tuple.Create(found.Dst.X, found.Dst.Y, 0f));
                                     ls3 = new LineSegment(solvedSrc.Item1, solvedSrc.Item2, solvedDst.Item1, solvedDst.Item2);
                                     refined = true;
                                 }

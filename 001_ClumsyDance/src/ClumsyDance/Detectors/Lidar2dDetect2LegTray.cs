@@ -160,7 +160,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 BlobPtCount = BlobPtCount,
                 padding = Padding
             };
-            var bps = lbpd.ObtainPairs(lbd);
+            var bps = lbpd.ObtainPairs(lbd, filters: filters);
             // Output is always global here; outCoordinateSystem does not change it.
             return bps.Select(bp =>
             {

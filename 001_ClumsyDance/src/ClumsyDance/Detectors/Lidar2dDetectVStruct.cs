@@ -90,7 +90,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     {
                         var pt2d = pc2dxy[i];
                         // The raw point is passed through the sensor pose and then through the car
-                        // pose. Car filters test the raw point, Sensor filters test pInS and World
+                        // pose. Sensor filters test the raw point, Car filters test pInS and World
                         // filters test pInW.
                         var pInS = LessMath.Transform2D(sensorPosTup, Tuple.Create(pt2d.X, pt2d.Y, (float)0.0));
                         var pInW = LessMath.Transform2D(carPosTup, pInS);
@@ -98,7 +98,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                         {
                             if (f.coordinateSystem == CoordinateSystem.Car)
                             {
-                                if (f.testFunction?.Invoke(new Vector2(pt2d.X, pt2d.Y)) ?? false)
+                                if (f.testFunction?.Invoke(new Vector2(pInS.Item1, pInS.Item2)) ?? false)
                                 {
                                     continue;
                                 }
@@ -110,7 +110,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                             }
                             if (f.coordinateSystem == CoordinateSystem.Sensor)
                             {
-                                if (f.testFunction?.Invoke(new Vector2(pInS.Item1, pInS.Item2)) ?? false)
+                                if (f.testFunction?.Invoke(new Vector2(pt2d.X, pt2d.Y)) ?? false)
                                 {
                                     continue;
                                 }

@@ -177,6 +177,15 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 throw new Exception($"No lidar {this.lidarName}");
             }
 
+            // The approach point is searched for in the lidar's frame, and the result is given back
+            // in global coordinates.
+            var lidarLoc = DetourInterface.lastLocation;
+            var lidarPos = LessMath.Transform2D(Tuple.Create(lidarLoc.x, lidarLoc.y, lidarLoc.th),
+                Tuple.Create(((Component)lidar).x + 0.0, ((Component)lidar).y + 0.0, ((Component)lidar).th + 0.0));
+            var local = LessMath.SolveTransform2D(lidarPos, Tuple.Create(approxX, approxY, 0.0));
+            approxX = local.Item1;
+            approxY = local.Item2;
+
             // sorted by closeness to given initial search
             var lidarptsRaw = ((Lidar2DStat)((Component)lidar).getStatus()).lastFrame;
             var noused = new bool[lidarptsRaw.Length];
@@ -286,7 +295,9 @@ namespace ClumsyDance.ClumsyDance.Detectors
                         lastestPt = from;
                     }
 
-                    return new LineSegment(new System.Numerics.Vector2(lastestPt.x + (float)Ay * 1000.0f, lastestPt.y + (float)Ax * 1000.0f), new System.Numerics.Vector2(lastestPt.x, lastestPt.y));
+                    var src = LessMath.Transform2D(lidarPos, Tuple.Create(lastestPt.x + Ay * 1000.0, lastestPt.y + Ax * 1000.0, 0.0));
+                    var dst = LessMath.Transform2D(lidarPos, Tuple.Create(lastestPt.x + 0.0, lastestPt.y + 0.0, 0.0));
+                    return new LineSegment(src.Item1, src.Item2, dst.Item1, dst.Item2);
                 }
 
                 do

@@ -80,8 +80,13 @@ namespace ClumsyDance.ClumsyDance.Movements
                 vy = sXY;
             }
 
-            // If all points coincide, vn is 0 and the division gives NaN.
+            // If all points coincide there is no direction, and straight ahead, (1, 0), is taken.
             double vn = Math.Sqrt(vx * vx + vy * vy);
+            if (vn == 0)
+            {
+                vx = 1;
+                vn = 1;
+            }
                 
             vx /= vn;
             vy /= vn;
@@ -229,8 +234,16 @@ namespace ClumsyDance.ClumsyDance.Movements
                 }
 
 
-                // Each side's mean is taken over its filled slots. If a side has no filled slot,
-                // Average throws and the movement stops here.
+                // Each side's mean is taken over its filled slots. A side with no filled slot gives
+                // no centre line, and the robot goes straight on for this step.
+                if (!upper.Any(p => p.HasValue) || !lower.Any(p => p.HasValue))
+                {
+                    G.lrDriver.MoveCart(inShelfSpeed, inShelfSpeed);
+                    if ((DateTime.Now - stTime).TotalMilliseconds >= inshelfMillis)
+                        break;
+                    yield return true;
+                    continue;
+                }
                 var upperX = upper.Where(p => p.HasValue)
                                      .Select(p => p.Value.x).Average();
                                       

@@ -78,8 +78,9 @@ namespace ClumsyDance.ClumsyDance.Movements {
                 var left2Right = WheelDetal[0].X > WheelDetal[1].X ? -1 : 1;
                 painter.DrawDot(Color.Chartreuse, currentPos.Item1, currentPos.Item2);
                 // Y is negated and the angle is converted to degrees before being composed onto
-                // the pose.
-                currentPos = LessMath.Transform2D(
+                // the pose, once per sub-step, so the whole travel is applied.
+                for (var j = 0; j < interpN; j++)
+                    currentPos = LessMath.Transform2D(
                         Tuple.Create(currentPos.Item1, currentPos.Item2, currentPos.Item3),
                         Tuple.Create(
                             detalXYCalc.X * detalXLinearFac,

@@ -243,9 +243,14 @@ namespace ClumsyDance.ClumsyDance.Movements
 
                 if (!success)
                 {
-                    // failCnt counts frames in a row with no match and resets on any success. It
-                    // is not compared with failThreshold here.
+                    // failCnt counts frames in a row with no match and resets on any success. Past
+                    // failThreshold the robot is stopped and the movement fails.
                     failCnt += 1;
+                    if (failCnt > failThreshold)
+                    {
+                        moveAction(0, 0);
+                        throw new Exception($"TopHat recess not found in {failCnt} scans");
+                    }
                 }
                 else
                 {

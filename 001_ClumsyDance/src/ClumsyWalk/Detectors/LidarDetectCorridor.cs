@@ -96,6 +96,9 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             {
                 return LessMath.AngleBetweenLines(ll.Item1.X, ll.Item1.Y, ll.Item2.X, ll.Item2.Y, localTo.X, localTo.Y, localFrom.X, localFrom.Y) < 10.0d;
             }).ToList();
+            // Each fit is turned to run along the heading, so their ends can be averaged below.
+            wLeft = wLeft.Select(ll => Vector2.Dot(ll.Item2 - ll.Item1, localTo - localFrom) < 0 ? (ll.Item2, ll.Item1) : ll).ToList();
+            wRight = wRight.Select(ll => Vector2.Dot(ll.Item2 - ll.Item1, localTo - localFrom) < 0 ? (ll.Item2, ll.Item1) : ll).ToList();
 
             // 找到左右的平行线，并且符合走廊宽度
             var candidates = new List<Tuple<int, int, double, double>>();
@@ -160,7 +163,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             // directions exceeds 90 degrees, the right endpoints are swapped so that vec0 pairs
             // with vec2 and vec1 with vec3 before averaging. Without this the midpoints would
             // collapse toward the corridor centre instead of spanning it.
-            if (Math.Acos(Vector2.Dot(normal0, normal1)) > (Math.PI / 2.0d))
+            if (Math.Acos(Math.Clamp(Vector2.Dot(normal0, normal1), -1f, 1f)) > (Math.PI / 2.0d))
             {
                 var tmp = vec3;
                 vec3 = vec2;
@@ -173,7 +176,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             // returned segment always runs forward. If the two averaged midpoints coincide, the
             // length is zero and the division gives NaN, so the comparison is false and no swap
             // happens.
-            if (Math.Acos(Vector2.Dot(localTo - localFrom, unidirectional1 - unidirectional0) / (localTo - localFrom).Length() / (unidirectional1 - unidirectional0).Length()) > (Math.PI / 2.0))
+            if (Math.Acos(Math.Clamp(Vector2.Dot(localTo - localFrom, unidirectional1 - unidirectional0) / (localTo - localFrom).Length() / (unidirectional1 - unidirectional0).Length(), -1f, 1f)) > (Math.PI / 2.0))
             {
                 var tmp = unidirectional1;
                 unidirectional1 = unidirectional0;

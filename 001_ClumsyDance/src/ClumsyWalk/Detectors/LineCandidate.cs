@@ -80,6 +80,12 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         continuousSameSidePts.Add(Ids[i]);
                     }
                 }
+                // The last run, which no sign change closed.
+                if(contCnt > continuousSameSideCnt)
+                {
+                    continuousSameSideCnt = contCnt;
+                    ContinuousSameSideIds = continuousSameSidePts;
+                }
                 // Fraction of points on the negative side, folded to the minority share in [0,
                 // 0.5]. For example, 3 of 10 and 7 of 10 both give 0.3.
                 SidePortion = (float)cnt / (float)Ids.Count;

@@ -184,8 +184,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                         int k = 0;
                         // Drops leading points up to the first place where the points cross the
                         // fit within 9 of it. The run then starts where points straddle the line;
-                        // without such a place, no point is dropped.
-                        for (; k < idxs.Count - 1; k++)
+                        // without such a place, or without a fit, no point is dropped.
+                        for (; candidate.Fit != null && k < idxs.Count - 1; k++)
                         {
                             Vector2 cur = pts[idxs[k]];
                             int sign1 = Math.Sign(LessMath.Point2LineBias(cur, candidate.Fit));
@@ -195,18 +195,18 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                                 break;
                             }
                         }
-                        if (k == idxs.Count - 1) k = 0;
+                        if (k == idxs.Count - 1 || candidate.Fit == null) k = 0;
                         idxs = idxs.Skip(k).ToList();
                         candidate = new LineCandidate(idxs);
                         // On rejection, if nothing was accepted yet from this start, the start is
                         // abandoned. Otherwise the previous accepted candidate stands, and the
-                        // failing reasons are drawn.
+                        // failing reasons are drawn when there is a fit to draw them on.
                         if (candidate.Fit==null || candidate.StandardDeviation > StandardDeviationThreshold ||
                             candidate.ContinuousSameSideCnt > ContinuousSameSideThreshold || 
                             candidate.MaxDistance > 15 ||
                             candidate.SidePortion < SidePortionThreshold)
                         {
-                            if (prevCandidate == null)
+                            if (prevCandidate == null || candidate.Fit == null)
                             {
                                 break;
                             }

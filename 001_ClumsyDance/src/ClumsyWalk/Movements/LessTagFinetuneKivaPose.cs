@@ -132,6 +132,8 @@ namespace ClumsyDance.ClumsyWalk.Movements
                         yield return false;
                     }
                 }
+                else
+                    streak = 0;
                 dth -= nfFac * lastDth;
                 double rot = dth * dthFac;
                 enterRot -= Math.Sign(enterRot - rot) * Math.Min((double)thresRotAcc, Math.Abs(enterRot - rot));
