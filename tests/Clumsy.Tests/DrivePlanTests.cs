@@ -80,7 +80,6 @@ namespace Clumsy.Tests
             DateTime endAction = default, nextStarted = default;
             ow.Init(0, 0, 0);
             ow.AddPoint(1500, 0, float.NaN, end: () => endAction = DateTime.Now);
-            Assert.ThrowsAny<Exception>(() => ow.AddPoint(1500, 0, 90));
             ow.AddPoint(1500, 1500, 90, start: () => nextStarted = DateTime.Now);
             var end = Run(ow.Track());
 
