@@ -61,21 +61,19 @@ namespace Clumsy.Tests
         public void KivaFollowCentresBetweenTheShelfLegs()
         {
             Sim.Layout("{\"type\":\"lidar2d\",\"options\":{\"name\":\"frontlidar\",\"x\":0,\"y\":0,\"th\":0}}");
+            void FollowBetween(IEnumerable<string> legs)
+            {
+                using var scene = Sim.Feed("frontlidar", "{\"circles\":[" + string.Join(",", legs) + "]}");
+                var end = Run(new KivaFollowShelfOfManyLegs { inshelfMillis = 4000, dfac = 150 }.Get());
+                Assert.InRange(end.x, 1000, 1500);
+                Assert.InRange(end.y, -30, 30);
+            }
             Sim.Pose(0, 60, 4);
-            var legs = Enumerable.Range(0, 8).SelectMany(i => new[] { $"[{600 + 250 * i},575,30]", $"[{600 + 250 * i},-575,30]" });
-            using var scene = Sim.Feed("frontlidar", "{\"circles\":[" + string.Join(",", legs) + "]}");
-            var end = Run(new KivaFollowShelfOfManyLegs { inshelfMillis = 4000, dfac = 150 }.Get());
-            Assert.InRange(end.x, 1000, 1500);
-            Assert.InRange(end.y, -30, 30);
+            FollowBetween(Enumerable.Range(0, 8).SelectMany(i => new[] { $"[{600 + 250 * i},575,30]", $"[{600 + 250 * i},-575,30]" }));
 
             // Where one row of legs ends, the robot goes straight on.
             Sim.Pose(0, 0, 0);
-            legs = Enumerable.Range(0, 8).Select(i => $"[{600 + 250 * i},-575,30]").Concat(new[] { "[600,575,30]", "[850,575,30]", "[1100,575,30]" });
-            scene.Dispose();
-            using var fewer = Sim.Feed("frontlidar", "{\"circles\":[" + string.Join(",", legs) + "]}");
-            end = Run(new KivaFollowShelfOfManyLegs { inshelfMillis = 4000, dfac = 150 }.Get());
-            Assert.InRange(end.x, 1000, 1500);
-            Assert.InRange(end.y, -30, 30);
+            FollowBetween(Enumerable.Range(0, 8).Select(i => $"[{600 + 250 * i},-575,30]").Concat(new[] { "[600,575,30]", "[850,575,30]", "[1100,575,30]" }));
         }
 
         [Fact]

@@ -192,7 +192,9 @@ namespace ClumsyCore.Interfaces
 
             // Only the program's own types: ClumsyCore's and those of assemblies built on it.
             var own = typeof(ClumsyLib).Assembly.GetName().Name;
-            type = ReflectionUtils.GetTypes().Where(t => t != null && (t.Assembly.GetName().Name == own || t.Assembly.GetReferencedAssemblies().Any(a => a.Name == own))).FirstOrDefault(t =>
+            var ownAssemblies = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a.GetName().Name == own || a.GetReferencedAssemblies().Any(r => r.Name == own)).ToHashSet();
+            type = ReflectionUtils.GetTypes().Where(t => t != null && ownAssemblies.Contains(t.Assembly)).FirstOrDefault(t =>
                 string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(t.FullName, name, StringComparison.OrdinalIgnoreCase));
             return null;
