@@ -34,9 +34,9 @@ namespace Clumsy.Tests
             program.Type("click Save");
             program.WaitFor("[Alert] Fields Panel: Fields saved to clumsy.json");
             program.Type("");
-            program.Type("show");
-            program.WaitFor("painter layout_frontlidar: 720 dots");
-            program.WaitFor("painter layout_toplidar: 5760 dots");
+            // The painters are redrawn point by point while show prints, so a count may be caught mid-frame.
+            program.ShowUntil("painter layout_frontlidar: 720 dots");
+            program.ShowUntil("painter layout_toplidar: 5760 dots");
             program.ShowUntil("painter layout_toplidar-slice: ");
 
             var lidar = JObject.Parse(File.ReadAllText(Path.Combine(program.Folder, "clumsy.json")))["layout"]["components"][0]["options"];
