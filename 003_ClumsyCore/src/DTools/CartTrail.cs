@@ -97,11 +97,9 @@ namespace ClumsyCore.DTools
                                 changed = true;
                             }
                         }
+                        if (changed)
+                            Redraw();
                     }
-                    if (changed)
-                        lock (sync)
-                            if (enabled)
-                                Redraw();
                 }
                 catch { }
             }
