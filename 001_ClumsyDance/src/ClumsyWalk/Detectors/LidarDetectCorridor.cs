@@ -160,9 +160,10 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             var normal1 = Vector2.Normalize(new Vector2(vec3.X - vec2.X, vec3.Y - vec2.Y));
 
             // The fits were turned along the heading above; should the two still run in opposite
-            // directions, that is if the angle between their unit directions exceeds 90 degrees, the right endpoints are swapped so that vec0 pairs
-            // with vec2 and vec1 with vec3 before averaging. Without this the midpoints would
-            // collapse toward the corridor centre instead of spanning it.
+            // directions, that is if the angle between their unit directions exceeds 90 degrees,
+            // the right endpoints are swapped so that vec0 pairs with vec2 and vec1 with vec3
+            // before averaging. Without this the midpoints would collapse toward the corridor
+            // centre instead of spanning it.
             if (Math.Acos(Math.Clamp(Vector2.Dot(normal0, normal1), -1f, 1f)) > (Math.PI / 2.0d))
             {
                 var tmp = vec3;
