@@ -37,7 +37,7 @@ namespace Clumsy.Tests
             // The 10th point, at 600 mm: 1 - (600 - 100) / (1000 - 100).
             Assert.InRange(stat.triggeredVal, 0.43, 0.46);
             Assert.Equal(new[] { "stop" }, LidarSSC.GetGroupLidarSSC(new[] { "stop", "slow" }));
-            Assert.Empty(LidarSSC.GetGroupLidarSSC());
+            Assert.Equal(new[] { "stop" }, LidarSSC.GetGroupLidarSSC());
 
             Sim.Scan("ssc-lidar", Sim.Wall(600, -200, 600, 200, 10));
             Sim.Until(() => !stat.triggered);

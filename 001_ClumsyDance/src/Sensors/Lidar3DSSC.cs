@@ -16,12 +16,12 @@ namespace ClumsyDance.Sensors
     {
         public static string[] GetGroupLidar3DSSC(string[] filter = null)
         {
-            // A null filter matches no group, so the result is empty.
+            // A null or empty filter matches every group.
             if (filter == null)
                 filter = new string[0];
             return ClumsyCore.Configuration.conf.layout
                .components.OfType<Lidar3DSSC>()
-               .Where(p => p.stat.triggered && p.@group != null && p.@group.Intersect(filter).Any())
+               .Where(p => p.stat.triggered && p.@group != null && (filter.Length == 0 || p.@group.Intersect(filter).Any()))
                .SelectMany(p => p.@group).ToImmutableHashSet().ToArray();
         }
         public string usingLidars = "";

@@ -35,7 +35,9 @@ namespace ClumsyCore.Interfaces
             int errorLenBytes = br.ReadInt32();
             if (errorLenBytes != -1)
             {
-                loc.error = System.Text.Encoding.ASCII.GetString(br.ReadBytes(errorLenBytes));
+                byte[] errorBytes = new byte[errorLenBytes];
+                br.BaseStream.ReadExactly(errorBytes);
+                loc.error = System.Text.Encoding.ASCII.GetString(errorBytes);
             }
 
             return loc;

@@ -29,10 +29,10 @@ namespace ClumsyCore.Sensors
 		{
 			filter ??= Array.Empty<string>();
 			// Returns the distinct group names of triggered LidarSSC components whose group shares
-			// at least one name with filter. A null or empty filter matches nothing.
+			// at least one name with filter. A null or empty filter matches every group.
 			return Configuration.conf.layout.components
 				.OfType<LidarSSC>()
-				.Where(p => p.stat.triggered && p.group is not null && (p.group.Intersect(filter).Any()))
+				.Where(p => p.stat.triggered && p.group is not null && (filter.Length == 0 || p.group.Intersect(filter).Any()))
 				.SelectMany(p => p.group)
 				.ToImmutableHashSet()
 				.ToArray();

@@ -110,7 +110,7 @@ namespace ClumsyCore.Sensors
 			filter ??= Array.Empty<string>();
 			return Configuration.conf.layout.components
 				.OfType<SSC>()
-				.Where(p => p.stat.Triggered && p.group is not null && (p.group.Intersect(filter).Any()))
+				.Where(p => p.stat.Triggered && p.group is not null && (filter.Length == 0 || p.group.Intersect(filter).Any()))
 				.SelectMany(p => p.group)
 				.ToImmutableHashSet()
 				.ToArray();
