@@ -195,7 +195,7 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                                 break;
                             }
                         }
-                        if (k == idxs.Count - 1 || candidate.Fit == null) k = 0;
+                        if (k == idxs.Count - 1) k = 0;
                         idxs = idxs.Skip(k).ToList();
                         candidate = new LineCandidate(idxs);
                         // On rejection, if nothing was accepted yet from this start, the start is
