@@ -229,7 +229,7 @@ namespace ClumsyCore.DrivePlans
                         float vDen = dx * dx + dy * dy;
                         float vDen2 = (float)Math.Sqrt(vDen);
                         // Constant term of the implicit line through the two endpoints. Dividing
-                        // by the segment length at 213 makes bias the signed perpendicular
+                        // by the segment length below makes bias the signed perpendicular
                         // distance from the line.
                         float vNum2 = x0 * (y0 - y1) - y0 * (x0 - x1);
                         // Project pos on eqn(line1)

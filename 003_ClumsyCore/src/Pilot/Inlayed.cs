@@ -348,9 +348,6 @@ namespace ClumsyCore.Pilot
 
     public class AsUpperIO : FieldMember
     {
-        /// <summary>
-        /// Not read in the code here.
-        /// </summary>
         public bool timeOutReset = false;
     }
     public class AsLowerIO : FieldMember

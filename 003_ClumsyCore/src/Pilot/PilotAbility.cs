@@ -13,9 +13,6 @@ namespace ClumsyCore.Pilot
     }
     public abstract class DriveWriter<T> : IDriveWriter where T : DriveWriter<T>
     {
-        /// <summary>
-        /// Not assigned anywhere in the code shown.
-        /// </summary>
         public static T I;
         public abstract string DriveFunction { get; }
     }
