@@ -96,9 +96,9 @@ public class FibonacciSampler
         float Fk = (float)(System.Math.Pow(1.618034f, k) / 2.236068f);
         Vector2 F = new Vector2(Round((float)Fk), Round((float)(Fk * 1.618034f)));
         Vector2 b = 2f * F / kNum;
-        var frfrk = fract(((F.X + 1.0f) * 1.618034f)) - 0.618034f;
-        var fff1 = fract(((F.Y + 1.0f) * 1.618034f)) - 0.618034f;
-        Vector2 bf = new Vector2((float)(2 * System.Math.PI) * (frfrk), (float)(System.Math.PI * 2) * (fff1));
+        var fracX = fract(((F.X + 1.0f) * 1.618034f)) - 0.618034f;
+        var fracY = fract(((F.Y + 1.0f) * 1.618034f)) - 0.618034f;
+        Vector2 bf = new Vector2((float)(2 * System.Math.PI) * (fracX), (float)(System.Math.PI * 2) * (fracY));
         // Inverts the 2x2 lattice basis so the point's (phi, z) maps to lattice coordinates u and
         // v.
         var det = (b.Y * bf.X - b.X * bf.Y);
@@ -182,7 +182,7 @@ public class FibonacciSampler
         List<float> outinten = new List<float>();
         // Smallest groups go first, so points claimed there are no longer available to larger
         // groups.
-        var xds = ds.SelectMany((p, i) => p.Select(z => new ce<(int, int), Vector3, List<int>>(z.Key, vps[i], z.Value))).OrderBy(p => p.ls.Count);
+        var xds = ds.SelectMany((p, i) => p.Select(z => new CandidateGroup<(int, int), Vector3, List<int>>(z.Key, vps[i], z.Value))).OrderBy(p => p.ls.Count);
         foreach (var cand in xds.ToArray())
         {
             var ls = cand.ls.Where(p => !cal[p]).ToArray();

@@ -82,7 +82,7 @@ namespace Robot
                     var bytes = readUpper();
                     var len = BitConverter.ToInt32(bytes, 0);
                     var json = len > 0 && len < 10232 ? Encoding.UTF8.GetString(bytes, 4, len) : null;
-                    if (json != null && Calcg(json) == BitConverter.ToInt32(bytes, 4 + len))
+                    if (json != null && Checksum(json) == BitConverter.ToInt32(bytes, 4 + len))
                     {
                         command = JObject.Parse(json);
                         commandTime = now;
@@ -146,10 +146,10 @@ namespace Robot
         static void Post(DObject so, string json)
         {
             var j = Encoding.UTF8.GetBytes(json);
-            so.Post(BitConverter.GetBytes(j.Length).Concat(j).Concat(BitConverter.GetBytes(Calcg(json))).ToArray(), false);
+            so.Post(BitConverter.GetBytes(j.Length).Concat(j).Concat(BitConverter.GetBytes(Checksum(json))).ToArray(), false);
         }
 
-        static int Calcg(string input)
+        static int Checksum(string input)
         {
             int hashCode = 0;
             foreach (char c in input)

@@ -152,10 +152,10 @@ namespace ClumsyCore.DrivePlans
                     dth = 0.5 * (vl - vr) / dthfac;
 
                     G.lrDriver.MoveCart((int) vl, (int) vr);
-                    var zaq = dth * dthfac / maxSpeed;
-                    // Inflates the error cubically; at zaq = 0.5 the factor is 0.5 + 0.125 * 6 =
+                    var turnRatio = dth * dthfac / maxSpeed;
+                    // Inflates the error cubically; at turnRatio = 0.5 the factor is 0.5 + 0.125 * 6 =
                     // 1.25 times the linear part.
-                    var rdth = Math.Sign(dth) * (Math.Abs(zaq) + Math.Pow(Math.Abs(zaq), 3.0) * 6.0) * maxSpeed / dthfac;
+                    var rdth = Math.Sign(dth) * (Math.Abs(turnRatio) + Math.Pow(Math.Abs(turnRatio), 3.0) * 6.0) * maxSpeed / dthfac;
                     Console.WriteLine($"l{vl:0.00},r{vr:0.00},t{rawVel:0.00},odth{odth:0.00}, dth{dth:0.00}, rdth:{rdth:0.00}");
 
                     // Low-pass with a 0.04 weight, so lastDth responds over roughly 25 ticks.
@@ -248,13 +248,13 @@ namespace ClumsyCore.DrivePlans
                         // Projection parameter of the cart on the segment: 0 at src, 1 at dst, and
                         // outside that range when the cart is beyond an end.
                         float wPercent = ((locX - x0) * dx + (locY - y0) * dy) / vDen;
-                        float xCloset = x0 + wPercent * dx;
-                        float yCloset = y0 + wPercent * dy;
+                        float xClosest = x0 + wPercent * dx;
+                        float yClosest = y0 + wPercent * dy;
 
                         var state = new TrackState();
                         // Remaining distance along the segment direction. It goes negative once
                         // the cart has passed dst.
-                        state.rd = (float)((dstX - xCloset) * dx0 + (dstY - yCloset) * dy0);
+                        state.rd = (float)((dstX - xClosest) * dx0 + (dstY - yClosest) * dy0);
                         state.speed = baseSpeed;
                         state.turnFactor = 1;
                         state.wayPointFinDist = wayPointFinSpeedFactor * Math.Pow(state.speed, wayPointFinSpeedPow) + wayPointFinBase;

@@ -71,9 +71,9 @@ namespace ClumsyCore.DrivePlans
                 tics++;
                 var loc = DetourInterface.getCartLocation();
 
-                int nearest1; double nearestT, nearestDist, nearestpX, nearestpY, nearestAng;
+                int nearestSeg; double nearestT, nearestDist, nearestpX, nearestpY, nearestAng;
           
-                path.NearestPoint(loc.x, loc.y, out nearest1, out nearestT, out nearestpX, out nearestpY, out nearestDist, out nearestAng);
+                path.NearestPoint(loc.x, loc.y, out nearestSeg, out nearestT, out nearestpX, out nearestpY, out nearestDist, out nearestAng);
                 var remainD = path.RemainDistance(loc.x, loc.y);
 
                 if (tics == 1 && remainD < trackFinDist)
@@ -167,8 +167,8 @@ namespace ClumsyCore.DrivePlans
                 }
                 // Translation slows by a Gaussian of the heading error, so the cart mostly rotates
                 // in place when the error is large.
-                var yitao = firstTurn ? 0 : LessMath.gaussmf(dth, speedDegThres, 0);
-                speed *= yitao;
+                var speedGain = firstTurn ? 0 : LessMath.gaussmf(dth, speedDegThres, 0);
+                speed *= speedGain;
                 var objaX = ea * speed + eb * latOff;
                 var objaY = na * speed + nb * latOff;
 

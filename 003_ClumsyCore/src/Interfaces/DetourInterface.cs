@@ -22,7 +22,7 @@ namespace ClumsyCore.Interfaces
         /// <summary>
         /// Starts with an error so readers are warned until a real pose arrives.
         /// </summary>
-        private static Location _lL=new Location { error = "not valid" };
+        private static Location _lastLocation=new Location { error = "not valid" };
         /// <summary>
         /// Shared by both getters, so one warning silences the other until a new pose is assigned.
         /// </summary>
@@ -33,8 +33,8 @@ namespace ClumsyCore.Interfaces
             {
                 if (!problem_issued)
                 {
-                    if (!string.IsNullOrEmpty(_lL.error)
-                        || DateTime.Now.Ticks - _lL.tick > 10_000_000)
+                    if (!string.IsNullOrEmpty(_lastLocation.error)
+                        || DateTime.Now.Ticks - _lastLocation.tick > 10_000_000)
                     {
                         var st = new System.Diagnostics.StackTrace(true);
                         string caller = 
@@ -43,26 +43,26 @@ namespace ClumsyCore.Interfaces
                         problem_issued = true;
                     }
                 }
-                return _lL;
+                return _lastLocation;
             }
             private set
             {
                 problem_issued = false;
-                _lL = value;
+                _lastLocation = value;
             }
         }
         public static double biasX;
         public static double biasY;
         public static double biasTh;
-        private static Location _loL = new Location { error = "not valid" };
+        private static Location _lastOriginalLocation = new Location { error = "not valid" };
         public static Location lastOriginalLocation
         {
             get
             {
                 if (!problem_issued)
                 {
-                    if (!string.IsNullOrEmpty(_loL.error)
-                        || DateTime.Now.Ticks - _loL.tick > 10_000_000)
+                    if (!string.IsNullOrEmpty(_lastOriginalLocation.error)
+                        || DateTime.Now.Ticks - _lastOriginalLocation.tick > 10_000_000)
                     {
                         var st = new System.Diagnostics.StackTrace(true);
                         string caller =
@@ -71,12 +71,12 @@ namespace ClumsyCore.Interfaces
                         problem_issued = true;
                     }
                 }
-                return _loL;
+                return _lastOriginalLocation;
             }
             private set
             {
                 problem_issued = false;
-                _loL = value;
+                _lastOriginalLocation = value;
             }
 
         }

@@ -22,7 +22,7 @@ namespace ClumsyCore.Interfaces
             return JsonConvert.SerializeObject(this);
         }
 
-        private static Location funLocation(BinaryReader br)
+        private static Location ReadLocation(BinaryReader br)
         {
             Location loc = new Location();
             loc.x = br.ReadDouble();
@@ -51,7 +51,7 @@ namespace ClumsyCore.Interfaces
             using (Stream ms = new MemoryStream(buf))
             using (BinaryReader br = new BinaryReader(ms))
             {
-                return funLocation(br);
+                return ReadLocation(br);
             }
         }
     }

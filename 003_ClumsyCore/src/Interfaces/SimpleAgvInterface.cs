@@ -201,7 +201,7 @@ namespace ClumsyCore.Interfaces
                     PilotBase.leaves = PilotBase.leaves.Concat(new[] { siteID }).ToArray();
 
                     DLog.Log($"External leave {siteID}");
-                    leavTasks = leavTasks.ContinueWith(t =>
+                    leaveTasks = leaveTasks.ContinueWith(t =>
                     {
                         while (true)
                         {
@@ -236,7 +236,7 @@ namespace ClumsyCore.Interfaces
                 return;
             }
 
-            leavTasks = leavTasks.ContinueWith(t =>
+            leaveTasks = leaveTasks.ContinueWith(t =>
             {
                 DLog.Log($"- cart leaving {siteID}");
                 PilotBase.leaves = PilotBase.leaves.Concat(new[] { siteID }).ToArray();
@@ -307,7 +307,7 @@ namespace ClumsyCore.Interfaces
             Bad,
         }
 
-        private static Task leavTasks = Task.CompletedTask;
+        private static Task leaveTasks = Task.CompletedTask;
 
         public SimpleAgvInterface()
         {
@@ -380,7 +380,7 @@ namespace ClumsyCore.Interfaces
                         }
                     }
 
-                    while (!leavTasks.Wait(10000))
+                    while (!leaveTasks.Wait(10000))
                     {
                         var trace = new System.Diagnostics.StackTrace(1, true);
                         Console.WriteLine("> Still waiting for Leave action, pending=["+string.Join(",", PilotBase.leaves)+"] Waiter=\r\n" + trace.BetterStackTrace());
@@ -478,7 +478,7 @@ namespace ClumsyCore.Interfaces
             {
                 Console.WriteLine($"Wait script {sai.Metadata.requestInfo}({sai.token})");
                 sai.Wait();
-                while (!leavTasks.Wait(10000))
+                while (!leaveTasks.Wait(10000))
                 {
                     Console.WriteLine("> Wait All: still waiting for Leave action... leaving=" + string.Join(",", PilotBase.leaves));
                 }

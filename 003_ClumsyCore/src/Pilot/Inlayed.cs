@@ -111,10 +111,10 @@ namespace ClumsyCore.Pilot
                             if (length < 1024 * 10 && length > 0)
                             {
                                 string jso = Encoding.UTF8.GetString(bytes, 4, length);
-                                // The checksum is Calcg over the decoded string and sits right
+                                // The checksum is computed over the decoded string and sits right
                                 // after the JSON bytes; the check runs only when IOCheckIntegrity
                                 // is on.
-                                if (Configuration.conf.IOCheckIntegrity && Calcg(jso) != BitConverter.ToInt32(bytes, 4 + length))
+                                if (Configuration.conf.IOCheckIntegrity && Checksum(jso) != BitConverter.ToInt32(bytes, 4 + length))
                                 {
                                     PilotBase.medullaLo = $"{t0:hh:mm:ss.fff}:校验失败";
                                     Thread.Sleep(0);
@@ -164,9 +164,9 @@ namespace ClumsyCore.Pilot
                     pilot.SecurityCheck();
                     string data = JsonConvert.SerializeObject(getStatus());
                     var jbytes = Encoding.UTF8.GetBytes(data);
-                    // Frame = little-endian Int32 byte count + UTF-8 JSON + Int32 Calcg of the
+                    // Frame = little-endian Int32 byte count + UTF-8 JSON + Int32 checksum of the
                     // string, the same layout the lower reader expects.
-                    byte[] toMedulla = BitConverter.GetBytes(jbytes.Length).Concat(jbytes).Concat(BitConverter.GetBytes(Calcg(data))).ToArray();
+                    byte[] toMedulla = BitConverter.GetBytes(jbytes.Length).Concat(jbytes).Concat(BitConverter.GetBytes(Checksum(data))).ToArray();
                     upperSo.Post(toMedulla, false);
                     PilotBase.medullaUp = $"{t0:hh:mm:ss.fff}:发送变量{jbytes.Length}B";
                     // Counts cycles per wall-clock second; the cycle that starts a new second is
@@ -191,7 +191,7 @@ namespace ClumsyCore.Pilot
         /// Both ends must compute this same checksum; int arithmetic wraps on overflow in the
         /// default unchecked context.
         /// </summary>
-        internal static int Calcg(string input)
+        internal static int Checksum(string input)
         {
             int hashCode = 0;
             foreach (char c in input)

@@ -70,28 +70,28 @@ namespace ClumsyCore.Sensors
 					if (lstat.lastFrame == null)
 						return;
 					var contourPts = getContour();
-					var rrp = lstat.lastFrame.Where(p =>
+					var inRegion = lstat.lastFrame.Where(p =>
 					{
 						var pt = LessMath.Transform2D(Tuple.Create(lidar.x, lidar.y, lidar.th), Tuple.Create(p.x, p.y, 0f));
 						// Points with d of 10 or less are dropped. The rest are moved into the map
 						// frame by the lidar pose before the polygon test.
 						return p.d > 10 && LessMath.IsPointInPolygon4(contourPts, new PointF(pt.Item1, pt.Item2));
 					});
-					var rrn = rrp.Count();
-					var res = rrn > thresDot;
+					var inRegionCount = inRegion.Count();
+					var res = inRegionCount > thresDot;
 					var resVal = 0.0f;
 					if (res)
 					{
-						// rrn exceeds thresDot here, so this thresDot-th point in frame order
+						// inRegionCount exceeds thresDot here, so this thresDot-th point in frame order
 						// always exists.
-						var zz = rrp.Skip(thresDot - 1).First();
-						var pts = LessMath.Transform2D(Tuple.Create(lidar.x, lidar.y, lidar.th), Tuple.Create(zz.x, zz.y, 0f));
+						var thresPoint = inRegion.Skip(thresDot - 1).First();
+						var pts = LessMath.Transform2D(Tuple.Create(lidar.x, lidar.y, lidar.th), Tuple.Create(thresPoint.x, thresPoint.y, 0f));
 						resVal = Strength(contourPts, pts.Item1, pts.Item2, directionX, directionY, stopDist);
 					}
 
 					// Across lidars, dots are summed, any trigger triggers, and the largest
 					// strength wins.
-					dotsN += rrn;
+					dotsN += inRegionCount;
 					tempTrigger |= res;
 					tempVal = Math.Max(tempVal, resVal);
 				});

@@ -2,7 +2,7 @@ namespace ClumsyCore.Interfaces.Drivers
 {
     public abstract class SteeringDriver
     {
-		public delegate void MovingCartEvent(SteeringDriver lrDriver);
+		public delegate void MovingCartEvent(SteeringDriver driver);
 		public event MovingCartEvent AfterMovingCart;
 
 		public event MovingCartEvent BeforeMovingCart; 

@@ -5,13 +5,13 @@ using System.Numerics;
 /// One candidate group of FibonacciSampler: its key, the direction cell's point and the indices of
 /// the points in it.
 /// </summary>
-public class ce<TKey, TVp, TLs>
+public class CandidateGroup<TKey, TVp, TLs>
 {
     public TKey key;
     public TVp vp;
     public TLs ls;
 
-    public ce(TKey key, TVp vp, TLs ls)
+    public CandidateGroup(TKey key, TVp vp, TLs ls)
     {
         this.key = key;
         this.vp = vp;
