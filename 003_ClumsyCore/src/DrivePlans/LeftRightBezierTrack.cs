@@ -199,7 +199,7 @@ namespace ClumsyCore.DrivePlans
                 var loc = DetourInterface.getCartLocation();
                 // In reverse the cart's rear leads, so heading is measured from the back by adding
                 // 180 degrees.
-                double tgttheta = isReverse ? loc.th + 180 : loc.th;
+                double travelTh = isReverse ? loc.th + 180 : loc.th;
 
                 // ---- Nearest point on the path ----
                 path.NearestPoint(loc.x, loc.y,
@@ -245,11 +245,11 @@ namespace ClumsyCore.DrivePlans
                 }
 
                 // ---- Predictive pose ----
-                double predTh = Math.Cos((tgttheta + thscale * lastDth) / 180 * Math.PI);
-                double predTs = Math.Sin((tgttheta + thscale * lastDth) / 180 * Math.PI);
+                double predCos = Math.Cos((travelTh + thscale * lastDth) / 180 * Math.PI);
+                double predSin = Math.Sin((travelTh + thscale * lastDth) / 180 * Math.PI);
 
-                float predX = (float)(loc.x + predict * lastSpeed * predTh);
-                float predY = (float)(loc.y + predict * lastSpeed * predTs);
+                float predX = (float)(loc.x + predict * lastSpeed * predCos);
+                float predY = (float)(loc.y + predict * lastSpeed * predSin);
 
                 // ---- Lookahead target ----
                 double tlk = lookAhead;
@@ -279,7 +279,7 @@ namespace ClumsyCore.DrivePlans
 
                 // ---- Heading error to the lookahead target ----
                 double nsdth = Math.Atan2(lky - predY, lkx - predX) / Math.PI * 180d;
-                nsdth = tgttheta - nsdth;
+                nsdth = travelTh - nsdth;
                 // Wrap the heading error into [-180, 180] so the cart always turns the short way.
                 nsdth -= (Math.Round(nsdth / 360d)) * 360d; // normalize
                 // firstTurn only clears after more than 10 consecutive ticks within 2 degrees. Any
@@ -305,12 +305,12 @@ namespace ClumsyCore.DrivePlans
                 speed *= speedgain;
 
                 //スピードの加速度の制御
-                var tgtthAcc = speed > enterSpeed ? thresAcc : thresDeAcc;
-                // Step enterSpeed toward the target by at most tgtthAcc per tick, so speed ramps
+                var speedAcc = speed > enterSpeed ? thresAcc : thresDeAcc;
+                // Step enterSpeed toward the target by at most speedAcc per tick, so speed ramps
                 // linearly instead of jumping. Example: enterSpeed 0, target 350, thresAcc 100
                 // gives 100, 200, 300, 350 on successive ticks. Rising uses thresAcc, falling uses
                 // thresDeAcc.
-                enterSpeed -= Math.Sign(enterSpeed - speed) * Math.Min(tgtthAcc, Math.Abs(enterSpeed - speed));
+                enterSpeed -= Math.Sign(enterSpeed - speed) * Math.Min(speedAcc, Math.Abs(enterSpeed - speed));
                 speed = enterSpeed;
 
                 // Negate after ramping so enterSpeed stays a magnitude and the ramp logic stays

@@ -233,10 +233,9 @@ namespace ClumsyCore.DrivePlans
                         // distance from the line.
                         float vNum2 = x0 * (y0 - y1) - y0 * (x0 - x1);
                         // Project pos on eqn(line1)
-                        float vDen3 = (float)Math.Sqrt(vDen);
-                        if (vDen3 == 0) throw new Exception("Go LR Tracking d=0?");
-                        float dx0 = dx / vDen3;
-                        float dy0 = dy / vDen3;
+                        if (vDen2 == 0) throw new Exception("Go LR Tracking d=0?");
+                        float dx0 = dx / vDen2;
+                        float dy0 = dy / vDen2;
                         pos = DetourInterface.getCartLocation();
                         var dir = pos.th;
                         if (isReverse)
@@ -491,7 +490,7 @@ namespace ClumsyCore.DrivePlans
                         {
                             color = System.Drawing.Color.White,
                             endArrow = true,
-                            xy = new []{new float2() { x = predX, y = predY },new float2() { x = (float)vDisplayX, y = (float)vDisplayY }},
+                            xy = new []{new float2() { x = predX, y = predY },new float2() { x = vDisplayX, y = vDisplayY }},
                         });
                         xviz.Add(new ClumsyCore.DTools.Painter.Line()
                         {

@@ -80,17 +80,17 @@ namespace ClumsyCore.DrivePlans
 
                 var loc = DetourInterface.getCartLocation();
                 
-                var p_srcFront = loc.x;
-                var p_srcRear = loc.y;
+                var cartX = loc.x;
+                var cartY = loc.y;
                 var go_href = Math.Atan2(dstY - srcY, dstX - srcX) / Math.PI * 180;
-                var mldist = ((p_srcFront * dy - p_srcRear * dx + cDet) / ddsqrt);
+                var mldist = ((cartX * dy - cartY * dx + cDet) / ddsqrt);
                 // Projection parameter along the segment: 0 at the source and 1 at the
-                // destination, so p_sebt is the foot of the perpendicular from the cart.
-                var mldist2 = ((p_srcFront - srcX) * dx + (p_srcRear - srcY) * dy) / (dd);
-                var p_sebtFront = srcX + mldist2 * dx;
-                var p_sebtRear = srcY + mldist2 * dy;
+                // destination, so footX, footY is the foot of the perpendicular from the cart.
+                var mldist2 = ((cartX - srcX) * dx + (cartY - srcY) * dy) / (dd);
+                var footX = srcX + mldist2 * dx;
+                var footY = srcY + mldist2 * dy;
 
-                var p_remainingDist = (dstX - p_sebtFront) * uX + (dstY - p_sebtRear) * uY;
+                var p_remainingDist = (dstX - footX) * uX + (dstY - footY) * uY;
 
                 _speed = basespeed;
 
@@ -126,8 +126,8 @@ namespace ClumsyCore.DrivePlans
                 // far off the line, so the aim point stays near the foot point.
                 var rx = LessMath.gaussmf((r_dist - radius), radius / 3f, 0);
                 dynamicLookAhead = LessMath.gaussmf(r_dist, laDistDecay, 0) * (radius * rx + (1 - rx) * dynamicLookAhead);
-                double g_lootX = p_sebtFront + uX * dynamicLookAhead;
-                double g_lootY = p_sebtRear + uY * dynamicLookAhead;
+                double aimX = footX + uX * dynamicLookAhead;
+                double aimY = footY + uY * dynamicLookAhead;
 
                 
 
@@ -136,9 +136,9 @@ namespace ClumsyCore.DrivePlans
                 {
                     (float destX, float destY, double outSpeed, bool reverse) = avoidance.Dodge((float)srcX, (float)srcY, loc,
                         (float)dstX, (float)dstY,
-                        (float)g_lootX, (float)g_lootY, _speed);
-                    g_lootX = destX;
-                    g_lootY = destY;
+                        (float)aimX, (float)aimY, _speed);
+                    aimX = destX;
+                    aimY = destY;
                     _speed = outSpeed;
                     dodgeUpdate = reverse;
                 }
@@ -154,7 +154,7 @@ namespace ClumsyCore.DrivePlans
                     continue;
                 }
 
-                var thndir = Math.Atan2(g_lootY - p_srcRear, g_lootX - p_srcFront) / Math.PI * 180;
+                var thndir = Math.Atan2(aimY - cartY, aimX - cartX) / Math.PI * 180;
                 var th_dx = LessMath.ThDiff(loc.th, thndir);
                 var th_href = LessMath.ThDiff(loc.th, go_href);
                 var th_inv = LessMath.ThDiff(loc.th + 180, thndir);
@@ -222,23 +222,21 @@ namespace ClumsyCore.DrivePlans
                 if (debugPrint) Console.WriteLine($"MA: {lastSpeed:0}({avgRot},obj={_speed:0.0}),dth={to_dth:0.0}, rot={to_yaw:0.0}, bias:{mldist:0.0}, rd:{p_remainingDist}, ang={to_dth2:0.0}.{to_yaw_q:0.0}");
                 G.swDriver.MoveCart(lastSpeed, -to_dth + dthBias);
 
-                var rFront = loc.x;
-                var rEnd = loc.y;
                 painter.Clear();
                 painter.Add(new Painter.Line()
                 {
-                    color = Color.DeepSkyBlue, width = 1, xy = new float2[] { new float2() { x = (float)rFront, y = (float)rEnd }, new float2() { x = (float)p_srcFront, y = (float)p_srcRear } }
+                    color = Color.DeepSkyBlue, width = 1, xy = new float2[] { new float2() { x = (float)cartX, y = (float)cartY }, new float2() { x = (float)cartX, y = (float)cartY } }
                 });
                 painter.Add(new Painter.Line()
                 {
                     color = Color.White, width = 1, endArrow = true,
-                    xy = new float2[] { new float2() { x = (float)p_srcFront, y = (float)p_srcRear }, new float2() { x = (float)g_lootX, y = (float)g_lootY } }
+                    xy = new float2[] { new float2() { x = (float)cartX, y = (float)cartY }, new float2() { x = (float)aimX, y = (float)aimY } }
                 });
                 painter.Add(new Painter.Line()
                 {
                     color = Color.GreenYellow, width = 1, endArrow = true,
-                    xy = new float2[] { new float2() { x = (float)rFront, y = (float)rEnd },
-                    new float2() { x = (float)(rFront + 1000 * Math.Cos(loc.th / 180 * Math.PI)), y = (float)(rEnd + 1000 * Math.Sin(loc.th / 180 * Math.PI))} }
+                    xy = new float2[] { new float2() { x = (float)cartX, y = (float)cartY },
+                    new float2() { x = (float)(cartX + 1000 * Math.Cos(loc.th / 180 * Math.PI)), y = (float)(cartY + 1000 * Math.Sin(loc.th / 180 * Math.PI))} }
                 });
                 painter.Add(new Painter.Line()
                 {

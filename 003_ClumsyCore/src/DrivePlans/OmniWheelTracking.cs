@@ -244,13 +244,12 @@ namespace ClumsyCore.DrivePlans
                     // A and dab give the signed perpendicular distance lss from the segment line.
                     // The sign tells which side of the line the robot is on.
                     float A = ax * (ay - by) - ay * (ax - bx);
-                    float dB = (float)Math.Sqrt(dab2);
 
-                    if (dB == 0)
+                    if (dab == 0)
                         throw new Exception($"Go Omni Tracking d=0?");
 
-                    float B0 = abx / dB;
-                    float C0 = aby / dB;
+                    float B0 = abx / dab;
+                    float C0 = aby / dab;
 
                     var pos = cb.pos = DetourInterface.getCartLocation();
                     float px = (float)pos.x;
@@ -273,13 +272,9 @@ namespace ClumsyCore.DrivePlans
                     // base 1000 gives 1400.
                     vel.wayPointFinDist = wayPointFinSpeedFactor * Math.Pow(vel.speed, wayPointFinSpeedPow) + wayPointFinBase;
 
-                    // s holds the cosine and c holds the sine. They are used only for the heading
-                    // arrow in the debug drawing.
-                    double s = Math.Cos(pos.th / 180 * Math.PI);
-                    double c = Math.Sin(pos.th / 180 * Math.PI);
-
-                    float x = (float)pos.x;
-                    float y = (float)pos.y;
+                    // Used only for the heading arrow in the debug drawing.
+                    double cos = Math.Cos(pos.th / 180 * Math.PI);
+                    double sin = Math.Sin(pos.th / 180 * Math.PI);
 
                     double lookAheadAdj = lookAhead + Math.Pow(thConvergeSpeed, lookAheadPow) * lookAheadFactor;
 
@@ -289,12 +284,8 @@ namespace ClumsyCore.DrivePlans
                     lookAheadAdj = LessMath.gaussmf(lss, lineSnappingDist) * lookAheadAdj;
                     lookAheadAdj = (float)(lookAheadAdj * (1 + Math.Max(0, vel.wayPointFinDist - vel.rd) / vel.wayPointFinDist * stoppingLAFac));
 
-                    var lsd = ((px - ax) * abx + (py - ay) * aby) / dab2;
-                    var lsX = ax + lsd * abx;
-                    var lsY = ay + lsd * aby;
-
-                    double vhx = lsX + B0 * lookAheadAdj;
-                    double vhy = lsY + C0 * lookAheadAdj;
+                    double vhx = pdx + B0 * lookAheadAdj;
+                    double vhy = pdy + C0 * lookAheadAdj;
 
                     bool escaping = false;
 
@@ -319,8 +310,8 @@ namespace ClumsyCore.DrivePlans
 
                     var vdth = (Math.Atan2(rdlrth.Item2, rdlrth.Item1)) + speedDirBias;
 
-                    var vl = Math.Cos(vdth);
-                    var vr = Math.Sin(vdth);
+                    var dirX = Math.Cos(vdth);
+                    var dirY = Math.Sin(vdth);
 
                     double dth = LessMath.thDiff(0, (float)rdlrth.Item3);
 
@@ -452,7 +443,7 @@ namespace ClumsyCore.DrivePlans
 
                     // The integrator only accumulates when the robot is close to the line and well
                     // aligned. This is the role of the gaussian weights.
-                    integrateBias += (float)(vr / 1000 * Configuration.conf.DriveTaskInterval * LessMath.gaussmf(lss, integrateBiasSig) * LessMath.gaussmf(dth, integrateAngSig));
+                    integrateBias += (float)(dirY / 1000 * Configuration.conf.DriveTaskInterval * LessMath.gaussmf(lss, integrateBiasSig) * LessMath.gaussmf(dth, integrateAngSig));
                     // A saturation of 0, the default, pins the integrator to 0, so the integral
                     // terms are off unless it is configured.
                     if(Math.Abs(integrateBias) > integrateSaturationBias)
@@ -467,19 +458,19 @@ namespace ClumsyCore.DrivePlans
 
                     var latControlAng = Math.Atan2(latControlVectorRobot.Item2, latControlVectorRobot.Item1);
 
-                    double vlx = (vl + integrateBias * integrateBiasFac * Math.Cos(latControlAng)) * vel.speed;
+                    double vx = (dirX + integrateBias * integrateBiasFac * Math.Cos(latControlAng)) * vel.speed;
                     // Rate-limits each velocity component to change by at most thresAcc per cycle.
                     // Example: enterX=0, target 300, thresAcc 100 gives 100, then 200, then 300.
-                    enterX = enterX - Math.Sign(enterX - vlx) * Math.Min(thresAcc, Math.Abs(enterX - vlx));
+                    enterX = enterX - Math.Sign(enterX - vx) * Math.Min(thresAcc, Math.Abs(enterX - vx));
                     // With skipZeroEnter set, the ramp is still tracked but the raw command is
                     // sent.
                     if (!skipZeroEnter)
-                        vlx = enterX;
+                        vx = enterX;
 
-                    double vrx = (vr + integrateBias * integrateBiasFac * Math.Sin(latControlAng)) * vel.speed;
-                    enterY = enterY - Math.Sign(enterY - vrx) * Math.Min(thresAcc, Math.Abs(enterY - vrx));
+                    double vy = (dirY + integrateBias * integrateBiasFac * Math.Sin(latControlAng)) * vel.speed;
+                    enterY = enterY - Math.Sign(enterY - vy) * Math.Min(thresAcc, Math.Abs(enterY - vy));
                     if (!skipZeroEnter)
-                        vrx = enterY;
+                        vy = enterY;
 
                     integrateDth += (float)(dth / 1000 * Configuration.conf.DriveTaskInterval * LessMath.gaussmf(lss, integrateBiasSig) * LessMath.gaussmf(dth, integrateAngSig));
                     if (Math.Abs(integrateDth) > integrateSaturationDth)
@@ -500,10 +491,10 @@ namespace ClumsyCore.DrivePlans
                     // heading is nearly aligned.
                     if (rotationMode && Math.Abs(dth) > finThAccuracy * 0.5)
                     {
-                        vlx = vrx = 0;
+                        vx = vy = 0;
                     }
 
-                    G.oDriver.MoveCart((float)vlx, (float)vrx, (float)wth);
+                    G.oDriver.MoveCart((float)vx, (float)vy, (float)wth);
 
                     // debug
                     {
@@ -514,7 +505,7 @@ namespace ClumsyCore.DrivePlans
                             color = System.Drawing.Color.White,
                             endArrow = true,
                             xy = new[] {
-                                new float2{x=x,y=y },
+                                new float2{x=px,y=py },
                                 new float2{x=(float)vhx,y=(float)vhy }
                             }
                         });
@@ -536,19 +527,19 @@ namespace ClumsyCore.DrivePlans
                             endArrow = true,
                             xy = new[] {
                                 new float2{x = px, y = py},
-                                new float2{x = (float)(px + 1000*s), y = (float)(py + 1000*c)},
+                                new float2{x = (float)(px + 1000*cos), y = (float)(py + 1000*sin)},
                             }
                         });
 
                         if (debugPrint)
-                            Hedingben.ToastText($"xyr:{vlx:0.0}/{vrx:0.0}/{wth:0.0},v{vel.speed:0.00},vxyth:({vl:0.0},{vr:0.0}),dth:{dth:0.0},bias:{lss:0.0}-la:{lookAheadAdj:0.0},rd:{vel.rd:0.0}",
+                            Hedingben.ToastText($"xyr:{vx:0.0}/{vy:0.0}/{wth:0.0},v{vel.speed:0.00},vxyth:({dirX:0.0},{dirY:0.0}),dth:{dth:0.0},bias:{lss:0.0}-la:{lookAheadAdj:0.0},rd:{vel.rd:0.0}",
                                 "OmniWheelTracking-debug");
                     }
 
                     // Exponential averages with weight 0.05. thConvergeSpeed feeds back into the
                     // look-ahead length.
                     thConvergeEnter = angEstimated * 0.05 + (0.95) * thConvergeEnter;
-                    thConvergeSpeed = Math.Sqrt(vrx * vrx + vlx * vlx) * 0.05 + (0.95) * thConvergeSpeed;
+                    thConvergeSpeed = Math.Sqrt(vy * vy + vx * vx) * 0.05 + (0.95) * thConvergeSpeed;
 
                     yield return true;
                 }

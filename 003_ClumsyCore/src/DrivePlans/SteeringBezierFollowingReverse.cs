@@ -128,13 +128,13 @@ namespace ClumsyCore.DrivePlans {
                     if (thresDeAcc > 0) aThres = thresDeAcc;
                 }
                 // The step is advanced with the wheel offset negated, since travel is reversed.
-                var desiredSteeringWheelDistance = -wheel_offset;
+                var reverseWheelOffset = -wheel_offset;
                 double curDist = wheel_offset == 0
                     ? Math.Cos(nth / 180 * Math.PI) * stat.velocity
-                    : SteeringHelper.CartDistanceFromSteeringWheelDistance(nth, wheelbase, stat.velocity, desiredSteeringWheelDistance);
+                    : SteeringHelper.CartDistanceFromSteeringWheelDistance(nth, wheelbase, stat.velocity, reverseWheelOffset);
                 double reqAheadDist = refAheadBase + Math.Abs(refAheadScale * curDist);
                 SteeringHelper.AdvanceArcFromSteering(l.x, l.y, myth, nth, wheelbase, reqAheadDist,
-                    desiredSteeringWheelDistance, out _, out double nx, out double ny, out double nHeading);
+                    reverseWheelOffset, out _, out double nx, out double ny, out double nHeading);
 
                 path.ProjectToExtendedPath(nx, ny, out double prS, out double pr_px, out double pr_py, out double pr_th, out double prBias, out _);
 
@@ -169,8 +169,7 @@ namespace ClumsyCore.DrivePlans {
                 dirFix *= directionFac;
                 trueAngle += dirFix;
 
-                double posang = kappaFf;
-                var kffSigned = SteeringHelper.SteeringFromCurvature(posang, wheelbase, desiredSteeringWheelDistance);
+                var kffSigned = SteeringHelper.SteeringFromCurvature(kappaFf, wheelbase, reverseWheelOffset);
                 trueAngle += kffSigned;
 
                 if (Math.Abs(trueAngle) > angleThres) trueAngle = Math.Sign(trueAngle) * angleThres; //nice limiter
@@ -204,7 +203,7 @@ namespace ClumsyCore.DrivePlans {
 
                 painter.Clear(); path.SamplePath(60, out double[] iix, out double[] iiy); for (int i = 0; i < iix.Length - 1; i++) painter.DrawLine(Color.Red, (float)iix[i], (float)iiy[i], (float)iix[i + 1], (float)iiy[i + 1]);
                 painter.DrawLine(Color.Yellow, (float)l.x, (float)l.y, (float)px, (float)py);
-                SteeringHelper.DrawPredictionArcFromSteering(painter, Color.Aqua, l.x, l.y, myth, nth, wheelbase, reqAheadDist, desiredSteeringWheelDistance, 8);
+                SteeringHelper.DrawPredictionArcFromSteering(painter, Color.Aqua, l.x, l.y, myth, nth, wheelbase, reqAheadDist, reverseWheelOffset, 8);
                 SteeringHelper.DrawHeadingArrow(painter, Color.Orange, nx, ny, nHeading, 500, 2);
                 painter.DrawLine(Color.Cyan, (float)nx, (float)ny, (float)pr_px, (float)pr_py);
                 painter.DrawLine(Color.White, (float)nx, (float)ny, (float)gtx, (float)gty);

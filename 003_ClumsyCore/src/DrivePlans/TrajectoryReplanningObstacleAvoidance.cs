@@ -46,14 +46,14 @@ namespace ClumsyCore.DrivePlans {
 
             float baseLen = (float)Math.Sqrt((dstX - srcX) * (dstX - srcX) + (dstY - srcY) * (dstY - srcY));
 
-            // Despite the names, sin is the x component and cos the y component of the unit vector
-            // from src to dst, so (cos, -sin) and (-cos, sin) are the two normals of the path.
-            float sin = (dstX - srcX) / baseLen, cos = (dstY - srcY) / baseLen;
+            // (dirX, dirY) is the unit vector from src to dst, so (dirY, -dirX) and (-dirY, dirX)
+            // are the two normals of the path.
+            float dirX = (dstX - srcX) / baseLen, dirY = (dstY - srcY) / baseLen;
 
             // Signed distance still to go from the cart to dst along the path direction; lidar
             // points beyond it are ignored below, so obstacles past the segment end do not slow
             // the cart.
-            double disLimit = ((dstX - pos.x) * sin + (dstY - pos.y) * cos);
+            double disLimit = ((dstX - pos.x) * dirX + (dstY - pos.y) * dirY);
 
             for (int j = 0; j < detourDeg * 2 + 1; j++) {
                 disTogo[j] = 9999;
@@ -62,14 +62,14 @@ namespace ClumsyCore.DrivePlans {
                 double cth = Math.Cos(th), sth = Math.Sin(th);
                 // Boundary line shifted derailWidth to one side of the path; the next line finds
                 // where the ray at angle th meets it.
-                float x1 = srcX - cos * derailWidth, y1 = srcY + sin * derailWidth, x2 = dstX - cos * derailWidth, y2 = dstY + sin * derailWidth;
+                float x1 = srcX - dirY * derailWidth, y1 = srcY + dirX * derailWidth, x2 = dstX - dirY * derailWidth, y2 = dstY + dirX * derailWidth;
                 double ndis = ((pos.x - x1) * (y2 - y1) - (pos.y - y1) * (x2 - x1)) / (x2 * sth - x1 * sth + y1 * cth - y2 * cth);
                 // A negative hit is behind the cart, so it counts as no boundary on that side
                 // (9999).
                 if (ndis < 0) ndis = 9999;
                 dis = ndis;
 
-                x1 = srcX + cos * derailWidth; y1 = srcY - sin * derailWidth; x2 = dstX + cos * derailWidth; y2 = dstY - sin * derailWidth;
+                x1 = srcX + dirY * derailWidth; y1 = srcY - dirX * derailWidth; x2 = dstX + dirY * derailWidth; y2 = dstY - dirX * derailWidth;
                 ndis = ((pos.x - x1) * (y2 - y1) - (pos.y - y1) * (x2 - x1)) / (x2 * sth - x1 * sth + y1 * cth - y2 * cth);
                 if (ndis < 0) ndis = 9999;
                 // The nearer of the two side hits is kept (a hit behind is 9999), so a ray inside
@@ -213,9 +213,7 @@ namespace ClumsyCore.DrivePlans {
                     }
                 } else offsetR = (int)offset;
 
-                float lkx1 = lkx;
-                float lky1 = lky;
-                PainterDodge.Add(new Painter.Line { color = System.Drawing.Color.DarkGray, width = 3, xy = new float2[] { new float2 { x = (float)pos.x, y = (float)pos.y }, new float2 { x = lkx1, y = lky1 } } });
+                PainterDodge.Add(new Painter.Line { color = System.Drawing.Color.DarkGray, width = 3, xy = new float2[] { new float2 { x = (float)pos.x, y = (float)pos.y }, new float2 { x = lkx, y = lky } } });
                 foreach (var component in Configuration.conf.layout.components.OfType<Lidar2D>()) {
                     var status = (Lidar2DStat)component.getStatus();
                     if (status.lastFrame != null)
@@ -242,7 +240,7 @@ namespace ClumsyCore.DrivePlans {
                 {
                     int sgn = Math.Sign(offsetR - offset);
                     // Unit normal of the path pointing to the side the cart turns toward.
-                    float ux = -cos * sgn, uy = sin * sgn;
+                    float ux = -dirY * sgn, uy = dirX * sgn;
                     // The bin one degree back toward the lookahead, the nearest blocked edge next
                     // to the chosen gap.
                     var minPI = Tuple.Create(offsetR - sgn + detourDeg, minD[offsetR - sgn + detourDeg]);
@@ -251,14 +249,14 @@ namespace ClumsyCore.DrivePlans {
                     // The obstacle hit of that bin moved half a cart width toward the dodge side.
                     var trsP = Tuple.Create(trs[minPI.Item1].Item1 + ux * cartWidth / 2.0, trs[minPI.Item1].Item2 + uy * cartWidth / 2.0);
 
-                    double dis0 = sin * p0.Item1 + cos * p0.Item2;
-                    double dis1 = sin * trsP.Item1 + cos * trsP.Item2;
+                    double dis0 = dirX * p0.Item1 + dirY * p0.Item2;
+                    double dis1 = dirX * trsP.Item1 + dirY * trsP.Item2;
                     double p0up = ux * p0.Item1 + uy * p0.Item2, trsPup = ux * trsP.Item1 + uy * trsP.Item2;
                     double maxup = Math.Max(p0up, trsPup);
                     bool origDetourIntersect = false;
                     // Back onto the path direction at the obstacle's depth plus half a cart
                     // length, held at the widest sideways offset of p0 and trsP.
-                    var dodgePOrig = Tuple.Create(dis1 * sin + maxup * ux + cartLength / 2 * sin, dis1 * cos + maxup * uy + cartLength / 2 * cos);
+                    var dodgePOrig = Tuple.Create(dis1 * dirX + maxup * ux + cartLength / 2 * dirX, dis1 * dirY + maxup * uy + cartLength / 2 * dirY);
                     var ddX = dodgePOrig.Item1 - pos.x;
                     var ddY = dodgePOrig.Item2 - pos.y;
 
