@@ -44,7 +44,7 @@ public class FibonacciSampler
     }
     static public float fract(float v)
     {
-        return (float)(v - Floor(v));
+        return v - Floor(v);
     }
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit)]
     struct FloatIntUnion
@@ -94,7 +94,7 @@ public class FibonacciSampler
         // the poles 1 - z² shrinks and so does k.
         double k = System.Math.Max(2, (Floor(Log2(kNum * 6.2831855f * 0.5f * 2.236068f * (1 - p.Z * p.Z)) / Log2(2.618034f))));
         float Fk = (float)(System.Math.Pow(1.618034f, k) / 2.236068f);
-        Vector2 F = new Vector2(Round((float)Fk), Round((float)(Fk * 1.618034f)));
+        Vector2 F = new Vector2(Round(Fk), Round(Fk * 1.618034f));
         Vector2 b = 2f * F / kNum;
         var fracX = fract(((F.X + 1.0f) * 1.618034f)) - 0.618034f;
         var fracY = fract(((F.Y + 1.0f) * 1.618034f)) - 0.618034f;

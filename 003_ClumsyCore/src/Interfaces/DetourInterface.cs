@@ -38,7 +38,7 @@ namespace ClumsyCore.Interfaces
                     {
                         var st = new System.Diagnostics.StackTrace(true);
                         string caller = 
-                            string.Join("\n",   st.ToString().ToString().Split('\n').Skip(1).Take(3));
+                            string.Join("\n",   st.ToString().Split('\n').Skip(1).Take(3));
                         Hedingben.ToastText("Caution: using obsolete lastlocation from " + caller + "\r\n....", "DetourInterface-usage");
                         problem_issued = true;
                     }
@@ -66,7 +66,7 @@ namespace ClumsyCore.Interfaces
                     {
                         var st = new System.Diagnostics.StackTrace(true);
                         string caller =
-                            string.Join("\n", st.ToString().ToString().Split('\n').Skip(1).Take(3));
+                            string.Join("\n", st.ToString().Split('\n').Skip(1).Take(3));
                         Hedingben.ToastText("Caution: using obsolete lastOriginallocation from " + caller + "\r\n....", "DetourInterface-usage");
                         problem_issued = true;
                     }
@@ -207,7 +207,7 @@ namespace ClumsyCore.Interfaces
             Location tpos = getCartLocation();
             DLog.Log(string.Format("Write position, call:http://127.0.0.1:4321/setLocation?x={0}&y={1}&th={2}", tpos.x, tpos.y, tpos.th));
             TaskCompletionSource<int> tcs = new TaskCompletionSource<int>();
-            var _task = Task.Run(async () =>
+            Task.Run(async () =>
             {
                 while (true)
                 {

@@ -326,7 +326,6 @@ namespace ClumsyCore.Pilot
         /// </summary>
         public static TDrivePlan LoadParams<TDrivePlan>(TDrivePlan tobj, params string[] postfixes)
         {
-            var obj = tobj;
             foreach (FieldInfo field in typeof(TDrivePlan).GetFields())
             {
                 FieldInfo load = null;
@@ -340,9 +339,9 @@ namespace ClumsyCore.Pilot
                     load = typeof(T).GetField(field.Name);
                 }
                 if (load != null)
-                    field.SetValue(obj, load.GetValue(conf));
+                    field.SetValue(tobj, load.GetValue(conf));
             }
-            return obj;
+            return tobj;
         }
     }
 
