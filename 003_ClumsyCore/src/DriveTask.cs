@@ -17,12 +17,12 @@ public class DriveTask
     public int stopped_reason;
     private Thread th;
     private int stop_condition_id;
-    private static int DN;
+    private static int lastID;
 
     public static void WaitDriveTask(IEnumerable<bool> driveAction) => new DriveTask(driveAction).Wait();
     static Dictionary<int, DriveTaskStat> tasks = new Dictionary<int, DriveTaskStat>();
     static object statSync = new object();
-    static object syncDN = new object();
+    static object syncLastID = new object();
 
     public class DriveTaskStat
     {
@@ -56,10 +56,10 @@ public class DriveTask
     /// <param name="customName">The name of the task. If this parameter is not specified, the full name of the class of the method will be used.</param>
     public DriveTask(IEnumerable<bool> driveAction, string customName = null, bool strictSync = true)
     {
-        lock (syncDN)
+        lock (syncLastID)
         {
-            DN++;
-            thisID = DN;
+            lastID++;
+            thisID = lastID;
         }
         // Without a custom name, the iterator's generated class name is used, prefixed by its
         // declaring type when there is one.

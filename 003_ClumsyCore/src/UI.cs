@@ -161,9 +161,9 @@ namespace ClumsyCore
 				"/remote",
 				(str) =>
 				{
-					var dur = G.watch.ElapsedMilliseconds;
+					var start = G.watch.ElapsedMilliseconds;
 					var resultsStr = hc.PostAsync("http://127.0.0.1:9697/", new System.Net.Http.StringContent(str)).Result.Content.ReadAsStringAsync().Result;
-					return JsonConvert.SerializeObject(new { dur = G.watch.ElapsedMilliseconds - dur, resultsStr });
+					return JsonConvert.SerializeObject(new { dur = G.watch.ElapsedMilliseconds - start, resultsStr });
 				}
 			);
 			PicoHttpServer.AddGetHandler(
@@ -353,8 +353,8 @@ namespace ClumsyCore
 						{
 							if (method.GetParameters().Length != 0)
 								continue;
-							MethodMember fm = (MethodMember)Attribute.GetCustomAttribute(method, typeof(MethodMember));
-							actions.Add(new { name = fm.name, desc = fm.desc, fn = method.Name });
+							MethodMember mm = (MethodMember)Attribute.GetCustomAttribute(method, typeof(MethodMember));
+							actions.Add(new { name = mm.name, desc = mm.desc, fn = method.Name });
 						}
 					}
 					return JsonConvert.SerializeObject(new

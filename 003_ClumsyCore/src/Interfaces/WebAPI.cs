@@ -91,7 +91,7 @@ namespace ClumsyCore.Interfaces
                 }
             });
 
-            PicoHttpServer.AddPostTextHandler("/btw", new { }, (ascQ, code) =>
+            PicoHttpServer.AddPostTextHandler("/btw", new { }, (query, code) =>
             {
                 Console.WriteLine("> BTW Script:" + code);
                 try
