@@ -97,11 +97,11 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 {
                     var ptD = depths[pt];
                     // search upwards
-                    var curY = pt % data.width;
-                    var curX = pt / data.width;
-                    for (int i = curX + 1; i < data.height; i++)
+                    var col = pt % data.width;
+                    var row = pt / data.width;
+                    for (int i = row + 1; i < data.height; i++)
                     {
-                        var nidx = i * data.width + curY;
+                        var nidx = i * data.width + col;
                         var nd = depths[nidx];
                         // The scan covers the whole column and does not stop at the first
                         // mismatch. Any pixel whose depth is within 100 of the anchor's depth is
@@ -113,9 +113,9 @@ namespace ClumsyDance.ClumsyDance.Detectors
                         }
                     }
                     // search downwards
-                    for (int i = curX - 1; i >= 0; i--)
+                    for (int i = row - 1; i >= 0; i--)
                     {
-                        var nidx = i * data.width + curY;
+                        var nidx = i * data.width + col;
                         var nd = depths[nidx];
                         if (Math.Abs(ptD - nd) < 100)
                         {

@@ -28,7 +28,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
     /// </summary>
     public class Cam3dDetectTray : IObjectDetector
     {
-        public static Vector3[] ColorslList;
+        public static Vector3[] ColorsList;
         /// <summary>
         /// Builds a 256-entry colour ramp in four 64-step quarters: blue to cyan, cyan to green,
         /// green to yellow, yellow to red. Index 64 is (0, 1, 1) and index 192 is (1, 1, 0). Index
@@ -36,23 +36,23 @@ namespace ClumsyDance.ClumsyDance.Detectors
         /// </summary>
         static Cam3dDetectTray()
         {
-            ColorslList = new Vector3[256];
+            ColorsList = new Vector3[256];
             int cnt = 0;
             for (int i = 0; i < 64; i++)
             {
-                ColorslList[cnt++] = new Vector3(0, (float)i / 64, 1);
+                ColorsList[cnt++] = new Vector3(0, (float)i / 64, 1);
             }
             for (int i = 0; i < 64; i++)
             {
-                ColorslList[cnt++] = new Vector3(0, 1, (64 - (float)i) / 64);
+                ColorsList[cnt++] = new Vector3(0, 1, (64 - (float)i) / 64);
             }
             for (int i = 0; i < 64; i++)
             {
-                ColorslList[cnt++] = new Vector3((float)i / 64, 1, 0);
+                ColorsList[cnt++] = new Vector3((float)i / 64, 1, 0);
             }
             for (int i = 0; i < 64; i++)
             {
-                ColorslList[cnt++] = new Vector3(1, (64 - (float)i) / 64, 0);
+                ColorsList[cnt++] = new Vector3(1, (64 - (float)i) / 64, 0);
             }
         }
 
@@ -179,8 +179,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
             // The sensor pose is chained onto the current vehicle pose. posT maps camera-frame
             // points into world coordinates for drawing and output.
             var carPos = DetourInterface.lastLocation;
-            var lidarPos = Tuple.Create((float)carPos.x, (float)carPos.y, (float)carPos.th);
-            var posT = LessMath.Transform2D(lidarPos, sensorPosTup);
+            var carPose = Tuple.Create((float)carPos.x, (float)carPos.y, (float)carPos.th);
+            var posT = LessMath.Transform2D(carPose, sensorPosTup);
 
             bool[] discarded = new bool[xyzs.Length];
             if (filters != null)
@@ -195,7 +195,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     var pLocal = sensorPosTup.Transform2D(Tuple.Create(p.X, p.Y, 0f));
                     // 0422 规划地图不是车体坐标系，应该算一下
 
-                    var pWorld = lidarPos.Transform2D(pLocal);
+                    var pWorld = carPose.Transform2D(pLocal);
                     foreach (var filter in filters)
                     {
                         if (filter.coordinateSystem == CoordinateSystem.Raw)
@@ -310,7 +310,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     var q = 0;
                     int rid = 0, lid = 0;
 
-                    void Fx()
+                    void AddTop()
                     {
                         // A run becomes a top candidate only with more than 250 points and a
                         // length over 500. rid marks the first index of the run and lid the last,
@@ -332,7 +332,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                         // starts a new one at i.
                         if (dd > 75)
                         {
-                            Fx();
+                            AddTop();
                             q++;
                             rid = lid = i;
                         }
@@ -341,7 +341,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     }
 
                     // Closes the final run, which no gap terminated.
-                    Fx();
+                    AddTop();
                 }
             }
 
@@ -407,8 +407,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     var candidate = candidatePoints[i];
                     // Math.Floor keeps negative coordinates in their own cell. For example, -10 /
                     // 50 gives cell -1, not 0.
-                    int gridX = (int)Math.Floor(candidate.Item1.X / (float)planeGridSize);
-                    int gridY = (int)Math.Floor(candidate.Item1.Y / (float)planeGridSize);
+                    int gridX = (int)Math.Floor(candidate.Item1.X / planeGridSize);
+                    int gridY = (int)Math.Floor(candidate.Item1.Y / planeGridSize);
 
 
                     if (planeGrid.TryGetValue((gridX, gridY), out var gridAry))
@@ -566,8 +566,8 @@ namespace ClumsyDance.ClumsyDance.Detectors
                             if (isBlur[ptCandidateIndex]) continue;
                             var p = candidatePoints[ptCandidateIndex];
                             var perpPos = LessMath.PerpendicularPosition(
-                                (double)p.Item1.X, (double)p.Item1.Y, (double)ls.Src.X, (double)ls.Src.Y,
-                                (double)ls.Dst.X, (double)ls.Dst.Y);
+                                p.Item1.X, p.Item1.Y, ls.Src.X, ls.Src.Y,
+                                ls.Dst.X, ls.Dst.Y);
                             minP = Math.Min(perpPos, minP);
                             maxP = Math.Max(perpPos, maxP);
                         }
@@ -609,7 +609,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                                     continue;
 
 
-                                var isLineStructed = false;
+                                var isLineObstructed = false;
                                 // Rejects the triple when another blob's centroid projects between
                                 // a and c and any of its points lies within 30 of line a–c.
                                 // Something else is standing in the gap, so these three legs are
@@ -631,22 +631,22 @@ namespace ClumsyDance.ClumsyDance.Detectors
                                                     var pt = candidatePoints[ptCandidateIndex].Item1;
                                                     if (LessMath.Point2LineDist(pt.X, pt.Y, a.X, a.Y, c.X, c.Y) < 30)
                                                     {
-                                                        isLineStructed = true;
+                                                        isLineObstructed = true;
                                                         break;
                                                     }
                                                 }
-                                                if (isLineStructed)
+                                                if (isLineObstructed)
                                                     break;
                                             }
                                         }
                                     }
                                 }
 
-                                if (isLineStructed) continue;
+                                if (isLineObstructed) continue;
                                 var fitted = LessMath.FitLineSegment(tri.Select(bi => bi.Item1.Item1).ToList());
-                                var white = fitted.Item1;
+                                var fitOk = fitted.Item1;
                                 var ls = fitted.Item2;
-                                if (white)
+                                if (fitOk)
                                 {
                                     {
                                         // 检查薄厚度比
@@ -752,7 +752,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                             // Each leg must lie within 100 of its own end of the top edge. In the
                             // two orderings of the pair, this normally lets only one through.
                             if (Vector2.Distance(topLine.Src, a)>100||Vector2.Distance(topLine.Dst, b)>100) continue;
-                            var isLineStructed = false;
+                            var isLineObstructed = false;
                             // Any other blob centroid projecting between the two legs rejects the
                             // pair.
                             for (int k = 0; k < blobKeyPoints.Count; k++)
@@ -763,14 +763,14 @@ namespace ClumsyDance.ClumsyDance.Detectors
                                     var perpPos = LessMath.PerpendicularPosition(p.X, p.Y, a.X, a.Y, b.X, b.Y);
                                     if (0 < perpPos && perpPos < Vector2.Distance(a, b))
                                     {
-                                        isLineStructed = true;
+                                        isLineObstructed = true;
                                         break;
                                     }
 
                                 }
                             }
 
-                            if (isLineStructed) continue;
+                            if (isLineObstructed) continue;
                             var ls3 = new LineSegment(a, b);
 
                             var refined = false;

@@ -74,17 +74,17 @@ namespace ClumsyDance.ClumsyDance.Detectors
             p.DrawLine(Color.Orange, guess, absolute: false,followRobot:true);
             var candidatesProbs = bps.Select(bp =>
             {
-                var dectedLeg = new LineSegment(bp.x1, bp.y1, bp.x2, bp.y2);
+                var detectedLeg = new LineSegment(bp.x1, bp.y1, bp.x2, bp.y2);
                 // Distance is from the guess's start point to the infinite line through the leg
                 // pair, not to the segment.
-                var distP2Line = LessMath.Point2LineDist(guess.Src.X, guess.Src.Y, dectedLeg.Src.X, dectedLeg.Src.Y,
-                    dectedLeg.Dst.X, dectedLeg.Dst.Y);
+                var distP2Line = LessMath.Point2LineDist(guess.Src.X, guess.Src.Y, detectedLeg.Src.X, detectedLeg.Src.Y,
+                    detectedLeg.Dst.X, detectedLeg.Dst.Y);
                 // Angle error is measured from perpendicular: the leg line is expected to cross
                 // the guess at 90 degrees, so 90 scores 0 and 80 or 100 score 10.
-                var angleDiff = Math.Abs(LessMath.AngleBetweenLines(dectedLeg.Src.X, dectedLeg.Src.Y,
-                    dectedLeg.Dst.X, dectedLeg.Dst.Y,
+                var angleDiff = Math.Abs(LessMath.AngleBetweenLines(detectedLeg.Src.X, detectedLeg.Src.Y,
+                    detectedLeg.Dst.X, detectedLeg.Dst.Y,
                     guess.Src.X, guess.Src.Y, guess.Dst.X, guess.Dst.Y) - 90);
-                return (dectedLeg, distP2Line, angleDiff);
+                return (detectedLeg, distP2Line, angleDiff);
             })?.ToList();
             // No pairs means no result rather than an exception from Min/Max on an empty list.
             if (candidatesProbs == null || candidatesProbs.Count == 0)
@@ -100,24 +100,23 @@ namespace ClumsyDance.ClumsyDance.Detectors
             var maxAngle = candidatesProbs.Max(pp => pp.angleDiff);
             // Angles within 1 degree of each other are treated as equal and drop out of the score.
             var noAngleCompare = minAngle + 1 >= maxAngle;
-            var minLen = candidatesProbs.Min(pp => pp.dectedLeg.Length());
-            var maxLen = candidatesProbs.Max(pp => pp.dectedLeg.Length());
+            var minLen = candidatesProbs.Min(pp => pp.detectedLeg.Length());
+            var maxLen = candidatesProbs.Max(pp => pp.detectedLeg.Length());
             // Lengths within 1 unit are treated as equal and drop out of the score.
             var noLenCompare = minLen + 1 >= maxLen;
             
             // Each term is scaled to 0..1 across the candidates, so the lowest sum wins with equal
             // weight on distance, angle and length. For example, distances 50 and 150 give 0 and
             // 1.
-            var finalDecide = candidatesProbs.OrderBy(pp =>
+            var res = candidatesProbs.OrderBy(pp =>
                 (noDistCompare?0:((pp.distP2Line - minDist) / (maxDist - minDist))) +
                 (noAngleCompare?0:((pp.angleDiff - minAngle) / (maxAngle - minAngle))) + 
-                (noLenCompare?0:((pp.dectedLeg.Length() - minLen) / (maxLen - minLen)))).FirstOrDefault().dectedLeg;
-            if (finalDecide == null)
+                (noLenCompare?0:((pp.detectedLeg.Length() - minLen) / (maxLen - minLen)))).FirstOrDefault().detectedLeg;
+            if (res == null)
             {
                 return null;
             }
 
-            var res = finalDecide;
             // Orders the ends so that, seen from the guess's end point, Src to Dst turns
             // counter-clockwise; callers get a consistent left/right regardless of blob order.
             Vector3 v1 = new Vector3(res.Src - guess.Dst,0), v2 = new Vector3(res.Dst - guess.Dst,0);

@@ -37,7 +37,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
             var lidar = ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>(lidarName);
             var lidarLoc = DetourInterface.lastLocation;
             var lidarPos = LessMath.Transform2D(Tuple.Create(lidarLoc.x, lidarLoc.y, lidarLoc.th),
-                Tuple.Create(((Component)lidar).x + 0.0, ((Component)lidar).y + 0.0, ((Component)lidar).th + 0.0));
+                Tuple.Create(lidar.x + 0.0, lidar.y + 0.0, lidar.th + 0.0));
 
             // vector to project front
             var local1 = LessMath.SolveTransform2D(lidarPos, Tuple.Create(approxX, approxY, 0.0));
@@ -49,7 +49,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
             var localFrom = new Vector2((float)local1.Item1, (float)local1.Item2);
             var localTo = new Vector2((float)local3.Item1, (float)local3.Item2);
 
-            var stat = ((Component)lidar).getStatus() as Lidar2DStat;
+            var stat = lidar.getStatus() as Lidar2DStat;
 
             if (stat == null)
             {
@@ -65,13 +65,13 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 .Where((p) =>
                 {
                     var valid = true;
-                    var procedic = LessMath.PerpendicularPoint(p.x, p.y, localFrom.X, localFrom.Y, localTo.X, localTo.Y);
-                    if (LessMath.dist(procedic.Item1, procedic.Item2, p.x, p.y) > searchWidth)
+                    var foot = LessMath.PerpendicularPoint(p.x, p.y, localFrom.X, localFrom.Y, localTo.X, localTo.Y);
+                    if (LessMath.dist(foot.Item1, foot.Item2, p.x, p.y) > searchWidth)
                     {
                         valid = false;
                     }
 
-                    if (LessMath.dist(procedic.Item1, procedic.Item2, localFrom.X, localFrom.Y) > searchDepth)
+                    if (LessMath.dist(foot.Item1, foot.Item2, localFrom.X, localFrom.Y) > searchDepth)
                     {
                         valid = false;
                     }

@@ -181,14 +181,14 @@ namespace ClumsyDance.ClumsyDance.Detectors
             // in global coordinates.
             var lidarLoc = DetourInterface.lastLocation;
             var lidarPos = LessMath.Transform2D(Tuple.Create(lidarLoc.x, lidarLoc.y, lidarLoc.th),
-                Tuple.Create(((Component)lidar).x + 0.0, ((Component)lidar).y + 0.0, ((Component)lidar).th + 0.0));
+                Tuple.Create(lidar.x + 0.0, lidar.y + 0.0, lidar.th + 0.0));
             var local = LessMath.SolveTransform2D(lidarPos, Tuple.Create(approxX, approxY, 0.0));
             approxX = local.Item1;
             approxY = local.Item2;
 
             // sorted by closeness to given initial search
-            var lidarptsRaw = ((Lidar2DStat)((Component)lidar).getStatus()).lastFrame;
-            var noused = new bool[lidarptsRaw.Length];
+            var lidarptsRaw = ((Lidar2DStat)lidar.getStatus()).lastFrame;
+            var used = new bool[lidarptsRaw.Length];
             var lidarpts = lidarptsRaw
                 .Select((p, i) =>
                 {
@@ -210,7 +210,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                     // was grown over, so those points do not seed another cluster.
                     for (var i = one.st + 1; i < one.end; i++)
                     {
-                        noused[i] = true;
+                        used[i] = true;
                     }
 
                     shelflines.Add(one);
@@ -304,7 +304,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 {
                     inside++;
                 }
-                while (inside < lidarptsRaw.Length && noused[lidarpts[inside].i]);
+                while (inside < lidarptsRaw.Length && used[lidarpts[inside].i]);
 
                 if (inside >= lidarptsRaw.Length)
                 {

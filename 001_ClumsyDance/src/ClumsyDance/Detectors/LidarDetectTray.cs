@@ -39,7 +39,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
             var lidar = ClumsyCore.Configuration.conf.layout.FindByName<Lidar2D>(lidarName);
 
             var lpos = LessMath.Transform2D(Tuple.Create(lidarLoc.x, lidarLoc.y, lidarLoc.th),
-                    Tuple.Create(((Component)lidar).x + 0.0, ((Component)lidar).y + 0.0, ((Component)lidar).th + 0.0));
+                    Tuple.Create(lidar.x + 0.0, lidar.y + 0.0, lidar.th + 0.0));
 
             var g1x = LessMath.SolveTransform2D(lpos, Tuple.Create(guess.Src.X + 0.0, guess.Src.Y + 0.0, 0.0));
             var g2x = LessMath.SolveTransform2D(lpos, Tuple.Create(guess.Dst.X + 0.0, guess.Dst.Y + 0.0, 0.0));
