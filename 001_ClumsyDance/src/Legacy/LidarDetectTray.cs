@@ -164,7 +164,7 @@ namespace ClumsyDance.Legacy
             var n = (h + l + m);
 
             // Picks whichever of the two eigenvector forms has the larger component, so the
-            // division by bbb below does not lose precision when the direction is close to an
+            // division by dirNorm below does not lose precision when the direction is close to an
             // axis. The result (dxl, dyl) is the unit direction of largest variance, taken as
             // running along the tray's front edge.
             if (Math.Abs(h - n / 2.0) > Math.Abs(l - n / 2.0))
@@ -178,9 +178,9 @@ namespace ClumsyDance.Legacy
                 dyl = i;
             }
 
-            var bbb = Math.Sqrt(dxl * dxl + dyl * dyl);
-            dxl /= bbb;
-            dyl /= bbb;
+            var dirNorm = Math.Sqrt(dxl * dxl + dyl * dyl);
+            dxl /= dirNorm;
+            dyl /= dirNorm;
 
             var A = dyl;
             var B = -dxl;
@@ -324,7 +324,7 @@ namespace ClumsyDance.Legacy
                 c = blob.st - 1;
             }
 
-            var addeds = new List<Tuple<Tuple<float, float>, Tuple<float, float>>>();
+            var pairs = new List<Tuple<Tuple<float, float>, Tuple<float, float>>>();
             foreach (var q in veryClosedPoints)
                 foreach (var q2 in veryClosedPointsL)
                 {
@@ -337,11 +337,11 @@ namespace ClumsyDance.Legacy
                     if (Math.Abs(dstr - dstl) < Math.Min(dstr, dstl) * unbalanceFac &&
                         ((pX - q.Item1) * (pX - q2.Item1) + (pY - q.Item2) * (pY - q2.Item2)) / dstr / dstl < -1.0f + unstraightFac)
                     {
-                        addeds.Add(Tuple.Create(q, q2));
+                        pairs.Add(Tuple.Create(q, q2));
                     }
                 }
 
-            if (!addeds.Any())
+            if (!pairs.Any())
             {
                 foreach (var p in pts)
                 {
@@ -369,7 +369,7 @@ namespace ClumsyDance.Legacy
             }
             // Prefers the pair with the smallest product of distances, which is the tightest
             // balanced pair.
-            var bst = addeds.OrderBy(p => LessMath.dist(pX, pY, p.Item2.Item1, p.Item2.Item2) * LessMath.dist(p.Item1.Item1, p.Item1.Item2, pX, pY)).First();
+            var bst = pairs.OrderBy(p => LessMath.dist(pX, pY, p.Item2.Item1, p.Item2.Item2) * LessMath.dist(p.Item1.Item1, p.Item1.Item2, pX, pY)).First();
             var rr = (bst.Item1.Item1 - bst.Item2.Item1);
             var ll = (bst.Item1.Item2 - bst.Item2.Item2);
 

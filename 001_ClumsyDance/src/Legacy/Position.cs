@@ -8,8 +8,7 @@ using ClumsyCore.Utilities;
 namespace ClumsyDance.Legacy
 {
     /// <summary>
-    /// Plain field holder; the shown code only declares the source and destination coordinates, a
-    /// width and a confidence value.
+    /// Plain field holder: the source and destination coordinates, a width and a confidence value.
     /// </summary>
     public class Position
     {

@@ -60,7 +60,7 @@ namespace ClumsyDance.Sensors
                     // A camera with no frame yet contributes nothing.
                     if (lstat.lastCapture == null) return;
                     var contour = this.getContour();
-                    var bb = false;
+                    var hit = false;
                     var ls = lstat.lastCapture.correctXYZs.Where(p =>
                     {
                         for (int i = 0; i < heightThreshold.Length; i+=2 )
@@ -105,7 +105,7 @@ namespace ClumsyDance.Sensors
                         {
                             thres++;
                             if (thres > thresDot) {
-                                bb = true;
+                                hit = true;
                                 // Strength as LidarSSC's, from the point that passed thresDot.
                                 passVal = Math.Max(passVal, Strength(contour, rp2.Item1, rp2.Item2, directionX, directionY, stopDist));
                                 break;
@@ -115,7 +115,7 @@ namespace ClumsyDance.Sensors
 
                     // OR-ed so that any camera triggering sets the flag. It is cleared at the
                     // start of each pass.
-                    passTriggered |= bb;
+                    passTriggered |= hit;
                 }
                 );
             }

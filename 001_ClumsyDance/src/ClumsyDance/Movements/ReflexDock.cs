@@ -21,7 +21,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 int lastpt = -1;
                 DateTime lastcp = DateTime.Now;
 
-                void onBad(double diff, double speed)
+                void drive(double diff, double speed)
                 {
                     // Move enterSpeed toward the requested speed by at most thresAcc per tick. For
                     // example, with thresAcc 10, going from 0 to a baseSpeed of 200 takes 20
@@ -40,7 +40,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                     var ls = lstat.lastCapture.reflexLs;
                     if (ls.Length < 2)
                     {
-                        onBad(0, 0);
+                        drive(0, 0);
                         if (lastcp.AddSeconds(10) < DateTime.Now)
                         {
                             Console.WriteLine($"continous 10 seconds bad, failed");
@@ -104,7 +104,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                         if (Math.Abs(lastpt - t) > 250)
                         {
                             Console.WriteLine($"probably bad reflex pair!");
-                            onBad(0, 0);
+                            drive(0, 0);
                             if (lastcp.AddSeconds(10) < DateTime.Now)
                             {
                                 Console.WriteLine($"continous 10 seconds bad, failed");
@@ -136,7 +136,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                         // maxTurn. For example, 30° × 0.18 gives 5.4, while 90° is capped to 10.
                         var kappa = Math.Sign(diff) * Math.Min(Math.Abs(diff * factor), maxTurn);
                         Console.WriteLine($"P1:M:{kappa}, {baseSpeed}, d:{t}");
-                        onBad(kappa, baseSpeed);
+                        drive(kappa, baseSpeed);
                         yield return true;
                     }
                 }
@@ -166,7 +166,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                             yield break;
                         }
 
-                        onBad(0, 0);
+                        drive(0, 0);
                         yield return true;
                         continue;
                     }
@@ -180,7 +180,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                     // Done once the reflector's x passes -target.
                     if (ph2.x > -target)
                     {
-                        onBad(0, 0);
+                        drive(0, 0);
                         Console.WriteLine("Phase 2 complete, done");
                         break;
                     }
@@ -191,11 +191,11 @@ namespace ClumsyDance.ClumsyDance.Movements
                         // with target 0, finDist 800 and x = -400: 0.5^0.7 ≈ 0.62, so 200 becomes
                         // about 123.
                         var speed2 = Math.Pow((Math.Max(0, -target - ph2.x) / finDist), 0.7) * baseSpeed;
-                        onBad(kappa, speed2);
+                        drive(kappa, speed2);
                     }
                     else
                     {
-                        onBad(kappa, baseSpeed);
+                        drive(kappa, baseSpeed);
                     }
                     yield return true;
 

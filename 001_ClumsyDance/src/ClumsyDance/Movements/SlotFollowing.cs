@@ -143,9 +143,9 @@ namespace ClumsyDance.ClumsyDance.Movements
 
             double distOfClosestSlot = 9999999;
             double dmin = 0, lastTh = 0, lastX = 99999999, lastY = 9999999999;
-            double distance = 999999, thCompensation = 0, thRates = 0;
+            double distance = 999999, lastVel = 0, thRates = 0;
             bool restart = true;
-            double lastTs = 0;
+            double lastTurn = 0;
 
             int curSlot = 0;
             var stamp = DateTime.Now;
@@ -302,14 +302,12 @@ namespace ClumsyDance.ClumsyDance.Movements
                         // Each unordered pair is taken once: only the order where curB lies at the
                         // larger y is kept.
                         if (curB.y <= tarB.y) { continue; }
-                        // x and y are swapped here, but the swap only feeds the distance and the
-                        // grey debug line; the distance is symmetric.
-                        var y1 = curB.x;
-                        var x1 = curB.y;
-                        var y2 = tarB.x;
-                        var x2 = tarB.y;
+                        var x1 = curB.x;
+                        var y1 = curB.y;
+                        var x2 = tarB.x;
+                        var y2 = tarB.y;
 
-                        var metric_dist = Math.Sqrt((y1 - y2) * (y1 - y2) + (x1 - x2) * (x1 - x2));
+                        var metric_dist = Math.Sqrt((x1 - x2) * (x1 - x2) + (y1 - y2) * (y1 - y2));
                         var tgtray_width = TrayWidth;
                         if (TrayWidths != null)
                         {
@@ -321,7 +319,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                             mindiff = (float)Math.Abs(metric_dist - tgtray_width);
                         if (!inRange(metric_dist, tgtray_width, TrayWidthRange))
                         {
-                            painter.DrawLine(Color.FromArgb(100, Color.Gray), y1, x1, y2, x2);
+                            painter.DrawLine(Color.FromArgb(100, Color.Gray), x1, y1, x2, y2);
                             continue;
                         }
 
@@ -434,7 +432,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 if (finalResult == null)
                 {
                     // With no pair in view, the last steering angle and speed are replayed.
-                    moveAction(lastTs, thCompensation);
+                    moveAction(lastTurn, lastVel);
                     // If the pair was lost close to the stop point, the move counts as finished.
                     // The margin is 10% of StopDistance, clamped to 25-100 mm: 50 mm gives 75 mm.
                     if (stamp.AddSeconds(1) < DateTime.Now && distance < StopDistance + Math.Min(Math.Max(25, StopDistance * 0.1), 100))
@@ -467,20 +465,20 @@ namespace ClumsyDance.ClumsyDance.Movements
                 lastY = finalResult.y;
                 lastTh = finalResult.th;
 
-                var x1_b = tray.Item2.y - tray.Item1.y;
-                var x2_b = tray.Item2.x - tray.Item1.x;
-                var y2_yb = x2_b * x2_b + x1_b * x1_b;
+                var pairDy = tray.Item2.y - tray.Item1.y;
+                var pairDx = tray.Item2.x - tray.Item1.x;
+                var pairLen2 = pairDx * pairDx + pairDy * pairDy;
                 // Slot centre, shifted by Bias along the pair direction.
-                var x_b = tray.Item1.x * 0.5 + tray.Item2.x * 0.5 + Bias * x2_b / Math.Sqrt(y2_yb);
-                var y_y = tray.Item1.y * 0.5 + tray.Item2.y * 0.5 + Bias * x1_b / Math.Sqrt(y2_yb);
+                var centerX = tray.Item1.x * 0.5 + tray.Item2.x * 0.5 + Bias * pairDx / Math.Sqrt(pairLen2);
+                var centerY = tray.Item1.y * 0.5 + tray.Item2.y * 0.5 + Bias * pairDy / Math.Sqrt(pairLen2);
                 // Projects the centre onto the line through the origin along the pair direction.
                 // The remainder relX/relY is then the perpendicular from the vehicle's path line
                 // to the slot centre, and distceval is its length.
-                var cr_y = x2_b * (x_b * x2_b + y_y * x1_b) / y2_yb;
-                var cr_x = (x_b * x2_b + y_y * x1_b) * x1_b / y2_yb;
+                var projX = pairDx * (centerX * pairDx + centerY * pairDy) / pairLen2;
+                var projY = (centerX * pairDx + centerY * pairDy) * pairDy / pairLen2;
 
-                double relX = x_b - cr_y;
-                double relY = y_y - cr_x;
+                double relX = centerX - projX;
+                double relY = centerY - projY;
 
                 var distceval = Math.Sqrt(relX * relX + relY * relY);
                 relX = relX / (distceval);
@@ -493,8 +491,8 @@ namespace ClumsyDance.ClumsyDance.Movements
 
                 // The along-row component is scaled by MirrorFactor to exaggerate the lateral
                 // correction.
-                var procX = cr_y * (1 + MirrorFactor) + lookAheadMod * relX;
-                var procY = cr_x * (1 + MirrorFactor) + lookAheadMod * relY;
+                var procX = projX * (1 + MirrorFactor) + lookAheadMod * relX;
+                var procY = projY * (1 + MirrorFactor) + lookAheadMod * relY;
 
                 if (distceval < StopDistance + SlowdownDistance && isLastSlot)
                 {
@@ -537,7 +535,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 distOfClosestSlot = Math.Min(distOfClosestSlot, distceval);
 
                 painter.Add(new Painter.Line() { color = Color.Orange, xy = new float2[] { new float2() { x = tray.Item1.x, y = tray.Item1.y }, new float2() { x = tray.Item2.x, y = tray.Item2.y } } });
-                painter.DrawLine(Color.Red, (float)x_b, (float)y_y, (float)cr_y, (float)cr_x, false, true);
+                painter.DrawLine(Color.Red, (float)centerX, (float)centerY, (float)projX, (float)projY, false, true);
                 painter.DrawLine(Color.Yellow, 0, 0, (float)procX, (float)procY);
 
                 var atan2 = Math.Atan2(procY, procX) / Math.PI * 180;
@@ -550,7 +548,7 @@ namespace ClumsyDance.ClumsyDance.Movements
                 if (!restart && Math.Abs(thRates - th) > 10 && Math.Abs(thRates) < 2)
                 {
                     DLog.Log($"warn: sudden change in turn: {thRates}->{th}");
-                    moveAction(lastTs, enterSpeed * Math.Max(1 - (DateTime.Now - stamp).TotalSeconds, 0));
+                    moveAction(lastTurn, enterSpeed * Math.Max(1 - (DateTime.Now - stamp).TotalSeconds, 0));
                     yield return true;
                     continue;
                 }
@@ -582,15 +580,15 @@ namespace ClumsyDance.ClumsyDance.Movements
                 // Speed is cut by a Gaussian of the heading error, so sharp turns are driven
                 // slowly.
                 vel = enterSpeed * LessMath.gaussmf(th, MaxAngleThreshold, 0);
-                thCompensation = vel;
+                lastVel = vel;
                 enterRot = enterRot - Math.Sign(enterRot - th) * Math.Min(MaxSteeringAcceleration, Math.Abs(enterRot - th));
                 th = enterRot;
-                lastTs = th;
+                lastTurn = th;
 
                 if (FinalTurnCompensate && turning)
                 {
                     double trueTh = 0;
-                    double calcTh = Math.Atan2(y_y - cr_x, x_b - cr_y) / Math.PI * 180;
+                    double calcTh = Math.Atan2(centerY - projY, centerX - projX) / Math.PI * 180;
                     if (IsReverse)
                     {
                         trueTh = 180;

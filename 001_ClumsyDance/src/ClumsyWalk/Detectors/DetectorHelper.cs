@@ -143,12 +143,12 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             {
                 // For world-frame input, SolveTransform2D expresses the points relative to the
                 // robot to give the car-frame path.
-                var worldAnchor = LessMath.SolveTransform2D(carPos, anchorAppPosition);
-                var worldLong = LessMath.SolveTransform2D(carPos, longTarget);
+                var carAnchor = LessMath.SolveTransform2D(carPos, anchorAppPosition);
+                var carLong = LessMath.SolveTransform2D(carPos, longTarget);
                 return new PathResult
                 {
                     WorldPath = new LineSegment(new Vector3((float)longTarget.Item1, (float)longTarget.Item2, targetZ), new Vector3((float)anchorAppPosition.Item1, (float)anchorAppPosition.Item2, targetZ)),
-                    CarPath = new LineSegment(new Vector3((float)worldLong.Item1, (float)worldLong.Item2, targetZ), new Vector3((float)worldAnchor.Item1, (float)worldAnchor.Item2, targetZ)),
+                    CarPath = new LineSegment(new Vector3((float)carLong.Item1, (float)carLong.Item2, targetZ), new Vector3((float)carAnchor.Item1, (float)carAnchor.Item2, targetZ)),
                     PathLen = pathLen,
                     targetWidth = detectResult.Length()
                 };

@@ -339,26 +339,26 @@ namespace ClumsyDance.ClumsyWalk.Detectors
 
             var pairs = pair.ToArray().Select((p) =>
             {
-                double sc, cc, ox, oy;
+                double hiX, hiY, loX, loY;
                 // The end with the larger y becomes (x1, y1), so dy is never negative and th falls
                 // in 0..180 degrees. On equal y, Item2 is taken first.
                 if (p.Item1.y > p.Item2.y)
                 {
-                    sc = p.Item1.x;
-                    cc = p.Item1.y;
-                    ox = p.Item2.x;
-                    oy = p.Item2.y;
+                    hiX = p.Item1.x;
+                    hiY = p.Item1.y;
+                    loX = p.Item2.x;
+                    loY = p.Item2.y;
                 }
                 else
                 {
-                    sc = p.Item2.x;
-                    cc = p.Item2.y;
-                    ox = p.Item1.x;
-                    oy = p.Item1.y;
+                    hiX = p.Item2.x;
+                    hiY = p.Item2.y;
+                    loX = p.Item1.x;
+                    loY = p.Item1.y;
                 }
 
-                var dx = sc - ox;
-                var dy = cc - oy;
+                var dx = hiX - loX;
+                var dy = hiY - loY;
 
                 var tx = p.Item1.x * 0.5 + p.Item2.x * 0.5;
                 var ty = p.Item1.y * 0.5 + p.Item2.y * 0.5;
@@ -371,16 +371,16 @@ namespace ClumsyDance.ClumsyWalk.Detectors
 
                 return new BlobPair()
                 {
-                    x1 = sc,
-                    x2 = ox,
-                    y1 = cc,
-                    y2 = oy,
-                    width = Math.Sqrt(Math.Pow(sc - ox, 2) + Math.Pow(cc - oy, 2)),
+                    x1 = hiX,
+                    x2 = loX,
+                    y1 = hiY,
+                    y2 = loY,
+                    width = Math.Sqrt(Math.Pow(hiX - loX, 2) + Math.Pow(hiY - loY, 2)),
                     dstX = (p.Item1.x + p.Item2.x) / 2,
                     dstY = (p.Item1.y + p.Item2.y) / 2,
                     srcX = (float)t2x,
                     srcY = (float)t2y,
-                    th = Math.Atan2(cc - oy, sc - ox) / Math.PI * 180,
+                    th = Math.Atan2(hiY - loY, hiX - loX) / Math.PI * 180,
                 };
             }).Where((p) =>
             {

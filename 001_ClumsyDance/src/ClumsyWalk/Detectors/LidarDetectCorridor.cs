@@ -25,17 +25,17 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             var arrowRoot = LessMath.Transform2D(Tuple.Create(0.0d, 0.0d, 0.0d), Tuple.Create(lidarMnt.x + 0.0d, lidarMnt.y + 0.0d, lidarMnt.th + 0.0d));
             var rbtDir = LessMath.Transform2D(Tuple.Create(rbtLoc.x, rbtLoc.y, rbtLoc.th), Tuple.Create(5000.0d, 0.0d, 0.0d));
             var global0 = LessMath.Transform2D(Tuple.Create(rbtLoc.x, rbtLoc.y, rbtLoc.th), Tuple.Create(0.0d, 0.0d, 0.0d));
-            var rbtDirX = (float)global0.Item1;
-            var rbtDirY = (float)global0.Item2;
-            var rbtDirX1 = (float)rbtDir.Item1;
-            var rbtDirY1 = (float)rbtDir.Item2;
+            var rbtX = (float)global0.Item1;
+            var rbtY = (float)global0.Item2;
+            var aheadX = (float)rbtDir.Item1;
+            var aheadY = (float)rbtDir.Item2;
 
             var points = (lidarMnt.getStatus() as ClumsyCore.Sensors.Lidar.Lidar2DStat).lastFrame.ToList();
 
             // localFrom和localTo是自车朝向上的两点在雷达局部系下的坐标
-            var local = LessMath.SolveTransform2D(globalPos, Tuple.Create(rbtDirX + 0.0d, rbtDirY + 0.0d, 0.0d));
+            var local = LessMath.SolveTransform2D(globalPos, Tuple.Create(rbtX + 0.0d, rbtY + 0.0d, 0.0d));
             var localFrom = new Vector2((float)local.Item1, (float)local.Item2);
-            var local1 = LessMath.SolveTransform2D(globalPos, Tuple.Create(rbtDirX1 + 0.0d, rbtDirY1 + 0.0d, 0.0d));
+            var local1 = LessMath.SolveTransform2D(globalPos, Tuple.Create(aheadX + 0.0d, aheadY + 0.0d, 0.0d));
             var localTo = new Vector2((float)local1.Item1, (float)local1.Item2);
 
             // 可以把lidar点云分成左右两部分
@@ -67,8 +67,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                     endArrow = true,
                     xy = new float2[]
                     {
-                        new float2{x=rbtDirX, y=rbtDirY },
-                        new float2{x=rbtDirX1, y=rbtDirY1 }
+                        new float2{x=rbtX, y=rbtY },
+                        new float2{x=aheadX, y=aheadY }
                     }
                 });
 
@@ -156,15 +156,15 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             }
 
             // midlines for left/right
-            var normal0 = Vector2.Normalize(new Vector2(vec1.X - vec0.X, vec1.Y - vec0.Y));
-            var normal1 = Vector2.Normalize(new Vector2(vec3.X - vec2.X, vec3.Y - vec2.Y));
+            var dir0 = Vector2.Normalize(new Vector2(vec1.X - vec0.X, vec1.Y - vec0.Y));
+            var dir1 = Vector2.Normalize(new Vector2(vec3.X - vec2.X, vec3.Y - vec2.Y));
 
             // The fits were turned along the heading above; should the two still run in opposite
             // directions, that is if the angle between their unit directions exceeds 90 degrees,
             // the right endpoints are swapped so that vec0 pairs with vec2 and vec1 with vec3
             // before averaging. Without this the midpoints would collapse toward the corridor
             // centre instead of spanning it.
-            if (Math.Acos(Math.Clamp(Vector2.Dot(normal0, normal1), -1f, 1f)) > (Math.PI / 2.0d))
+            if (Math.Acos(Math.Clamp(Vector2.Dot(dir0, dir1), -1f, 1f)) > (Math.PI / 2.0d))
             {
                 var tmp = vec3;
                 vec3 = vec2;

@@ -96,9 +96,8 @@ namespace ClumsyDance.ClumsyWalk.Detectors
                     Vector2 dst = center + direction / 2 * 5000;
                     Vector2 src = center - direction / 2 * 5000;
                     bool isSame = false;
-                    foreach (var ln in lines)
+                    foreach (var l in lines)
                     {
-                        var l = ln;
                         // A new line is only added if its direction differs from every line
                         // already kept.
                         if (LessMath.AngleBetweenLines(dst.X, dst.Y, src.X, src.Y, l.Item1.X, l.Item1.Y, l.Item2.X, l.Item2.Y) < 0.5f)
