@@ -263,11 +263,11 @@ public partial class ClumsyLiteUI
             // Drawn in the vehicle frame at the origin; no pose is applied here.
             DrawContourMM(chassisPainter, ClumsyCore.Configuration.conf.layout?.chassis?.contour, Color.White, 2f);
 
-            for (var i0 = 0; i0 < components.Count; i0++)
+            for (var index = 0; index < components.Count; index++)
             {
-                var i = components[i0];
-                var painter = ClumsyCore.UI.GetPainter("layout_" + i.name);
-                if (!CheckBoxStatus.TryGetValue($"components-table-{i.name}-{i0}", out bool check) || !check) {
+                var comp = components[index];
+                var painter = ClumsyCore.UI.GetPainter("layout_" + comp.name);
+                if (!CheckBoxStatus.TryGetValue($"components-table-{comp.name}-{index}", out bool check) || !check) {
                     // An unchecked component, or one with no saved state, has its painter cleared
                     // and is skipped.
                     painter.Clear();
@@ -275,17 +275,17 @@ public partial class ClumsyLiteUI
                 }
 
                 // The selected component is drawn red.
-                var color = _selectedComponents.Contains(i) ? Color.Red : Color.LightCyan;
+                var color = _selectedComponents.Contains(comp) ? Color.Red : Color.LightCyan;
                 // A 3D lidar's painter is cleared only when its frame is redrawn.
-                if (!(i is ClumsyDance.Sensors.Lidar3D)) painter.Clear();
+                if (!(comp is ClumsyDance.Sensors.Lidar3D)) painter.Clear();
                 // 如果有点云的话，绘制点云
-                if (i is ClumsyDance.Sensors.Lidar3D) {
+                if (comp is ClumsyDance.Sensors.Lidar3D) {
                     // Points are colour-banded by Z: below -50 sandy brown, within ±50 dark cyan,
                     // above 50 the row colour.
-                    var stat = (i.getStatus() as ClumsyDance.Sensors.Lidar3D.Lidar3DStat);
+                    var stat = (comp.getStatus() as ClumsyDance.Sensors.Lidar3D.Lidar3DStat);
                     // 如果 GUI 在上一帧数据的线程和更新数据的线程之间就会重复更新绘图了。
-                    if (!_componentTick.TryGetValue(i, out var c) || c != stat.lidar_tick) {
-                        _componentTick[i] = stat.lidar_tick;
+                    if (!_componentTick.TryGetValue(comp, out var c) || c != stat.lidar_tick) {
+                        _componentTick[comp] = stat.lidar_tick;
                         painter.Clear();
 
                         // A computed frame is preferred over the raw capture.
@@ -304,11 +304,11 @@ public partial class ClumsyLiteUI
                             }
                         }
                     }
-                } else if (i is ClumsyCore.Sensors.Lidar.Lidar2D) {
-                    var stat = (i.getStatus() as ClumsyCore.Sensors.Lidar.Lidar2DStat);
+                } else if (comp is ClumsyCore.Sensors.Lidar.Lidar2D) {
+                    var stat = (comp.getStatus() as ClumsyCore.Sensors.Lidar.Lidar2DStat);
                     // This is the sensor's mount pose (x, y, th). Scan points are mapped from the
                     // sensor frame into the vehicle frame and drawn at Z = 0.
-                    var mappedbase = LessMath.Transform2D(Tuple.Create(0f, 0f, 0f), Tuple.Create(i.x, i.y, i.th));
+                    var mappedbase = LessMath.Transform2D(Tuple.Create(0f, 0f, 0f), Tuple.Create(comp.x, comp.y, comp.th));
                     var frame = stat.lastComputed ?? stat.lastCapture;
                     if (frame != null) {
                         var verticiesArray = frame.corrected ??
@@ -319,13 +319,13 @@ public partial class ClumsyLiteUI
                                              }).ToArray();
                         foreach (var pt in verticiesArray)
                         {
-                            var pt0 = LessMath.Transform2D(mappedbase, Tuple.Create((float)pt.x, (float)pt.y, 0.0f));
+                            var pt0 = LessMath.Transform2D(mappedbase, Tuple.Create(pt.x, pt.y, 0.0f));
                             painter.DrawDot3D(color, new ClumsyCore.Utilities.Vector(pt0.Item1, pt0.Item2, 0));
                         }
                     }
-                } else if (i is ClumsyDance.Sensors.Plannar3DLidarZRange) {
-                    var stat = (i.getStatus() as ClumsyDance.Sensors.Plannar3DLidarZRange.Planar3DLidarStat);
-                    var mappedbase = LessMath.Transform2D(Tuple.Create(0f, 0f, 0f), Tuple.Create(i.x, i.y, i.th));
+                } else if (comp is ClumsyDance.Sensors.Plannar3DLidarZRange) {
+                    var stat = (comp.getStatus() as ClumsyDance.Sensors.Plannar3DLidarZRange.Planar3DLidarStat);
+                    var mappedbase = LessMath.Transform2D(Tuple.Create(0f, 0f, 0f), Tuple.Create(comp.x, comp.y, comp.th));
                     var frame = stat.lastComputed ?? stat.lastCapture;
                     if (frame != null) {
                         var verticiesArray = frame.corrected ??
@@ -336,7 +336,7 @@ public partial class ClumsyLiteUI
                                              }).ToArray();
                         foreach (var pt in verticiesArray)
                         {
-                            var pt0 = LessMath.Transform2D(mappedbase, Tuple.Create((float)pt.x, (float)pt.y, 0.0f));
+                            var pt0 = LessMath.Transform2D(mappedbase, Tuple.Create(pt.x, pt.y, 0.0f));
                             painter.DrawDot3D(color, new ClumsyCore.Utilities.Vector(pt0.Item1, pt0.Item2, 0));
                         }
                     }

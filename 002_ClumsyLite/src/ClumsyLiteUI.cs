@@ -294,10 +294,10 @@ public partial class ClumsyLiteUI
 
                     cp.Clear();
                     // Holds the robot position in m, e.g. x = 3200 mm becomes 3.2.
-                    var velocityVec = new Vector3((float)l.x / 1000, (float)l.y / 1000, 0);
+                    var robotPos = new Vector3((float)l.x / 1000, (float)l.y / 1000, 0);
                     // th is in degrees. At th = 90 the arrow points along (0, 1, 0).
                     if (ShowRobotArrow)
-                        cp.DrawVector(velocityVec, new Vector3((float)Math.Cos(l.th / 180 * Math.PI), (float)Math.Sin(l.th / 180 * Math.PI), 0),
+                        cp.DrawVector(robotPos, new Vector3((float)Math.Cos(l.th / 180 * Math.PI), (float)Math.Sin(l.th / 180 * Math.PI), 0),
                         Color.Red, 3, 30);
 
                     contourPainter.Clear();
@@ -310,14 +310,14 @@ public partial class ClumsyLiteUI
                     {
                         name = "clumsy_vehicle_contour*",
                         coord = TransformObject.Coord.Absolute,
-                        pos = velocityVec,
+                        pos = robotPos,
                         quat = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(l.th / 180 * Math.PI))
                     });
                     Workspace.AddProp(new PutModelObject
                     {
                         clsName = "basic_car",
                         name = "CarInWorld",
-                        newPosition = velocityVec,
+                        newPosition = robotPos,
                         newQuaternion = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)(l.th / 180 * Math.PI))
                     });
                     new SetObjectApperance{ namePattern = "CarInWorld", transparency = 0.2f }.IssueToDefault();
@@ -983,7 +983,7 @@ public partial class ClumsyLiteUI
                 pb.Panel.ShowTitle("\uF1DE Fields");
                 pb.MenuBar(
                     new List<MenuItem>() {
-                    new MenuItem("Save", (Action)(() => {
+                    new MenuItem("Save", () => {
                         if (ClumsyCore.ClumsyLib.pilot != null) {
                             var conf = getConf();
                             object conf_obj = null;
@@ -998,7 +998,7 @@ public partial class ClumsyLiteUI
                         } else {
                             UITools.Alert("No Pilot loaded! Nothing to Save.", "Alert");
                         }
-                    }))
+                    })
                 });
                 pb.Table("fieldsTable", new[] { "Name", "Value", "Description" }, fieldsList.Count, (row, i) =>
                 {

@@ -296,7 +296,7 @@ public class ClumsyUI
             //simple add a local-to-global transition
             //Painter自动计算出来全局地图并Render时不用关注
             var robotPose = DetourInterface.lastOriginalLocation;
-            Tuple<double, double, double> robotPoseTuble =
+            Tuple<double, double, double> robotPoseTuple =
                 new Tuple<double, double, double>(robotPose.x, robotPose.y, robotPose.th);
 
             CycleGUI.Painter painter = CycleGUI.Painter.GetPainter(p.name);
@@ -310,7 +310,7 @@ public class ClumsyUI
                     // frame with the latest pose before drawing.
                     if (!p.global)
                     {
-                        var glPos = LessMath.Transform2D(robotPoseTuble, Tuple.Create(dPos.X + 0d, dPos.Y + 0d, 0d));
+                        var glPos = LessMath.Transform2D(robotPoseTuple, Tuple.Create(dPos.X + 0d, dPos.Y + 0d, 0d));
                         dPos.X = (float)glPos.Item1;
                         dPos.Y = (float)glPos.Item2;
                     }
@@ -328,15 +328,15 @@ public class ClumsyUI
                     // that case dst and the robot-frame transform are not used.
                     if (line.VectorDir != Vector3.Zero)
                     {
-                        painter.DrawVector(src/1000f, line.VectorDir, line.Color, (float)line.Width, line.VectorPixelNum);
+                        painter.DrawVector(src/1000f, line.VectorDir, line.Color, line.Width, line.VectorPixelNum);
                         break;
                     }
                     if (!p.global)
                     {
-                        var glSrc = LessMath.Transform2D(robotPoseTuble, Tuple.Create(src.X + 0d, src.Y + 0d, 0d));
+                        var glSrc = LessMath.Transform2D(robotPoseTuple, Tuple.Create(src.X + 0d, src.Y + 0d, 0d));
                         src.X = (float)glSrc.Item1;
                         src.Y = (float)glSrc.Item2;
-                        var glDst = LessMath.Transform2D(robotPoseTuble, Tuple.Create(dst.X + 0d, dst.Y + 0d, 0d));
+                        var glDst = LessMath.Transform2D(robotPoseTuple, Tuple.Create(dst.X + 0d, dst.Y + 0d, 0d));
                         dst.X = (float)glDst.Item1;
                         dst.Y = (float)glDst.Item2;
                     }

@@ -59,7 +59,6 @@ namespace ClumsyLite
                 alc.Invoke(null, Array.Empty<object>());
             }
             
-            var alloants = AppDomain.CurrentDomain.GetAssemblies();
             TryLoadEnssentials(Assembly.GetExecutingAssembly());
             Startup.EntryPoint(args);
         }
